@@ -1,0 +1,64 @@
+using AuraWallpaper.Core;
+using Newtonsoft.Json;
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace AuraWallpaper
+{
+    internal class AuraWallpaperAPI : IAuraWallpaper
+    {
+        public AuraWallpaperAPI() { }
+
+        public void SaveApply(string JsonText)
+        {
+            // Queued to the UI dispatcher, so this returns before anything is applied and the
+            // caller sees no errors.
+            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal,(ThreadStart)delegate ()
+            {
+                SaveApplySetting JsonSettings = JsonConvert.DeserializeObject<SaveApplySetting>(JsonText);
+                Program.WallpaperVM = new WallpaperViewModel();
+                switch (GlobalVariable.CurrentDisplayMode)
+                {
+                    case DisplayMode.Single:
+                        // An unknown name falls back to the first library item.
+                        SingleModeViewModel.CurrentWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(libraryItem => libraryItem.Title.Equals(JsonSettings.WallpaperName)) ?? Program.WallpaperVM.WallpaperItems[0];
+                        break;
+
+                    case DisplayMode.MultiScreen:
+                        foreach (ScreenSetting screenitem in JsonSettings.ScreenList)
+                        {
+                            ScreenModel SelectedScreen = GlobalVariable.CurrentScreens.FirstOrDefault(screen => screen.DeviceName == screenitem.DeviceName);
+                            // Screens not listed, not matched by DeviceName, or with IsApply false
+                            // keep their wallpaper.
+                            if (screenitem.IsApply && SelectedScreen != null)
+                            {
+                                // No fallback here: an unknown name leaves the screen with null.
+                                SelectedScreen.WallpaperItem = Program.WallpaperVM.WallpaperItems.FirstOrDefault(libraryItem => libraryItem.Title.Equals(JsonSettings.WallpaperName));
+                            }
+                        }
+                        break;
+
+                    case DisplayMode.Carousel:
+                        CarouselPoolItem carouselPoolItem = new CarouselPoolItem()
+                        {
+                            WallpaperName = JsonSettings.WallpaperName,
+                            IsSelected = true,
+                            Effect = "Rainbow"
+                        };
+                        // The same item goes into both pool and playlist, with no duplicate check.
+                        CarouselViewModel.CarouselPool.Add(carouselPoolItem);
+                        CarouselViewModel.PlayList.Add(carouselPoolItem);
+                        break;
+
+                    default:
+                        break;
+                }
+                // Runs for every mode, even unhandled ones.
+                GlobalFunction.CurrentModeApplyWallpaper(SetupWallpaperBehavior.SaveIni);
+            });
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace AuraWallpaper.Helpers;
+
+public static class KillProcessByPort
+{
+    /// <summary>
+    /// Builds a new ProcManager on every call, so no state carries between kills.
+    /// </summary>
+    public static void KillProcess(int port)
+    {
+        var PM = new ProcManager();
+        PM.KillByPort(port);
+    }
+}

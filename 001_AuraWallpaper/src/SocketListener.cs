@@ -1,0 +1,213 @@
+#pragma warning disable CA1416
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Text;
+using System.Diagnostics;
+using System.Windows.Media;
+
+namespace AuraWallpaper
+{
+    /// <summary>
+    /// Contains information about a socket client while the Asynchronous
+    /// Socket Server is running.
+    /// </summary>
+    public class StateObject
+    {
+        // Client  socket.
+        public Socket workSocket = null;
+
+        // Size of receive buffer.
+        public const int BufferSize = 2048;
+
+        // Receive buffer.
+        public byte[] buffer = new byte[BufferSize];
+
+        // Received data string.
+        public StringBuilder sb = new StringBuilder();
+    }
+
+    public class SocketListener
+    {
+        // Thread signal.
+        public static ManualResetEvent allDone = new ManualResetEvent(false);
+
+        public SocketListener()
+        {
+        }
+
+        public static void StartListening(object sender)
+        {
+            // Establish the local endpoint for the socket.
+            // Dns.GetHostName returns the name of the
+            // host running the application.
+            IPHostEntry ipHostInfo = Dns.GetHostEntry(Dns.GetHostName());
+            IPAddress ipAddress = IPAddress.Parse("127.0.0.1");
+            IPEndPoint localEndPoint = new IPEndPoint(ipAddress, 11000);
+
+
+            // Create a TCP/IP socket.
+            Socket listener = new Socket(ipAddress.AddressFamily,
+                SocketType.Stream, ProtocolType.Tcp);
+
+            // Bind the socket to the local endpoint and listen for incoming connections.
+            try
+            {
+                listener.Bind(localEndPoint);
+                listener.Listen(100);
+
+                while (true)
+                {
+                    // Set the event to nonsignaled state.
+                    allDone.Reset();
+
+                    // Start an asynchronous socket to listen for connections.
+                    GlobalFunction.Logger.Info("[HAL Socket Listener] Aura Sync Waiting for a connection...");
+                    listener.BeginAccept(
+                        new AsyncCallback(AcceptCallback),
+                        listener);
+
+                    // Wait until a connection is made before continuing.
+                    allDone.WaitOne();
+                }
+            }
+            catch(Exception)
+            {
+            }
+        }
+
+        public static void AcceptCallback(IAsyncResult ar)
+        {
+            // Signal the main thread to continue.
+            allDone.Set();
+
+            GlobalFunction.Logger.Info("[HAL Socket Listener] Aura Sync Connection Success.");
+
+            // Get the socket that handles the client request.
+            Socket listener = (Socket)ar.AsyncState;
+            Socket handler = listener.EndAccept(ar);
+
+            WaitForData(handler);
+        }
+
+        public static void WaitForData(object obj)
+        {
+            StateObject c_buffer = new StateObject();
+            
+            Socket socket = (Socket)obj;
+            c_buffer.workSocket = socket;
+            socket.NoDelay = true; //Set Socket Send Polity for enormous data
+            Thread.CurrentThread.Priority = ThreadPriority.Highest;
+            string dev_name = "";
+            try
+            {
+                while (true)
+                {
+                    // init to check syncing time
+                    Stopwatch TimeRecord = Stopwatch.StartNew();
+                    
+                    int res = socket.Receive(c_buffer.buffer);
+                    if (res == 0)
+                    {
+                        break;
+                    }
+
+                    try
+                    {
+                        if (res > 0 && GlobalVariable.SyncStatus == "1")
+                        {
+                            UInt32 dev_name_len;
+                            UInt32 led_num;
+                            int index = 0;
+
+                            byte[] header = new byte[8];
+                            Buffer.BlockCopy(c_buffer.buffer, 0, header, 0, 8);
+                            index += 8;
+                            if (Encoding.ASCII.GetString(header) != ("AURASYNC"))
+                            {
+                                Console.WriteLine("Wrong HEADER :" + Encoding.ASCII.GetString(header));
+                                continue;
+                            }
+
+                            dev_name_len = BitConverter.ToUInt32(c_buffer.buffer, index);
+                            index += 4;
+                            if (dev_name_len == 0)
+                            {
+                                Console.WriteLine("Dev name length = 0!");
+                                continue;
+                            }
+                            if (dev_name_len > (uint)(StateObject.BufferSize - index - 4))
+                            {
+                                Console.WriteLine("Dev name length too large: " + dev_name_len);
+                                continue;
+                            }
+
+                            byte[] dev_name_data = new byte[dev_name_len];
+
+                            Buffer.BlockCopy(c_buffer.buffer, index, dev_name_data, 0, (int)dev_name_len);
+                            index += (int)dev_name_len;
+                            dev_name = Encoding.UTF8.GetString(dev_name_data);
+
+                            led_num = BitConverter.ToUInt32(c_buffer.buffer, index);
+                            index += 4;
+                            if (led_num > (uint)((StateObject.BufferSize - index) / 6))
+                            {
+                                Console.WriteLine("LED number too large: " + led_num);
+                                continue;
+                            }
+
+                            int pkt_left = (int)led_num * 4 - ((res) - index);
+                            int len = res;
+
+                            while (pkt_left > 0)
+                            {
+                                byte[] tmp_recv_buffer = new byte[StateObject.BufferSize - len];
+                                int recv_size = socket.Receive(tmp_recv_buffer);
+                                if (recv_size <= 0)
+                                {
+                                    break;
+                                }
+                                Buffer.BlockCopy(tmp_recv_buffer, 0, c_buffer.buffer, len, recv_size);
+                                len += recv_size;
+                                pkt_left -= recv_size;
+                                Console.WriteLine("Append {0} bytes", recv_size);
+                            }
+
+                            for (int i = 0; i < led_num; i++)
+                            {
+                                UInt16 led_index = BitConverter.ToUInt16(c_buffer.buffer, index);
+                                index += 2;
+
+                                if (led_index >= GlobalVariable.DevDict[dev_name].ledProperties.Length)
+                                {
+                                    index += 4;
+                                    continue;
+                                }
+
+                                GlobalVariable.DevDict[dev_name].ledProperties[led_index].AuraColor = Color.FromArgb(
+                                        c_buffer.buffer[index + 3],
+                                        c_buffer.buffer[index],
+                                        c_buffer.buffer[index + 1],
+                                        c_buffer.buffer[index + 2]
+                                );
+                                index += 4;
+
+                            }
+                        }
+                        TimeRecord.Stop();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Recv exceptiom: " + ex.ToString());
+            }
+
+        }
+
+    } //public class SocketListener
+} //namespace AuraWallpaper
