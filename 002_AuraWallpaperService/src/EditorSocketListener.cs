@@ -131,12 +131,7 @@ namespace AuraWallpaperService
 
             SendToClient(ACMSG_TYPE.BRIVERIA_USERID, briveriaID); // response ID
 
-            string currentMode = WallpaperService.IniManager.ReadIniFile("Settings", "DisplayMode", "Single");
-            string carCount = WallpaperService.IniManager.ReadIniFile("Settings", "CarouselPlayListCount", "0");
-            // Only Carousel carries the playlist count, for example "Carousel|3". Other modes send
-            // just the mode name.
-            string editorModeMsg = (currentMode == "Carousel") ? (currentMode + "|" + carCount) : (currentMode);
-            SendToClient(ACMSG_TYPE.CURRENT_DPMODE, editorModeMsg);
+            SendCurrentMode();
 
             bool IsRainSettingsOn = WallpaperService.IniManager.ReadIniFile("Last Selected Wallpaper", "Status", "off") == "on";
             bool IsAWPSEnable = WallpaperService.IniManager.ReadIniFile("Settings", "AWPSStatus", "off") == "on";
@@ -144,6 +139,20 @@ namespace AuraWallpaperService
             // "False".
             bool IsRegulated = IsRainSettingsOn || IsAWPSEnable;
             SendToClient(ACMSG_TYPE.AWS_STATUS, IsRegulated.ToString());
+        }
+
+        /// <summary>
+        /// The display mode message, also sent on its own when the engine asks the service
+        /// (Session0.SendCurrentModeToEditor).
+        /// </summary>
+        public void SendCurrentMode()
+        {
+            string currentMode = WallpaperService.IniManager.ReadIniFile("Settings", "DisplayMode", "Single");
+            string carCount = WallpaperService.IniManager.ReadIniFile("Settings", "CarouselPlayListCount", "0");
+            // Only Carousel carries the playlist count, for example "Carousel|3". Other modes send
+            // just the mode name.
+            string editorModeMsg = (currentMode == "Carousel") ? (currentMode + "|" + carCount) : (currentMode);
+            SendToClient(ACMSG_TYPE.CURRENT_DPMODE, editorModeMsg);
         }
         private void Process_BRIVERIA_ID(Message msg)
         {
