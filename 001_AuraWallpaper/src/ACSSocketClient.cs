@@ -36,6 +36,7 @@ namespace AuraWallpaper
         static ACSSocketClient self;
         public string WP_SyncStatus;
         string s_body;
+        public string ACSVersion;
         string WP_isIngroupSuccess;
         string WP_Launch;
         string WP_RequestSuccess;
@@ -288,22 +289,22 @@ namespace AuraWallpaper
         {
             WP_SyncStatus = Encoding.ASCII.GetString(msg.Body);
             GlobalVariable.SyncPageStatus = WP_SyncStatus;
-            GlobalVariable.SyncStatus = WP_SyncStatus;
+            GlobalVariable.SyncStatus = (AuraSyncStatus)int.Parse(WP_SyncStatus);
 
             GlobalFunction.Logger.Info("[ACSsocketClient] Receive AuraWallpaper's Sync status: " + WP_SyncStatus);
 
-            Program.IniManager.WriteIniFile("Settings", "SyncStatus", GlobalVariable.SyncStatus);
+            Program.IniManager.WriteIniFile("Settings", "SyncStatus", (int)GlobalVariable.SyncStatus);
             return;
         }
 
         private void Process_WALLPAPER_REQUEST_SYNCSTATUS(Message msg)
         {
             WP_SyncStatus = Encoding.ASCII.GetString(msg.Body);
-            GlobalVariable.SyncStatus = WP_SyncStatus;
+            GlobalVariable.SyncStatus = (AuraSyncStatus)int.Parse(WP_SyncStatus);
            
             GlobalFunction.Logger.Info("[ACSsocketClient] (Request) Receive AuraWallpaper's Sync status: " + WP_SyncStatus);
 
-            Program.IniManager.WriteIniFile("Settings", "SyncStatus", GlobalVariable.SyncStatus);
+            Program.IniManager.WriteIniFile("Settings", "SyncStatus", (int)GlobalVariable.SyncStatus);
             return;
         }
 
@@ -348,7 +349,7 @@ namespace AuraWallpaper
 
         private void Process_ACS_Version(Message msg)
         {
-            s_body = Encoding.ASCII.GetString(msg.Body);
+            ACSVersion = Encoding.ASCII.GetString(msg.Body);
         }
 
         private void Process_BRIVERIA_USERID(Message msg)

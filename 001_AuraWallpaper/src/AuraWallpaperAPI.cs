@@ -24,7 +24,7 @@ namespace AuraWallpaper
                 {
                     case DisplayMode.Single:
                         // An unknown name falls back to the first library item.
-                        SingleModeViewModel.CurrentWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(libraryItem => libraryItem.Title.Equals(JsonSettings.WallpaperName)) ?? Program.WallpaperVM.WallpaperItems[0];
+                        SingleMode.CurrentWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(libraryItem => libraryItem.Title.Equals(JsonSettings.WallpaperName)) ?? Program.WallpaperVM.WallpaperItems[0];
                         break;
 
                     case DisplayMode.MultiScreen:
@@ -49,8 +49,8 @@ namespace AuraWallpaper
                             Effect = "Rainbow"
                         };
                         // The same item goes into both pool and playlist, with no duplicate check.
-                        CarouselViewModel.CarouselPool.Add(carouselPoolItem);
-                        CarouselViewModel.PlayList.Add(carouselPoolItem);
+                        CarouselMode.CarouselPool.Add(carouselPoolItem);
+                        CarouselMode.PlayList.Add(carouselPoolItem);
                         break;
 
                     default:

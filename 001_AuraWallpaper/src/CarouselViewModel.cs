@@ -1,4 +1,3 @@
-using AuraWallpaper.Extensions.AddScreens;
 using AuraWallpaper.Helpers;
 using Newtonsoft.Json;
 using System;
@@ -180,7 +179,7 @@ namespace AuraWallpaper
             PrintandSaveIniSetting();
 
             // Set other wallpaper mode when using Aura Sync.
-            if (GlobalVariable.SyncStatus != "0")
+            if (GlobalVariable.SyncStatus != AuraSyncStatus.UNSYNC)
             {
                 GlobalFunction.Logger.Info("[CarouselViewModel][ApplyWallpaper] Ingroup off syncStatus.");
                 GlobalFunction.ACS_SendRequest(ACSAuraRequest.Ingroup, false);

@@ -62,7 +62,7 @@ namespace AuraWallpaper
 
         protected override void OnSourceInitialized(EventArgs e)
         {
-            WindowsApi.RemoveIcon(this);
+            WinAPI.RemoveIcon(this);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -73,7 +73,7 @@ namespace AuraWallpaper
             IntPtr handle = new WindowInteropHelper(this).Handle;
             // Clearing WS_SYSMENU drops the title-bar close button, leaving Apply, Cancel or
             // clicking away as the only ways out.
-            WindowsApi.SetWindowLong(handle, GWL_STYLE, WindowsApi.GetWindowLong(handle, GWL_STYLE) & ~WS_SYSMENU);
+            WinAPI.SetWindowLong(handle, GWL_STYLE, WinAPI.GetWindowLong(handle, GWL_STYLE) & ~WS_SYSMENU);
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)
@@ -136,7 +136,7 @@ namespace AuraWallpaper
         private void window_Closed(object sender, System.EventArgs e)
         {
             ScreenUIDockpanel = null;
-            WindowsApi.SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
+            WinAPI.SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
             GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
             // The second Collect reclaims objects whose finalizers ran in between.
             GC.Collect();

@@ -1,5 +1,4 @@
 using AuraWallpaper.Core;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
 
 namespace AuraWallpaper
 {

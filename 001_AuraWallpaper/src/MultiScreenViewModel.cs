@@ -1,7 +1,5 @@
 using AuraWallpaper.Core;
-using AuraWallpaper.Extensions.AddScreens;
 using AuraWallpaper.Helpers;
-using AuraWallpaper.Models;
 using AuraWallpaper.Behaviors;
 using Newtonsoft.Json;
 using System;
@@ -118,7 +116,7 @@ namespace AuraWallpaper
             {
                 GlobalFunction.Logger.Info("[MulitScreenModeViewModel][ApplyWallpaper] StartEC.");
 
-                if (GlobalVariable.SyncStatus != "0" 
+                if (GlobalVariable.SyncStatus != AuraSyncStatus.UNSYNC 
                     && !IsIngroupFromAc)
                 {
                     GlobalFunction.ACS_SendRequest(ACSAuraRequest.Ingroup, false);
@@ -175,7 +173,7 @@ namespace AuraWallpaper
 
             if (originalHasAuraSync)
             {
-                GlobalVariable.SyncStatus = "1";
+                GlobalVariable.SyncStatus = AuraSyncStatus.SYNC;
 
                 ApplyWallpaper();
             }
@@ -204,7 +202,7 @@ namespace AuraWallpaper
 
             if (originalHasAuraSync)
             {
-                GlobalVariable.SyncStatus = "0";
+                GlobalVariable.SyncStatus = AuraSyncStatus.UNSYNC;
 
                 ApplyWallpaper(SetupWallpaperBehavior.Normal);
             }

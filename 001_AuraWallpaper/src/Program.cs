@@ -9,6 +9,7 @@ namespace AuraWallpaper
     public class Program
     {
         public static WallpaperViewModel WallpaperVM;
+        public static bool ServiceStatus;
         public static string AppDataDir { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"BRIVERIA\ARMOURY CRATE Diagnosis\Aura Wallpaper Service");
 
         public static IniManager IniManager = new IniManager(AppDataDir+@"\WPinfo.ini");

@@ -3,7 +3,6 @@ using System.Linq;
 
 using Newtonsoft.Json;
 using System.Windows;
-using static AuraWallpaper.ACSSettingViewModel;
 using AuraWallpaper.Properties;
 using AuraWallpaper.Helpers;
 using System.Windows.Threading;
@@ -119,7 +118,7 @@ namespace AuraWallpaper
             {
                 GlobalFunction.Logger.Info("[SingleModeViewModel][ApplyWallpaper] StartECmode.");
                 // A SyncStatus of "0" suppresses the Ingroup request; ErrorHandle sets it to "0".
-                if (GlobalVariable.SyncStatus != "0")
+                if (GlobalVariable.SyncStatus != AuraSyncStatus.UNSYNC)
                 {
                     // 只有非同步呼叫函式時須執行。
                     if (!isIntergroup)
@@ -169,7 +168,7 @@ namespace AuraWallpaper
                         libraryItem.PreEffect = tmpEffect;
                     }
                 }
-                GlobalVariable.SyncStatus = "1";
+                GlobalVariable.SyncStatus = AuraSyncStatus.SYNC;
                 ApplyWallpaper();
                 SwitchToECByErrorHandle = false;
             }
@@ -207,7 +206,7 @@ namespace AuraWallpaper
 
             if (is_effect_aurasync)
             {
-                GlobalVariable.SyncStatus = "0";
+                GlobalVariable.SyncStatus = AuraSyncStatus.UNSYNC;
                 // Normal behavior still updates the registry, so the change is persisted.
                 ApplyWallpaper(SetupWallpaperBehavior.Normal);
                 // AWPs：即時燈效 -> AC異常退出 -> 開啟寵物會預設為EC(預期的設定是保持原樣(即時燈效))

@@ -115,7 +115,7 @@ namespace AuraWallpaper
 
                     try
                     {
-                        if (res > 0 && GlobalVariable.SyncStatus == "1")
+                        if (res > 0 && GlobalVariable.SyncStatus == AuraSyncStatus.SYNC)
                         {
                             UInt32 dev_name_len;
                             UInt32 led_num;

@@ -300,7 +300,7 @@ namespace AuraWallpaper
         /// </summary>
         private void MutiGradientAnimation(object sender, EventArgs e, int SubimageCounts)
         {
-            if (GlobalVariable.SyncStatus == "0")
+            if (GlobalVariable.SyncStatus == AuraSyncStatus.UNSYNC)
             {
                 return;
             }
@@ -348,7 +348,7 @@ namespace AuraWallpaper
         /// </summary>
         private void TypicalAnimation(object sender, EventArgs e, int SubimageCounts)
         {
-            if (GlobalVariable.SyncStatus == "0")
+            if (GlobalVariable.SyncStatus == AuraSyncStatus.UNSYNC)
             {
                 return;
             }
@@ -472,7 +472,7 @@ namespace AuraWallpaper
 
             // The check result is compared with the previous one, so Stop and Play run only when
             // the covered state changes.
-            var (title, isOverLay) = WindowOperations.IsWallpaperOverLay(WallpaperWindowHandle);
+            var (title, isOverLay) = WindowOperations.IsWallpaperOverLayed(WallpaperWindowHandle);
             // IsOverLay starts at -1, so the first tick always differs and sets the timer to the
             // right state.
             if (IsOverLay != isOverLay)

@@ -150,7 +150,7 @@ namespace AuraWallpaper
             Program.IniManager.WriteIniFile(contentName, "IsShowNew", true);
             var contentInfo = JsonConvert.SerializeObject(newWp);
             GlobalFunction.ACS_SendRequest(ACSAuraRequest.ShowNewBadge, true);
-            GlobalFunction.SendWebviewSyncMsg(WVMSG_TYPE.ADDWALLPAPER, contentInfo);
+            GlobalFunction.SendWebViewSyncMsg(WVMSG_TYPE.ADDWALLPAPER, contentInfo);
             GlobalFunction.Logger.Info("[ContentChangeEvent] Add new Content success.");
         }
         /// <summary>
@@ -197,7 +197,7 @@ namespace AuraWallpaper
 
             await Task.Delay(1000);
 
-            GlobalFunction.SendWebviewSyncMsg(WVMSG_TYPE.DELETEWALLPAPER, del.Title);
+            GlobalFunction.SendWebViewSyncMsg(WVMSG_TYPE.DELETEWALLPAPER, del.Title);
             GlobalFunction.Logger.Info("[ContentChangeEvent] Remove Content success.");
         }
         public static int ACContentDirCount = 0;
@@ -350,7 +350,7 @@ namespace AuraWallpaper
             if (!errOccured) return;
             GlobalFunction.Logger.Info("Oh Ya ~~~~~~~~~~~ Service Back!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
             // PreEffect is checked because errorhandle moved the sync effect there.
-            if (Program.ServiceStatus && NowPlayWallpaper.PreEffect == Properties.Resources.AURA_SYNC)
+            if (Program.ServiceStatus && NowPlayWallpaper.PreEffect == EffectType.AuraSync)
             {
                 if (serviceName == "ArmouryCrateService")
                 {
@@ -364,9 +364,9 @@ namespace AuraWallpaper
             // swapped.
             foreach (WallpaperModel wpitem in Program.WallpaperVM.WallpaperItems)
             {
-                if (wpitem.PreEffect == Properties.Resources.AURA_SYNC)
+                if (wpitem.PreEffect == EffectType.AuraSync)
                 {
-                    string EffectTemp = wpitem.Effect;
+                    EffectType EffectTemp = wpitem.Effect;
                     wpitem.Effect = wpitem.PreEffect;
                     wpitem.PreEffect = EffectTemp;
                 }
@@ -375,7 +375,7 @@ namespace AuraWallpaper
             if (IsACUWPExist == 1)
             {
                 Helpers.WebViewSocketListener.UpdateWallpapers();
-                GlobalFunction.SendWebviewSyncMsg(WVMSG_TYPE.UPDATEWALLPAPERS, true);
+                GlobalFunction.SendWebViewSyncMsg(WVMSG_TYPE.UPDATEWALLPAPERS, true);
             }
 
             // Cleared last, so a second call before the next error returns at once.
@@ -390,7 +390,7 @@ namespace AuraWallpaper
         public static void errorhandle()
         {
             errOccured = true;
-            if (Program.ServiceStatus && NowPlayWallpaper.Effect == Properties.Resources.AURA_SYNC)
+            if (Program.ServiceStatus && NowPlayWallpaper.Effect == EffectType.AuraSync)
             {
                 Systray.StartECmode(NowPlayWallpaper.PreEffect);
                 SyncStatus = "0";
@@ -398,9 +398,9 @@ namespace AuraWallpaper
 
             foreach (WallpaperModel wpitem in Program.WallpaperVM.WallpaperItems)
             {
-                if (wpitem.Effect == Properties.Resources.AURA_SYNC)
+                if (wpitem.Effect == EffectType.AuraSync)
                 {
-                    string EffectTemp = wpitem.Effect;
+                    EffectType EffectTemp = wpitem.Effect;
                     wpitem.Effect = wpitem.PreEffect;
                     wpitem.PreEffect = EffectTemp;
                 }
@@ -408,7 +408,7 @@ namespace AuraWallpaper
             if (IsACUWPExist == 1)
             {
                 Helpers.WebViewSocketListener.UpdateWallpapers();
-                GlobalFunction.SendWebviewSyncMsg(WVMSG_TYPE.UPDATEWALLPAPERS, true);
+                GlobalFunction.SendWebViewSyncMsg(WVMSG_TYPE.UPDATEWALLPAPERS, true);
             }
         }
         public static bool ServiceNeeded;

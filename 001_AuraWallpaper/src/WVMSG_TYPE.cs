@@ -28,6 +28,14 @@ namespace AuraWallpaper
 		COMMANDARGS,
 		RESCAN,
 		SAVEANDAPPLY,
-		TAIL
+		TAIL,
+		// Taken only by the older page handler (Helpers/Operations.cs); after TAIL, so no code above moves.
+		SAVEALLSETTING,
+		SAVEIDLETIME,
+		SAVEDISPLAY,
+		SAVEPROFILE,
+		GETDISPLAY,
+		STORAGE,
+		EXECUTE
 	}
 }

@@ -22,8 +22,12 @@ namespace AuraWallpaper
         public bool ItemStartup { set; get; }
         public WallpaperScaler Scaler { set; get; }
 
+        public bool IsUserCreated { set; get; }
+        public bool IsDefault { set; get; }
+
         //輪播用
         public int CarouselIndex { set; get; }
+        public int CarPoolIndex { set; get; }
         public EffectType CarEffect { set; get; }
         public WallpaperScaler CarScaler { set; get; }
         public bool CarIsSelected { set; get; }
@@ -52,6 +56,15 @@ namespace AuraWallpaper
             CarEffect = EffectType.Rainbow;
             CarScaler = WallpaperScaler.UniformToFill;
             CarIsSelected = true;
+        }
+
+        public WallpaperModel(ConfigJsonModel data, string folderPath, string tnPath
+            , EffectType preEffect, EffectType effect, bool isShowNew, WallpaperScaler scaler,
+            DateTime dirCreatTime, bool isUserCreated, bool isDefault)
+            : this(data, folderPath, tnPath, preEffect, effect, isShowNew, scaler, dirCreatTime)
+        {
+            IsUserCreated = isUserCreated;
+            IsDefault = isDefault;
         }
     }
 }

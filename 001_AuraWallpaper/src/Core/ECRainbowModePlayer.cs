@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
-using AuraWallpaper.TrayIcon;
 using static AuraWallpaper.Core.WindowOperations;
 
 namespace AuraWallpaper.Core

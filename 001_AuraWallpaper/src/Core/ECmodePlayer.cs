@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Windows.Interop;
 using System.Windows;
-using AuraWallpaper.TrayIcon;
 using static AuraWallpaper.Core.WindowOperations;
 
 namespace AuraWallpaper.Core

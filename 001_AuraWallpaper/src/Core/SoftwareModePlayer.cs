@@ -3,7 +3,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using AuraWallpaper.TrayIcon;
 using static AuraWallpaper.Core.WindowOperations;
 
 namespace AuraWallpaper.Core

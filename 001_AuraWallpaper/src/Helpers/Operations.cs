@@ -132,7 +132,7 @@ namespace AuraWallpaper.Helpers
 						}
 						if (SystrayViewModel.NowPlayWallpaper != null)
 						{
-							if (SystrayViewModel.NowPlayWallpaper.Effect == Resources.AURA_SYNC)
+							if (SystrayViewModel.NowPlayWallpaper.Effect == EffectType.AuraSync)
 							{
 								// The service joins the sync group only when SyncStatus is not
 								// already "1", and leaves it only when SyncStatus is not already

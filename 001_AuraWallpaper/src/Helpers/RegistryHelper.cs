@@ -235,7 +235,7 @@ namespace AuraWallpaper.Helpers
 
                 // Every mode except MultiScreen reads singleModeItem, so it must be non-null then.
                 // Only MultiScreen uses each screen's own item.
-                if (dpmode == DisplayMode.SingleScreen)
+                if (dpmode == DisplayMode.Single)
                 {
                     cfg = singleModeItem.ConfigJson;
                 }
