@@ -34,6 +34,7 @@ namespace AuraWallpaper
 
             #region ---read carousel setting from Ini---
             CarSetting = new CarouselSetting();
+            CarouselPool = new List<CarouselPoolItem>();
             PlayList = new List<CarouselPoolItem>();
             CarSetting.isRandomShow = GlobalFunction.IniHelper.LoadIsRandomShow();
             CarSetting.intervalIndex = GlobalFunction.IniHelper.LoadTimeIntervalIndex();
@@ -42,6 +43,7 @@ namespace AuraWallpaper
             // Restores each library item's carousel selection, effect and pool position from the
             // ini. A stored pool index of -1 means none was saved, so the item's library position
             // is used.
+            var poolEntries = new List<KeyValuePair<int, CarouselPoolItem>>();
             for (int i = 0; i < Program.WallpaperVM.WallpaperItems.Count; i += 1)
             {
                 WallpaperModel libraryItem = Program.WallpaperVM.WallpaperItems[i];
@@ -56,18 +58,10 @@ namespace AuraWallpaper
                     IsSelected = libraryItem.CarIsSelected,
                     Effect = (string)GlobalFunction.Effect_conversion(libraryItem.CarEffect, ConvertOptions.EnumToEn)
                 };
-                // Insert throws if the stored index is beyond the current pool size, and the item
-                // is then appended. For example, a stored index of 5 with 2 items in the pool
-                // lands at position 2.
-                try
-                {
-                    CarouselPool.Insert(libraryItem.CarPoolIndex, carItem);
-                }
-                catch (System.Exception)
-                {
-                    CarouselPool.Add(carItem);
-                }
+                poolEntries.Add(new KeyValuePair<int, CarouselPoolItem>(libraryItem.CarPoolIndex, carItem));
             }
+            // Items go into the pool by their pool index; equal indexes keep library order.
+            CarouselPool = poolEntries.OrderBy(entry => entry.Key).Select(entry => entry.Value).ToList();
             // The playlist holds the selected pool items, kept in pool order.
             for (int i = 0; i < CarouselPool.Count; i += 1)
             {

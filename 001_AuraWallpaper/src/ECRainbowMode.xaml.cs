@@ -565,7 +565,7 @@ namespace AuraWallpaper
                         }
                         else
                         {
-                            lgb.StartPoint = new System.Windows.Point(centerPoint.X - icon_Config.SubPixel_X, icon_Config.SubPixel_Y + icon_Config.SubPixel_height);
+                            lgb.StartPoint = new System.Windows.Point(centerPoint.X - icon_Config.SubPixel_X, icon_Config.SubPixel_height);
                             lgb.EndPoint = new System.Windows.Point(centerPoint.X - icon_Config.SubPixel_X, 0);
                         }
                     }

@@ -157,7 +157,7 @@ namespace AuraWallpaper
                                 continue;
                             }
 
-                            int pkt_left = (int)led_num * 4 - ((res) - index);
+                            int pkt_left = (int)led_num * 6 - ((res) - index);
                             int len = res;
 
                             while (pkt_left > 0)

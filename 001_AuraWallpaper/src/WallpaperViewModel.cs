@@ -85,6 +85,7 @@ namespace AuraWallpaper
                 // Throws when WPexDir does not exist, which also lands in the catch.
                 GlobalVariable.ACContentDirs = new List<string>(Directory.EnumerateDirectories(WPexDir));
                 GlobalVariable.ACContentDirCount = GlobalVariable.ACContentDirs.Count;
+                isWPexDirExist = true;
             }
             catch (Exception e)
             {

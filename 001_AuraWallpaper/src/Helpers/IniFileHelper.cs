@@ -326,7 +326,7 @@ namespace AuraWallpaper.Helpers
         {
             // In a custom format string, "/" is replaced by the current culture's date separator,
             // so the stored text depends on that culture.
-            IniManager.WriteIniFile("Settings", "CarStartTime", NewStartTime.ToString("yyyy/MM/dd hh:mm:ss"));
+            IniManager.WriteIniFile("Settings", "CarStartTime", NewStartTime.ToString("yyyy/MM/dd HH:mm:ss"));
         }
 
         /// <summary>
@@ -334,7 +334,7 @@ namespace AuraWallpaper.Helpers
         /// </summary>
         public void SaveCarEndTime(DateTime EndTime)
         {
-            IniManager.WriteIniFile("Settings", "CarEndTime", EndTime.ToString("yyyy/MM/dd hh:mm:ss"));
+            IniManager.WriteIniFile("Settings", "CarEndTime", EndTime.ToString("yyyy/MM/dd HH:mm:ss"));
         }
 
         /// <summary>
@@ -356,7 +356,7 @@ namespace AuraWallpaper.Helpers
             if (SaveToZero)
                 IniManager.WriteIniFile("Settings", "CarPauseTime", 0);
             else
-                IniManager.WriteIniFile("Settings", "CarPauseTime", DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss"));
+                IniManager.WriteIniFile("Settings", "CarPauseTime", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
         }
 
 

@@ -80,7 +80,7 @@ namespace AuraWallpaper.Helpers
 						Program.ServiceStatus = false;
 						Systray.NotifyIcon.Visible = false;
 						SetupWallpaper.TerminateAllWallpapers();
-						Program.IniManager.WriteIniFile("Last Selected Wallpaper", "Status", "off");
+						GlobalFunction.IniHelper.SaveAWPSStatus(false);
 						GlobalFunction.Logger.Info("Save Last Setting: Status -> off");
 						GlobalFunction.AdminOperation(AdminOperations.UpdateEnableWallpaperRegistry, false, "");
 						// The service leaves the sync group before reporting "off". The one-second
@@ -119,7 +119,7 @@ namespace AuraWallpaper.Helpers
 						Systray.NotifyIcon.Visible = true;
 						Program.ServiceStatus = true;
 						Systray.DisableServiceBtn.Checked = false;
-						Program.IniManager.WriteIniFile("Last Selected Wallpaper", "Status", "on");
+						GlobalFunction.IniHelper.SaveAWPSStatus(true);
 						GlobalFunction.Logger.Info("Save Last Setting: Status -> on");
 						GlobalFunction.AdminOperation(AdminOperations.UpdateEnableWallpaperRegistry, true, "");
 						foreach (object obj2 in Systray.NotifyIcon.ContextMenuStrip.Items)
@@ -155,9 +155,9 @@ namespace AuraWallpaper.Helpers
 							}
 						}
 						GlobalFunction.ACS_SendRequest(ACSAuraRequest.Data_Status, false, "on");
-						// Idle detection restarts only when UserPowerStatus is false. A new
-						// detector replaces the one stopped at turn-off.
-						if (!Systray.UserPowerStatus)
+						// Idle detection restarts only when UserPowerStatus is false and the idle
+						// time is not never (-1). A new detector replaces the one stopped at turn-off.
+						if (!Systray.UserPowerStatus && GlobalVariable.DefaultIdletime != -1)
 						{
 							GlobalFunction.Logger.Info("[Systray][Init] Startup -> IdleDectionBegin.");
 							SystrayViewModel.IdleDetector = new IdleDetection();

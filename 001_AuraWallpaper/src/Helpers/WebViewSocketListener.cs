@@ -92,10 +92,12 @@ namespace AuraWallpaper.Helpers
                             var cur_index = Systray.ModeMenu.DropDownItems.IndexOf(TSMenuItem);
                             TSMenuItem.Checked = (cur_index == index) ? true : false;
                         }
-                        // A fresh detector replaces the old one whenever UserPowerStatus is false.
-                        if (!Systray.UserPowerStatus)
+                        // A fresh detector replaces the old one whenever UserPowerStatus is false and
+                        // the idle time is not never (-1).
+                        if (!Systray.UserPowerStatus && GlobalVariable.DefaultIdletime != -1)
                         {
                             GlobalFunction.Logger.Info("[Systray][Init] Startup -> IdleDectionBegin.");
+                            GlobalVariable.IdleDetector.IdleDectionStop();
                             GlobalVariable.IdleDetector = new IdleDetection();
                             GlobalVariable.IdleDetector.IdleDectionBegin();
                         }
@@ -435,7 +437,8 @@ namespace AuraWallpaper.Helpers
             // rectangles, indexed in step with CurrentScreens.
             var Total_wh = GlobalFunction.DrawScreenLayout(GlobalVariable.CurrentScreens);
             List<ScreenTemp> screens = new List<ScreenTemp>();
-            List<CarPreviewInfo> CurrentCarWP = CarouselMode.StartCarousel_And_RefreshPreviewInfos_OR_TriggerApply(false);
+            // With an empty playlist there is no carousel preview, and every screen falls back below.
+            List<CarPreviewInfo> CurrentCarWP = CarouselMode.PlayList.Count > 0 ? CarouselMode.StartCarousel_And_RefreshPreviewInfos_OR_TriggerApply(false) : new List<CarPreviewInfo>();
 
             for (int i = 0 ; i<GlobalVariable.CurrentScreens.Count; i++)
             {
@@ -495,10 +498,10 @@ namespace AuraWallpaper.Helpers
             string PoolSV = JsonConvert.SerializeObject(CarouselMode.CarouselPool);
             string SettingSV = JsonConvert.SerializeObject(CarouselMode.CarSetting);
             // Merges setting and pool into one array. Example: pool "[a,b]" becomes " a,b]",
-            // giving "[setting, a,b]". Every '[' in the pool text is replaced, including nested
-            // ones.
+            // giving "[setting, a,b]"; an empty pool gives "[setting]". Every '[' in the pool text
+            // is replaced, including nested ones.
             PoolSV = PoolSV.Replace('[', ' ');
-            string wallpaperjson = "[" + SettingSV + "," + PoolSV;
+            string wallpaperjson = CarouselMode.CarouselPool.Count == 0 ? "[" + SettingSV + "]" : "[" + SettingSV + "," + PoolSV;
             File.WriteAllText(PATH, wallpaperjson);
 
             if (NotifyAC)
