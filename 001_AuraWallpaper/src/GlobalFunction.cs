@@ -162,8 +162,7 @@ namespace AuraWallpaper
                     int index = Array.IndexOf(EffectNames, (string)effect);
                     return index < 0 ? EffectType.Rainbow : (EffectType)index;
                 default:
-                    string[] i18nNames = { Properties.Resources.Static, Properties.Resources.Breathing, Properties.Resources.Strobing, Properties.Resources.Color_Cycle, Properties.Resources.Rainbow, Properties.Resources.AURA_SYNC };
-                    int i18nIndex = Array.IndexOf(i18nNames, (string)effect);
+                    int i18nIndex = Array.IndexOf(I18nEffectNames(), (string)effect);
                     return i18nIndex < 0 ? effect : EffectNames[i18nIndex];
             }
         }
@@ -191,8 +190,13 @@ namespace AuraWallpaper
         /// </summary>
         public static string ParseEcType(ECmodeType type)
         {
-            string[] i18nNames = { Properties.Resources.Static, Properties.Resources.Breathing, Properties.Resources.Strobing, Properties.Resources.Color_Cycle, Properties.Resources.Rainbow };
-            return i18nNames[(int)type];
+            return I18nEffectNames()[(int)type];
+        }
+
+        // The localised effect names, in EffectType order.
+        private static string[] I18nEffectNames()
+        {
+            return new[] { Properties.Resources.Static, Properties.Resources.Breathing, Properties.Resources.Strobing, Properties.Resources.Color_Cycle, Properties.Resources.Rainbow, Properties.Resources.AURA_SYNC };
         }
 
         /// <summary>
