@@ -176,7 +176,7 @@ namespace AuraWallpaper
         }
 
         /// <summary>
-        /// Applies the mode as SETMODE from the settings page does. The slideshow has no Aura Sync,
+        /// Applies the mode through the settings page's SETMODE. The slideshow has no Aura Sync,
         /// so leaving Aura Sync for it is confirmed first.
         /// </summary>
         private static void Mode_Click(object sender, EventArgs e)
@@ -188,19 +188,7 @@ namespace AuraWallpaper
                 if (!GlobalVariable.isSetCustom)
                     return;
             }
-            switch (mode)
-            {
-                case DisplayMode.Single:
-                    SingleMode.ApplyWallpaper(SetupWallpaperBehavior.SaveIni);
-                    break;
-                case DisplayMode.MultiScreen:
-                    MultiScreenMode.ApplyWallpaper(SetupWallpaperBehavior.SaveIni);
-                    break;
-                case DisplayMode.Carousel:
-                    CarouselMode.ApplyWallpaper();
-                    break;
-            }
-            IdleDectionRestart();
+            WebviewRequest.BehaviorIdentify(new[] { "This", WVMSG_TYPE.SETMODE.ToString(), ((int)mode).ToString() });
         }
 
         /// <summary>
