@@ -19,7 +19,7 @@ namespace AuraWallpaper
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal,(ThreadStart)delegate ()
             {
                 SaveApplySetting JsonSettings = JsonConvert.DeserializeObject<SaveApplySetting>(JsonText);
-                Program.WallpaperVM = new WallpaperViewModel();
+                GlobalFunction.InitWallpaperItems();
                 switch (GlobalVariable.CurrentDisplayMode)
                 {
                     case DisplayMode.Single:

@@ -84,7 +84,7 @@ namespace AuraWallpaper
                     client.SendToServer(ACSSocketClient.ACMSG_TYPE.MSG_TYPE_WALLPAPER_NAME_EFFECT, data);
                     break;
                 case ACSAuraRequest.ShowNewBadge:
-                    client.SendToServer(ACSSocketClient.ACMSG_TYPE.MSG_TYPE_WALLPAPER_SHOW_NEWBADGE, data);
+                    client.SendToServer(ACSSocketClient.ACMSG_TYPE.MSG_TYPE_WALLPAPER_SHOW_NEWBADGE, flag ? "1" : "0");
                     break;
             }
         }

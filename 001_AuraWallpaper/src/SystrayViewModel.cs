@@ -167,18 +167,18 @@ namespace AuraWallpaper
 
             // If the removed item is playing, the first list item becomes current before removal.
             // It is reapplied to screens only while the service is running.
-            if (NowPlayWallpaper == del)
+            if (SingleMode.CurrentWallpaper == del)
             {
-                NowPlayWallpaper = Program.WallpaperVM.WallpaperItems[0];
-                NowPlayWallpaper.Effect = Program.WallpaperVM.WallpaperItems[0].Effect;
-                GlobalVariable.WallpaperPath = NowPlayWallpaper.AWPInfoFolderPath;
+                SingleMode.CurrentWallpaper = Program.WallpaperVM.WallpaperItems[0];
+                SingleMode.CurrentWallpaper.Effect = Program.WallpaperVM.WallpaperItems[0].Effect;
+                GlobalVariable.WallpaperPath = SingleMode.CurrentWallpaper.AWPInfoFolderPath;
 
-                GlobalFunction.ConfirmWallpaperEffect(NowPlayWallpaper.Effect);
+                GlobalFunction.ConfirmWallpaperEffect(SingleMode.CurrentWallpaper.Effect);
 
                 Systray.SetModeFlag(ModeFlag.EC);
                 if (Program.ServiceStatus)
                 {
-                    SetupDesktop_SetWallpaper(SetupWallpaperBehavior.SaveIni);
+                    GlobalFunction.CurrentModeApplyWallpaper(SetupWallpaperBehavior.SaveIni);
                 }
             }
 

@@ -78,7 +78,7 @@ namespace AuraWallpaper.Helpers
 					{
 						GlobalFunction.Logger.Info("[Device Page][Turn_ONorOFF] turn off.");
 						Program.ServiceStatus = false;
-						Systray.NotifyIcon.Visible = false;
+						CarouselMode.CarTimer.Change(Timeout.Infinite, Timeout.Infinite);
 						SetupWallpaper.TerminateAllWallpapers();
 						GlobalFunction.IniHelper.SaveAWPSStatus(false);
 						GlobalFunction.Logger.Info("Save Last Setting: Status -> off");

@@ -354,7 +354,7 @@ namespace AuraWallpaper.Helpers
             AuraWallpaperSettings settingsTemp = new AuraWallpaperSettings
             {
                 LastMode = (int)GlobalVariable.CurrentDisplayMode,
-                Status = true,
+                Status = Program.ServiceStatus,
                 IdleTime = GlobalFunction.IdleTimeToWVindex(GlobalVariable.DefaultIdletime),
             };
             // ErrorHandle is 1 when the crucial service exists and 0 otherwise.
