@@ -50,7 +50,6 @@ namespace EasyPipes
     {
         private readonly string pipeName;
         private readonly Dictionary<string, object> services = new Dictionary<string, object>();
-        private volatile bool running;
 
         public Server(string pipeName)
         {
@@ -71,32 +70,15 @@ namespace EasyPipes
         /// </summary>
         public void Start()
         {
-            running = true;
             new Thread(() =>
             {
                 while (true)
                 {
                     var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
                     pipe.WaitForConnection();
-                    if (!running)
-                    {
-                        pipe.Dispose();
-                        return;
-                    }
                     ThreadPool.QueueUserWorkItem(_ => Serve(pipe));
                 }
             }) { IsBackground = true }.Start();
-        }
-
-        /// <summary>
-        /// A waiting WaitForConnection cannot be cancelled on every platform, so Stop connects once
-        /// to wake the accept thread, which then ends. Calls already accepted still finish.
-        /// </summary>
-        public void Stop()
-        {
-            running = false;
-            using (var wake = new NamedPipeClientStream(".", pipeName))
-                wake.Connect(5000);
         }
 
         private void Serve(NamedPipeServerStream pipe)

@@ -139,19 +139,12 @@ namespace AuraWallpaperService.Tests
             var server = new EasyPipes.Server(EnginePipe.Name);
             server.RegisterService<IAuraWallpaper>(engine);
             server.Start();
-            try
-            {
-                const string json = "{\"WallpaperName\":\"Neon {1}\",\"ScreenList\":[],\"ApplyOrNot\":true}";
-                using (var editor = Connect())
-                    Send(editor, 0x04, json);
-                Assert.True(engine.Calls.TryTake(out string received, 5000));
-                Assert.Equal(json, received);
-                Assert.Null(IniValue("Settings", "EditorSaveApplyFlag"));
-            }
-            finally
-            {
-                server.Stop();
-            }
+            const string json = "{\"WallpaperName\":\"Neon {1}\",\"ScreenList\":[],\"ApplyOrNot\":true}";
+            using (var editor = Connect())
+                Send(editor, 0x04, json);
+            Assert.True(engine.Calls.TryTake(out string received, 5000));
+            Assert.Equal(json, received);
+            Assert.Null(IniValue("Settings", "EditorSaveApplyFlag"));
         }
 
         [Fact]
