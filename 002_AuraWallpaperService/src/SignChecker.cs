@@ -11,7 +11,7 @@ namespace AuraWallpaperService
     public class CertificatesHelper
     {
         /// <summary>
-        /// Returns true only when the file's signature verifies and the signer CN contains legalCN,
+        /// Returns true only when the file's signature verifies and the signer CN is legalCN,
         /// given as a string or a List&lt;string&gt;. Every failure, including exceptions, returns
         /// false.
         /// </summary>
@@ -39,9 +39,9 @@ namespace AuraWallpaperService
                         string Lower_certCN = certCN.ToLower();
                         string Lower_legalString = legalString.ToLower();
 
-                        // Case-insensitive substring test: the certificate CN only has to contain
-                        // the allowed name.
-                        if (!certCN.ToLower().Contains(legalString.ToLower()))
+                        // Case-insensitive test: the certificate CN must be the allowed name itself,
+                        // not a longer name that contains it.
+                        if (!certCN.Equals(legalString, StringComparison.OrdinalIgnoreCase))
                         {
                             Logger.Error("[IsSignLegal] Error : Check CN fail. certCN : {0}, legalCN : {1}", certCN, legalString);
                             return false;
@@ -56,7 +56,7 @@ namespace AuraWallpaperService
                         // One matching name is enough. An empty list leaves pass false and fails.
                         foreach (var cn in legalList)
                         {
-                            if (certCN.ToLower().Contains(cn.ToLower()))
+                            if (certCN.Equals(cn, StringComparison.OrdinalIgnoreCase))
                             {
                                 pass = true;
                             }
