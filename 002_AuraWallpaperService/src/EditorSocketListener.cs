@@ -116,8 +116,9 @@ namespace AuraWallpaperService
                 {
                     HKEY_USERS = Registry.Users.OpenSubKey(CommonFunctions.GetLoggedOnUserSID() + @"\Software\BRIVERIA\ARMOURY CRATE Service\ACStore");
                     // If the subkey is absent, OpenSubKey returns null and this line throws. The
-                    // catch logs it and briveriaID keeps the ini value.
-                    briveriaID = (string)HKEY_USERS.GetValue("LogonUserUuid");
+                    // catch logs it and briveriaID keeps the ini value, as it does when the value
+                    // is absent.
+                    briveriaID = (string)HKEY_USERS.GetValue("LogonUserUuid", briveriaID);
                     CommonFunctions.Logger.Info("[Process_AWS_Version] LogonUserUuid: " + briveriaID);
                 }
                 catch (Exception e)
@@ -295,6 +296,8 @@ namespace AuraWallpaperService
             public byte[] buffer = new byte[BufferSize];
             // Received data string.  
             public StringBuilder sb = new StringBuilder();
+            // Bytes received and not yet handled as a whole message.
+            public List<byte> data = new List<byte>();
         }
 
         public void ReadCallback(IAsyncResult ar)
@@ -310,12 +313,20 @@ namespace AuraWallpaperService
             {
                 int bytesRead = handler.EndReceive(ar);
                 // A zero-byte read means the peer closed the connection. No further receive is
-                // posted for that socket.
+                // posted for that socket, and it is closed.
                 if (bytesRead > 0)
                 {
-                    // Each completed read is parsed as one message whose header starts at offset 0
-                    // of the buffer.
-                    ReadMessageFromClient(state.buffer);
+                    // A read may hold part of a message or several: each whole message (header
+                    // and ContentSize bytes of body) is handled once, the rest waits for more.
+                    state.data.AddRange(state.buffer.Take(bytesRead));
+                    while (state.data.Count >= HeaderSize)
+                    {
+                        int size = HeaderSize + Math.Max(BitConverter.ToInt32(state.data.GetRange(4, 4).ToArray(), 0), 0);
+                        if (state.data.Count < size)
+                            break;
+                        ReadMessageFromClient(state.data.GetRange(0, size).ToArray());
+                        state.data.RemoveRange(0, size);
+                    }
 
                     // Check for end-of-file tag. If it is not there, read   
                     // more data.  
@@ -334,10 +345,15 @@ namespace AuraWallpaperService
                         new AsyncCallback(ReadCallback), state);
                     }
                 }
+                else
+                {
+                    handler.Close();
+                }
             }
             catch
             {
                 CommonFunctions.Logger.Info("[Editor Socket] Editor Close the connection.");
+                handler.Close();
             }
         }
 
@@ -395,9 +411,8 @@ namespace AuraWallpaperService
             if (header.ContentSize > 0)
             {
                 int size = header.ContentSize;
-                // ContentSize comes from the client, so it is checked against what the fixed
-                // buffer can hold after the header. With BufferSize 2048 and HeaderSize 8, the
-                // largest body accepted is 2040 bytes, which is 1020 UTF-16 characters.
+                // ContentSize comes from the client, so it is checked against what the buffer
+                // holds after the header.
                 if (size > buffer.Length - HeaderSize)
                 {
                     CommonFunctions.Logger.Warn(String.Format("[Editor Socket] Content size {0} exceeds receive buffer, message ignored", size));

@@ -58,17 +58,27 @@ namespace AuraWallpaperService.Tests
                 catch (SocketException) { return false; }
             }, 5000));
             socket.ReceiveTimeout = 5000;
-            // Replies go to the latest accepted socket: wait until that is this one.
-            Assert.True(SpinWait.SpinUntil(() => socket.LocalEndPoint.Equals(EditorSocketListener.h?.RemoteEndPoint), 5000));
+            // Replies go to the latest accepted socket: wait until that is this one (the one before
+            // is closed once its editor has gone).
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try { return socket.LocalEndPoint.Equals(EditorSocketListener.h?.RemoteEndPoint); }
+                catch (ObjectDisposedException) { return false; }
+            }, 5000));
             return socket;
         }
 
-        static void Send(Socket socket, byte type, string body, int size = -1)
+        static byte[] Message(byte type, string body)
         {
             byte[] bytes = Encoding.Unicode.GetBytes(body);
             byte[] header = { 0xAC, 0x01, 0xB1, type };
-            socket.Send(header.Concat(BitConverter.GetBytes(size < 0 ? bytes.Length : size)).Concat(bytes).ToArray());
-            // The listener takes each read as one message, so messages must not arrive together.
+            return header.Concat(BitConverter.GetBytes(bytes.Length)).Concat(bytes).ToArray();
+        }
+
+        static void Send(Socket socket, byte type, string body)
+        {
+            socket.Send(Message(type, body));
+            // Time for the listener to handle it before the test looks at what it did.
             Thread.Sleep(300);
         }
 
@@ -170,6 +180,23 @@ namespace AuraWallpaperService.Tests
         }
 
         [Fact]
+        public void Messages_SplitJoinedOrLongerThanOneRead_AreEachHandled()
+        {
+            // 1500 characters are 3000 bytes, more than one 2048-byte read takes.
+            string path = @"C:\Wallpaper\" + new string('P', 1500);
+            byte[] message = Message(0x05, path);
+            Ini("[Settings]", "ASUSID=abcdefgh");
+            using (var editor = Connect())
+            {
+                editor.Send(message.Take(20).ToArray());
+                Thread.Sleep(300);
+                editor.Send(message.Skip(20).Concat(Message(0x01, "")).ToArray());
+                Assert.Equal("1:" + Version, Read(editor));
+            }
+            Assert.Equal(path, EditorSocketListener.EditorPath);
+        }
+
+        [Fact]
         public void CustomCommand_SendsCurrentModeToEditor()
         {
             Ini("[Settings]", "DisplayMode=Carousel", "CarouselPlayListCount=3");
@@ -180,15 +207,13 @@ namespace AuraWallpaperService.Tests
             }
         }
 
-        [Theory]
-        [InlineData(0x2A, -1)]   // a type the listener does not know
-        [InlineData(0x05, 4000)] // a content size larger than the receive buffer
-        public void IgnoredMessage_GetsNoReplyAndKeepsTheConnection(byte type, int size)
+        [Fact]
+        public void UnknownMessage_GetsNoReplyAndKeepsTheConnection()
         {
             Ini("[Settings]", "ASUSID=abcdefgh");
             using (var editor = Connect())
             {
-                Send(editor, type, "ignored", size);
+                Send(editor, 0x2A, "ignored");
                 Assert.Equal("1:" + Version, VersionReply(editor)[0]);
             }
             Assert.NotEqual("ignored", EditorSocketListener.EditorPath);
