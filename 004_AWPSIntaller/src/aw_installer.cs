@@ -58,8 +58,9 @@ namespace AWPSIntaller
                 {
                     WriteLog("[INI] Last status is OFF !!!");
                     // A missing key reads as "-1", so a file without SyncStatus also triggers the
-                    // unsync message and the write of 0.
-                    if (ini.ReadIniFile("Settings", "SyncStatus", "-1") != "0")
+                    // unsync message and the write of 0. Both wait for a connection, since
+                    // SendToServer drops the message while there is none.
+                    if (ini.ReadIniFile("Settings", "SyncStatus", "-1") != "0" && SocketClient.GetInstance().IsConnection)
                     {
                         // The string overload encodes UTF-16, so "0" becomes a 2-byte body and a
                         // 10-byte packet; "Rescan" below gives a 12-byte body and 20 bytes in all.
@@ -88,7 +89,7 @@ namespace AWPSIntaller
                 Process proc = new Process();
                 proc.StartInfo.FileName = SystemRoot + "WINDOWS\\SysWOW64\\msiexec.exe ";
                 // The MSI is looked up in the executable's own directory.
-                proc.StartInfo.Arguments = @"/i " + '"'.ToString() + path + "AuraWallpaperService.msi" + '"'.ToString() + "/norestart /q";
+                proc.StartInfo.Arguments = @"/i " + '"'.ToString() + path + "AuraWallpaperService.msi" + '"'.ToString() + " /norestart /q";
                 proc.EnableRaisingEvents = true;
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.CreateNoWindow = true;
@@ -99,13 +100,14 @@ namespace AWPSIntaller
                 });
                 proc.Start();
                 // This blocks until msiexec finishes, so the install is done before the connection
-                // attempts; any failure is swallowed and the run continues.
+                // attempts; a failure is logged and the run continues.
                 proc.WaitForExit();
 
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                WriteLog("[install_AuraWallpaper] [exception] " + ex.ToString());
             }
 
         }
@@ -527,12 +529,28 @@ namespace AWPSIntaller
             s_body = Encoding.ASCII.GetString(msg.Body);
         }
 
+        // Receive returns what has arrived so far, so this reads until the buffer is full. A
+        // zero-byte read means ACS closed the connection, and the exception ends the session.
+        private void receiveFromACS(Byte[] buffer)
+        {
+            int got = 0;
+            while (got < buffer.Length)
+            {
+                int n = clientSocket.Receive(buffer, got, buffer.Length - got, SocketFlags.None);
+                if (n == 0)
+                {
+                    throw new SocketException((int)SocketError.ConnectionReset);
+                }
+                got += n;
+            }
+        }
+
         private async Task<Message> readMessageFromACS()
         {
             Byte[] recv_header = new byte[HeaderSize];
             Byte[] h_arr = new Byte[HeaderSize];
 
-            clientSocket.Receive(recv_header);
+            receiveFromACS(recv_header);
             for (int i = 0; i < HeaderSize; ++i)
             {
                 h_arr[i] = recv_header[i];
@@ -548,7 +566,7 @@ namespace AWPSIntaller
             {
                 recv_header = new Byte[header.ContentSize];
 
-                clientSocket.Receive(recv_header);
+                receiveFromACS(recv_header);
 
                 body = new Byte[header.ContentSize];
 
