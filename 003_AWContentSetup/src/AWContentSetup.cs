@@ -84,6 +84,11 @@ namespace AWContentSetup
         /// below can be joined by plain concatenation.
         /// </summary>
         private static string SystemRoot = Path.GetPathRoot(Environment.SystemDirectory).ToString();
+        /// <summary>
+        /// The first file that failed to copy or delete. The other files are still handled, and
+        /// CopyContent or DeleteContent then throws it to Main's catch before the registry update.
+        /// </summary>
+        private static Exception fileError = null;
 
         static void Main(string[] args)
         {
@@ -131,6 +136,9 @@ namespace AWContentSetup
             DirectoryCopy(path + "\\content\\Preview", PreviewPath, true);
             WriteLog("Copy Preview Flies.");
 
+            if (fileError != null) {
+                throw fileError;
+            }
             UpdateContentRegistry(true);
         }
 
@@ -151,6 +159,9 @@ namespace AWContentSetup
             FilesDelete(path + "\\content\\Preview", PreviewPath);
             WriteLog("Delete Preview Flies.");
 
+            if (fileError != null) {
+                throw fileError;
+            }
             UpdateContentRegistry(false);
         }
 
@@ -236,18 +247,19 @@ namespace AWContentSetup
             // Get the files in the directory and copy them to the new location.
             FileInfo[] files = dir.GetFiles();
 
-            // A failed copy ends this folder's file loop silently, but the subfolders below are
-            // still copied.
-            try
+            // A failed copy is kept in fileError and the loop goes on with the other files; the
+            // subfolders below are still copied.
+            foreach (FileInfo file in files)
             {
-                foreach (FileInfo file in files)
+                try
                 {
                     string temppath = Path.Combine(destDirName, file.Name);
                     file.CopyTo(temppath, true);
                 }
-            }
-            catch (Exception)
-            {
+                catch (Exception ex)
+                {
+                    fileError = fileError ?? ex;
+                }
             }
 
             // If copying subdirectories, copy them and their contents to new location.
@@ -278,18 +290,19 @@ namespace AWContentSetup
             // Get the files in the directory and delete them from the destination.
             FileInfo[] files = dir.GetFiles();
 
-            try
+            foreach (FileInfo file in files)
             {
-                foreach (FileInfo file in files)
+                try
                 {
                     string temppath = Path.Combine(destDirName, file.Name);
                     if (File.Exists(temppath)) {
                         File.Delete(temppath);
                     }
                 }
-            }
-            catch (Exception)
-            {
+                catch (Exception ex)
+                {
+                    fileError = fileError ?? ex;
+                }
             }
         }
 
