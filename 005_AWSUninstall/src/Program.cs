@@ -129,11 +129,18 @@ namespace AWSUninstall
         public static void StopAWS()
         {
             // If Stop throws, for example because the service is missing or already stopped, the
-            // kill steps are skipped for this attempt and the error is ignored.
+            // error is ignored and the processes are still killed.
             try
             {
                 ServiceController service = new ServiceController("Aura Wallpaper Service");
-                service.Stop();
+                try
+                {
+                    service.Stop();
+                }
+                catch (Exception)
+                {
+
+                }
                 // Process lookups use names without ".exe", but taskkill needs the image name with
                 // it.
                 if (CheckProcess("AuraWallpaperService").Equals("Running"))
@@ -170,8 +177,10 @@ namespace AWSUninstall
         /// <param name="logstring">logstring</param>
         public static void WriteLog(string logstring)
         {
-            // File.AppendText does not create folders, so this directory must already exist.
-            using (StreamWriter w = File.AppendText(@"C:\ProgramData\BRIVERIA\ARMOURY CRATE Diagnosis\Aura Wallpaper Service\AWSUninstall.log"))
+            // File.AppendText does not create folders, so the directory is created first.
+            string logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"BRIVERIA\ARMOURY CRATE Diagnosis\Aura Wallpaper Service\");
+            Directory.CreateDirectory(logPath);
+            using (StreamWriter w = File.AppendText(logPath + "AWSUninstall.log"))
             {
                 Log(logstring, w);
             }
