@@ -328,6 +328,8 @@ namespace ConsoleApp1
                 return;
             };
             exe.Start();
+            // The script's output is drained so that it cannot block on a full pipe.
+            exe.BeginOutputReadLine();
             exe.WaitForExit();
             WriteLog("Uninstall Aura Wallpaper HTML. ");
         }
@@ -356,6 +358,8 @@ namespace ConsoleApp1
                 return;
             };
             exe.Start();
+            // The script's output is drained so that it cannot block on a full pipe.
+            exe.BeginOutputReadLine();
             exe.WaitForExit();
             WriteLog("Install Aura Wallpaper HTML. ");
         }
@@ -366,7 +370,7 @@ namespace ConsoleApp1
                 StartInfo = new ProcessStartInfo()
                 {
                     FileName = SystemRoot + @"WINDOWS\SysWOW64\msiexec.exe ",
-                    Arguments = "/i \"" + path + "package\\AWService\\AuraWallpaperService.msi\"/norestart /q",
+                    Arguments = "/i \"" + path + "package\\AWService\\AuraWallpaperService.msi\" /norestart /q",
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     RedirectStandardOutput = true
@@ -811,12 +815,27 @@ namespace ConsoleApp1
             Marshal.FreeHGlobal(buffer);
             return data;
         }
+        // Receive returns what has arrived so far, so this reads until the buffer is full. A
+        // zero-byte read means ACS closed the connection, and the exception ends the session.
+        void receiveFromACS(byte[] buffer)
+        {
+            int got = 0;
+            while (got < buffer.Length)
+            {
+                int n = clientSocket.Receive(buffer, got, buffer.Length - got, System.Net.Sockets.SocketFlags.None);
+                if (n == 0)
+                {
+                    throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.ConnectionReset);
+                }
+                got += n;
+            }
+        }
         async System.Threading.Tasks.Task<Message> readMessageFromACS()
         {
             byte[] b_to_Head = new byte[HeaderSize];
             // A header is always 8 bytes. A body follows only when ContentSize is above zero.
             // Otherwise sBuffer stays null and Message turns it into an empty array.
-            clientSocket.Receive(b_to_Head);
+            receiveFromACS(b_to_Head);
             byte[] b_to_HCustValue = new byte[HeaderSize];
             for (int i = 0; i < HeaderSize; i++)
             {
@@ -827,7 +846,7 @@ namespace ConsoleApp1
             if (headerinfo.ContentSize > 0)
             {
                 b_to_Head = new byte[headerinfo.ContentSize];
-                clientSocket.Receive(b_to_Head);
+                receiveFromACS(b_to_Head);
                 sBuffer = new byte[headerinfo.ContentSize];
                 for (int i = 0; i < headerinfo.ContentSize; i++)
                 {
