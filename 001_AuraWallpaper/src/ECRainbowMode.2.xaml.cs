@@ -722,8 +722,6 @@ namespace AuraWallpaper
             SetupWallpaper.RefreshDesktop();
 
             GlobalFunction.Logger.Info("[ECmode][Closed] ECmode window closed.");
-
-            Close();
         }
     }
 }

@@ -712,7 +712,6 @@ namespace AuraWallpaper
             GC.Collect();
             SetupWallpaper.RefreshDesktop();
             GlobalFunction.Logger.Info($"[{WallpaperWindowHandle}][ECmode][Closed] ECmode window closed.");
-            Close();
         }
     }
 }

@@ -487,7 +487,6 @@ namespace AuraWallpaper
             GlobalFunction.Logger.Info("[ECmode][Closed] ECmode window closed.");
 
             bg.Source = null;
-            Close();
         }
     }
 }

@@ -411,8 +411,6 @@ namespace AuraWallpaper
 
             GlobalFunction.Logger.Info($"[{WallpaperWindowHandle}][ECmode][Closed] ECmode window closed.");
             bg.Source = null;
-            // 關閉視窗
-            Close();
         }
     }
 }

@@ -555,7 +555,6 @@ namespace AuraWallpaper
             // gone.
             SetupWallpaper.RefreshDesktop();
             GlobalFunction.Logger.Info("[SoftwareMode][Closed] SoftwareMode Window Closed.");
-            this.Close();
         }
 
     }
