@@ -262,7 +262,7 @@ namespace AuraWallpaper
 
             string imgpath = System.IO.Path.Combine(WallpaperPath, Config.FileName);
 
-            double scale = 0;
+            double scale = 1;
             double temp = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
             DpiScale dpi = VisualTreeHelper.GetDpi(this);
             double scalingFactor = dpi.DpiScaleX;

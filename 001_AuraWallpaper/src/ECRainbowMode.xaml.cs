@@ -272,7 +272,7 @@ namespace AuraWallpaper
             // Needs the native handle, which exists from the constructor on.
             WindowOperations.RemoveWindowFromTaskbar(new WindowInteropHelper(this).Handle);
 
-            double customDpi = 0;
+            double customDpi = 1;
             int ScreenWidth = Screen.PrimaryScreen.Bounds.Width;
             double ScreenDpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
             // Worked example: DpiScaleX 1.25 and a primary width of 1920 give 3 / 5 × 1920 = 1152.

@@ -222,10 +222,10 @@ namespace AuraWallpaper
             // the window from the taskbar.
             WindowOperations.RemoveWindowFromTaskbar(new WindowInteropHelper(this).Handle);
             string filePath = System.IO.Path.Combine(WallpaperPath, Config.FileName);
-            double dobuleScreen = 0;
+            double dobuleScreen = 1;
             var screen = Screen.PrimaryScreen.Bounds.Width;
             double dpiX = VisualTreeHelper.GetDpi(this).DpiScaleX;
-            // dobuleScreen stays 0 unless the actual width equals exactly 3 / (dpiX / 0.25) times
+            // dobuleScreen stays 1 unless the actual width equals exactly 3 / (dpiX / 0.25) times
             // the primary screen width. For example, at dpiX 1 on a 1920 wide screen that width is
             // 1440, and the factor becomes 4 / 4 = 1.
             if (ActualWidth == 3 / (dpiX / 0.25) * screen) dobuleScreen = 4 / (dpiX / 0.25);

@@ -190,7 +190,7 @@ namespace AuraWallpaper
             string filePath = Path.Combine(WallpaperPath, Config.FileName);
 
             //Add Offset
-            double offset = 0;
+            double offset = 1;
             int width = System.Windows.Forms.Screen.PrimaryScreen!.Bounds.Width;
             double dpiScale = VisualTreeHelper.GetDpi(this).DpiScaleX;
             // Worked example: at DpiScaleX 1.0 the test is ActualWidth == 0.75 × primary width and

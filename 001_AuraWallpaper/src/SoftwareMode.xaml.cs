@@ -233,7 +233,7 @@ namespace AuraWallpaper
             GlobalFunction.Logger.Debug(ActualWidth.ToString());
             GlobalFunction.Logger.Debug(ActualHeight.ToString());
 
-            double scaled = 0;
+            double scaled = 1;
             int ScreenWidth = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
             var g = VisualTreeHelper.GetDpi(this).DpiScaleX;
 
