@@ -231,6 +231,8 @@ namespace AuraWallpaper
             sub = new Rectangle[configSubImages.Length][];
             for (int i = 0; i < configSubImages.Length; ++i)
             {
+                // A sub-image that failed to load leaves its row of sub null; RainbowNew skips it.
+                if (configSubImages[i] == null) continue;
                 sub[i] = new Rectangle[1];
                 sub[i][0] = new Rectangle()
                 {
@@ -497,6 +499,7 @@ namespace AuraWallpaper
             int colorCount = GlobalVariable.RainbowColorsList.Count;
             for (int i = 0; i < Config.SubImageInfo.Count; ++i)
             {
+                if (sub[i] == null) continue;
                 SubImageInfoModel SII1 = Config.SubImageInfo[i];
                 // Each area's gradient points toward the centre of the next area. The last area
                 // wraps to the first. With a single area, SII2 is SII1, both centres match, and

@@ -515,7 +515,7 @@ namespace AuraWallpaper
                 var next_icon_Config = Config.SubImageInfo[(l + 1) % Config.SubImageInfo.Count];
                 var lgb = new LinearGradientBrush();
                 lgb.MappingMode = BrushMappingMode.Absolute;
-                if (sub[l][0] != null)
+                if (sub[l]?[0] != null)
                 {
                     sub[l][0].Fill = lgb;
 
