@@ -102,8 +102,6 @@ namespace AuraWallpaper
 
             if (GlobalVariable.CurrentDisplayMode == DisplayMode.Carousel)
             {
-                // Completed drives the second close after the fade.
-                TransitionStoryBoard.Completed += closeStoryBoard_Completed;
                 // Closing is hooked only in carousel mode, so in other modes the window closes at
                 // once without fading.
                 Closing += Window_Closing;

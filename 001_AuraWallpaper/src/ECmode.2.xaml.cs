@@ -83,7 +83,6 @@ namespace AuraWallpaper
             // intercepted and the window closes at once.
             if (GlobalVariable.CurrentDisplayMode == DisplayMode.Carousel)
             {
-                TransitionStoryBoard.Completed += closeStoryBoard_Completed;
                 this.Closing += Window_Closing;
 
                 BeginFadeinAnimation();
