@@ -445,8 +445,8 @@ namespace AuraWallpaper
                     // C#, % keeps the sign of the left operand.
                     GradientStop stop1 = new GradientStop(GlobalVariable.RainbowColorsList[((i) + GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count], 1), stop2 = new GradientStop(GlobalVariable.RainbowColorsList[((i - 1) + GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count], 0);
                     // The names include both i and j so that each stop in each group gets a name,
-                    // for example i = 1, j = 0 gives "GradientStop101" and "GradientStop112".
-                    string stopname1 = "GradientStop" + i + j + 1, stopname2 = "GradientStop" + i + (j + 1) + 2;
+                    // for example i = 1, j = 0 gives "GradientStop1_01" and "GradientStop1_12".
+                    string stopname1 = "GradientStop" + i + "_" + j + 1, stopname2 = "GradientStop" + i + "_" + (j + 1) + 2;
                     RegisterName(stopname1, stop1);
                     RegisterName(stopname2, stop2);
 

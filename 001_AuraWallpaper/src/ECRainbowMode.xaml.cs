@@ -456,8 +456,8 @@ namespace AuraWallpaper
                         var gs_Loop = new GradientStop(GlobalVariable.RainbowColorsList[(i + GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count], 1);
                         var gs_NectLoop = new GradientStop(GlobalVariable.RainbowColorsList[(i - 1 + GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count], 0);
 
-                        string gs_L_Name = "GradientStop" + i.ToString() + j.ToString() + "1";
-                        string gs_N_Name = "GradientStop" + i.ToString() + (j + 1).ToString() + "2";
+                        string gs_L_Name = "GradientStop" + i.ToString() + "_" + j.ToString() + "1";
+                        string gs_N_Name = "GradientStop" + i.ToString() + "_" + (j + 1).ToString() + "2";
 
                         this.RegisterName(gs_L_Name, gs_Loop);
                         this.RegisterName(gs_N_Name, gs_NectLoop);
