@@ -18,7 +18,10 @@ namespace AuraWallpaper
                 float scaling = g.DpiX / 120;//150%縮放DpiX = 144; 125% = 120;100% = 96;
                 // 16 scaled pixels minus half the height of a bold 14-pixel "A" at the same scale;
                 // the result can be negative if the text is taller than 32 scaled pixels.
-                VerticalPadding = Convert.ToInt32(16 * scaling) - (TextRenderer.MeasureText("A", new Font("Segoe UI", 14 * scaling, FontStyle.Bold, GraphicsUnit.Pixel)).Height / 2);
+                using (Font font = new Font("Segoe UI", 14 * scaling, FontStyle.Bold, GraphicsUnit.Pixel))
+                {
+                    VerticalPadding = Convert.ToInt32(16 * scaling) - (TextRenderer.MeasureText("A", font).Height / 2);
+                }
             }
         }
 
@@ -58,7 +61,10 @@ namespace AuraWallpaper
             e.Graphics.FillRectangle(Brushes.Transparent, rect);
             // The border starts 1 pixel in and is 5 pixels narrower than the item, leaving a gap
             // on the right.
-            e.Graphics.DrawRectangle(new Pen(borderColor), 1, 0, rect.Width - 5, rect.Height - 1);
+            using (Pen p = new Pen(borderColor))
+            {
+                e.Graphics.DrawRectangle(p, 1, 0, rect.Width - 5, rect.Height - 1);
+            }
             e.Item.ForeColor = borderColor;
         }
         //繪製自訂分隔線

@@ -20,8 +20,10 @@ namespace AuraWallpaper
                 float dpiScale = graphics.DpiX / 120;
                 // This is 18 scaled pixels minus half the height of one line of 14 px Segoe UI. At
                 // 144 DPI the first term is 18 * 1.2 = 21.6, which rounds to 22.
-                VerticalPadding = Convert.ToInt32(18 * dpiScale) - (TextRenderer.MeasureText(
-                "A", new Font("Segoe UI", 14 * dpiScale, FontStyle.Regular, GraphicsUnit.Pixel)).Height / 2);
+                using (var font = new Font("Segoe UI", 14 * dpiScale, FontStyle.Regular, GraphicsUnit.Pixel))
+                {
+                    VerticalPadding = Convert.ToInt32(18 * dpiScale) - (TextRenderer.MeasureText("A", font).Height / 2);
+                }
             }
             
         }
@@ -127,7 +129,10 @@ namespace AuraWallpaper
             e.Graphics.FillRectangle(Brushes.Transparent, rc);
             // This draws only an outline, not a filled highlight. The -5 and -1 keep the right and
             // bottom edges inside the item.
-            e.Graphics.DrawRectangle(new Pen(c), 1, 0, rc.Width - 5, rc.Height - 1);
+            using (var pen = new Pen(c))
+            {
+                e.Graphics.DrawRectangle(pen, 1, 0, rc.Width - 5, rc.Height - 1);
+            }
             e.Item.ForeColor = c;
         }
 
