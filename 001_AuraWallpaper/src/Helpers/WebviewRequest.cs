@@ -95,9 +95,10 @@ internal class WebviewRequest
                         i!.Checked = modeIndex == modeIdx;
                     }
 
-                    if (!Systray.UserPowerStatus)
+                    if (!Systray.UserPowerStatus && GlobalVariable.DefaultIdletime != -1)
                     {
                         GlobalFunction.Logger.Info("[Systray][Init] Startup -> IdleDectionBegin.");
+                        GlobalVariable.IdleDetector.IdleDectionStop();
                         GlobalVariable.IdleDetector = new IdleDetection();
                         GlobalVariable.IdleDetector.IdleDectionBegin();
                     }
