@@ -245,6 +245,12 @@ namespace AuraWallpaper.Helpers
 			Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(delegate
 			{
 				GlobalFunction.Logger.Info("[Device Page][Wp_Click_behavior] Webview request rececive, Do Wp_Click_behavior, <arg> -> " + arg);
+				WallpaperModel wallpaperModel = Program.WallpaperVM.WallpaperItems.FirstOrDefault((WallpaperModel libraryItem) => libraryItem.Title.Equals(arg));
+				if (wallpaperModel == null)
+				{
+					GlobalFunction.Logger.Info("[Device Page][Wp_Click_behavior] No wallpaper titled " + arg + ", keep the current one.");
+					return;
+				}
 				foreach (object obj in Systray.NotifyIcon.ContextMenuStrip.Items)
 				{
 					ToolStripMenuItem toolStripMenuItem = obj as ToolStripMenuItem;
@@ -265,7 +271,7 @@ namespace AuraWallpaper.Helpers
 					}
 				}
 				Systray.ModeMenu.DropDownItems.Clear();
-				SystrayViewModel.NowPlayWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault((WallpaperModel libraryItem) => libraryItem.Title.Equals(arg));
+				SystrayViewModel.NowPlayWallpaper = wallpaperModel;
 				GlobalVariable.WallpaperPath = SystrayViewModel.NowPlayWallpaper.AWPInfoFolderPath;
 				GlobalVariable.Config = JsonStorage<ConfigJsonModel>.LoadData(Path.Combine(GlobalVariable.WallpaperPath, "config.json"));
 				for (int i = 0; i < GlobalVariable.Config.ECmode.Length; i++)
