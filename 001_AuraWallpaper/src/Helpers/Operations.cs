@@ -339,8 +339,9 @@ namespace AuraWallpaper.Helpers
 
 		/// <summary>
 		/// arg is in minutes, and "-1" is stored as -1. For example, "5" gives 5 × 60 × 1000 =
-		/// 300000 ms. The detector is stopped here and not restarted. Non-numeric input throws
-		/// inside the try, leaving the old time and a stopped detector.
+		/// 300000 ms. The detector is stopped here; setting GlobalVariable.DefaultIdletime starts a
+		/// new one when the service is on and the time is not -1. Non-numeric input throws inside
+		/// the try, leaving the old time and a stopped detector.
 		/// </summary>
 		public static void idle_behavior(string arg)
 		{
@@ -351,11 +352,11 @@ namespace AuraWallpaper.Helpers
 					SystrayViewModel.IdleDetector.IdleDectionStop();
 					if (arg.Equals("-1"))
 					{
-						SystrayViewModel.defaultIdletime = -1.0;
+						GlobalVariable.DefaultIdletime = -1.0;
 					}
 					else
 					{
-						SystrayViewModel.defaultIdletime = Convert.ToDouble(arg) * 60.0 * 1000.0;
+						GlobalVariable.DefaultIdletime = Convert.ToDouble(arg) * 60.0 * 1000.0;
 					}
 				}
 				catch (Exception)
