@@ -65,8 +65,8 @@ namespace AuraWallpaper.Helpers
 		}
 
 		/// <summary>
-		/// Only "0" turns the service off; any other value turns it on. Exceptions are swallowed,
-		/// so a failure midway can leave the state half-switched.
+		/// Only "0" turns the service off; any other value turns it on. An exception is logged, and
+		/// a failure midway can leave the state half-switched.
 		/// </summary>
 		public static void Turn_ONorOFF(string arg1)
 		{
@@ -166,8 +166,9 @@ namespace AuraWallpaper.Helpers
 						Systray.WatchHandleTimer.Start();
 					}
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					GlobalFunction.Logger.Error("[Device Page][Turn_ONorOFF] Fail Ex: {0}", ex.ToString());
 				}
 			}));
 		}
