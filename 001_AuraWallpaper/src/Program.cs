@@ -62,9 +62,9 @@ namespace AuraWallpaper
         public static void ExitApplication()
         {
             // Wallpaper teardown runs before the WPF application shuts down, while
-            // Application.Current is still usable.
+            // Application.Current is still usable. A second instance has no App to shut down.
             SetupWallpaper.ShutDown();
-            Application.Current.Shutdown();
+            Application.Current?.Shutdown();
         }
     }
 }
