@@ -205,7 +205,7 @@ namespace AuraWallpaper.Helpers
         {
             RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\BRIVERIA\RLSinfo\Device\Aura Wallpaper", true);
 
-            key.CreateSubKey($@"{modelName}\");
+            key.CreateSubKey($@"{modelName}\").Close();
             RegistryKey subKey = key.OpenSubKey($@"{modelName}", true);
 
             subKey.SetValue("ModelName", modelName, RegistryValueKind.String);
@@ -216,6 +216,7 @@ namespace AuraWallpaper.Helpers
             subKey.SetValue("Weight", weight, RegistryValueKind.String);
 
             subKey.Close();
+            key.Close();
         }
 
         /// <summary>
