@@ -156,10 +156,12 @@ namespace AuraWallpaper.Helpers
 						}
 						GlobalFunction.ACS_SendRequest(ACSAuraRequest.Data_Status, false, "on");
 						// Idle detection restarts only when UserPowerStatus is false and the idle
-						// time is not never (-1). A new detector replaces the one stopped at turn-off.
+						// time is not never (-1). A new detector replaces the old one, stopped first,
+						// since the settings page's SETMODE may have started one while off.
 						if (!Systray.UserPowerStatus && GlobalVariable.DefaultIdletime != -1)
 						{
 							GlobalFunction.Logger.Info("[Systray][Init] Startup -> IdleDectionBegin.");
+							SystrayViewModel.IdleDetector.IdleDectionStop();
 							SystrayViewModel.IdleDetector = new IdleDetection();
 							SystrayViewModel.IdleDetector.IdleDectionBegin();
 						}
