@@ -425,7 +425,7 @@ namespace AuraWallpaper
         async private Task<Message> readMessageFromACS()
         {
             byte[] buffer = new byte[HeaderSize];
-            if (clientSocket.Receive(buffer) == 0)
+            if (!ReceiveAll(buffer))
             {
                 return null;
             }
@@ -444,7 +444,10 @@ namespace AuraWallpaper
             if (header.ContentSize > 0)
             {
                 buffer = new byte[header.ContentSize];
-                clientSocket.Receive(buffer);
+                if (!ReceiveAll(buffer))
+                {
+                    return null;
+                }
 
                 body = new byte[header.ContentSize];
                 for (int i = 0; i < header.ContentSize; i++)
@@ -454,6 +457,23 @@ namespace AuraWallpaper
             }
 
             return new Message((ACMSG_TYPE)header.ContentType, body);
+        }
+
+        // A header or body may arrive in several segments: fills the whole buffer, or returns
+        // false when the service closes the connection first.
+        private bool ReceiveAll(byte[] buffer)
+        {
+            int received = 0;
+            while (received < buffer.Length)
+            {
+                int size = clientSocket.Receive(buffer, received, buffer.Length - received, SocketFlags.None);
+                if (size == 0)
+                {
+                    return false;
+                }
+                received += size;
+            }
+            return true;
         }
     }
 }
