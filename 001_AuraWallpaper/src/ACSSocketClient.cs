@@ -186,6 +186,12 @@ namespace AuraWallpaper
                 {
                     ConnectACService(null, null).Wait();
                 }
+                catch (Exception ex)
+                {
+                    GlobalFunction.Logger.Warn("[ACSConnnectionLoop] AC Service connection failed! Message: " + ex.GetBaseException().Message);
+                    IsConnection = false;
+                    ConnectStatus = 0;
+                }
                 finally
                 {
                     clientSocket.Dispose();
