@@ -229,7 +229,7 @@ namespace AuraWallpaper
                     GlobalFunction.Logger.Warn("[ConnectACService]    " + ex.StackTrace);
                     IsConnection = false;
                     ConnectStatus = 0;
-                    break;
+                    return;
                 }
 
                 MsgCallback cb;
