@@ -106,74 +106,69 @@ namespace AuraWallpaper
                 {
                     // init to check syncing time
                     Stopwatch TimeRecord = Stopwatch.StartNew();
-                    
-                    int res = socket.Receive(c_buffer.buffer);
-                    if (res == 0)
+
+                    // A frame may come in several reads or share a read with the next one, so
+                    // each part is read whole: header and name length, name and LED number, LEDs.
+                    // A part that fails its check leaves the rest of the frame unread, and the
+                    // stream cannot be followed past it: the connection ends.
+                    int index = 0;
+                    if (!ReceiveAll(socket, c_buffer.buffer, index, 12))
                     {
                         break;
                     }
 
                     try
                     {
-                        if (res > 0 && GlobalVariable.SyncStatus == AuraSyncStatus.SYNC)
+                        UInt32 dev_name_len;
+                        UInt32 led_num;
+
+                        byte[] header = new byte[8];
+                        Buffer.BlockCopy(c_buffer.buffer, 0, header, 0, 8);
+                        index += 8;
+                        if (Encoding.ASCII.GetString(header) != ("AURASYNC"))
                         {
-                            UInt32 dev_name_len;
-                            UInt32 led_num;
-                            int index = 0;
+                            Console.WriteLine("Wrong HEADER :" + Encoding.ASCII.GetString(header));
+                            break;
+                        }
 
-                            byte[] header = new byte[8];
-                            Buffer.BlockCopy(c_buffer.buffer, 0, header, 0, 8);
-                            index += 8;
-                            if (Encoding.ASCII.GetString(header) != ("AURASYNC"))
-                            {
-                                Console.WriteLine("Wrong HEADER :" + Encoding.ASCII.GetString(header));
-                                continue;
-                            }
+                        dev_name_len = BitConverter.ToUInt32(c_buffer.buffer, index);
+                        index += 4;
+                        if (dev_name_len == 0)
+                        {
+                            Console.WriteLine("Dev name length = 0!");
+                            break;
+                        }
+                        if (dev_name_len > (uint)(StateObject.BufferSize - index - 4))
+                        {
+                            Console.WriteLine("Dev name length too large: " + dev_name_len);
+                            break;
+                        }
+                        if (!ReceiveAll(socket, c_buffer.buffer, index, (int)dev_name_len + 4))
+                        {
+                            break;
+                        }
 
-                            dev_name_len = BitConverter.ToUInt32(c_buffer.buffer, index);
-                            index += 4;
-                            if (dev_name_len == 0)
-                            {
-                                Console.WriteLine("Dev name length = 0!");
-                                continue;
-                            }
-                            if (dev_name_len > (uint)(StateObject.BufferSize - index - 4))
-                            {
-                                Console.WriteLine("Dev name length too large: " + dev_name_len);
-                                continue;
-                            }
+                        byte[] dev_name_data = new byte[dev_name_len];
 
-                            byte[] dev_name_data = new byte[dev_name_len];
+                        Buffer.BlockCopy(c_buffer.buffer, index, dev_name_data, 0, (int)dev_name_len);
+                        index += (int)dev_name_len;
+                        dev_name = Encoding.UTF8.GetString(dev_name_data);
 
-                            Buffer.BlockCopy(c_buffer.buffer, index, dev_name_data, 0, (int)dev_name_len);
-                            index += (int)dev_name_len;
-                            dev_name = Encoding.UTF8.GetString(dev_name_data);
+                        led_num = BitConverter.ToUInt32(c_buffer.buffer, index);
+                        index += 4;
+                        if (led_num > (uint)((StateObject.BufferSize - index) / 6))
+                        {
+                            Console.WriteLine("LED number too large: " + led_num);
+                            break;
+                        }
+                        if (!ReceiveAll(socket, c_buffer.buffer, index, (int)led_num * 6))
+                        {
+                            break;
+                        }
 
-                            led_num = BitConverter.ToUInt32(c_buffer.buffer, index);
-                            index += 4;
-                            if (led_num > (uint)((StateObject.BufferSize - index) / 6))
-                            {
-                                Console.WriteLine("LED number too large: " + led_num);
-                                continue;
-                            }
-
-                            int pkt_left = (int)led_num * 6 - ((res) - index);
-                            int len = res;
-
-                            while (pkt_left > 0)
-                            {
-                                byte[] tmp_recv_buffer = new byte[StateObject.BufferSize - len];
-                                int recv_size = socket.Receive(tmp_recv_buffer);
-                                if (recv_size <= 0)
-                                {
-                                    break;
-                                }
-                                Buffer.BlockCopy(tmp_recv_buffer, 0, c_buffer.buffer, len, recv_size);
-                                len += recv_size;
-                                pkt_left -= recv_size;
-                                Console.WriteLine("Append {0} bytes", recv_size);
-                            }
-
+                        // The frame is read whole either way; its colours are taken only while synced.
+                        if (GlobalVariable.SyncStatus == AuraSyncStatus.SYNC)
+                        {
                             for (int i = 0; i < led_num; i++)
                             {
                                 UInt16 led_index = BitConverter.ToUInt16(c_buffer.buffer, index);
@@ -207,6 +202,22 @@ namespace AuraWallpaper
                 Console.WriteLine("Recv exceptiom: " + ex.ToString());
             }
 
+        }
+
+        // Fills count bytes of buffer from offset; false when the peer closes first.
+        static bool ReceiveAll(Socket socket, byte[] buffer, int offset, int count)
+        {
+            while (count > 0)
+            {
+                int recv_size = socket.Receive(buffer, offset, count, SocketFlags.None);
+                if (recv_size <= 0)
+                {
+                    return false;
+                }
+                offset += recv_size;
+                count -= recv_size;
+            }
+            return true;
         }
 
     } //public class SocketListener
