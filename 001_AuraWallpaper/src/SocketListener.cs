@@ -192,8 +192,9 @@ namespace AuraWallpaper
                         }
                         TimeRecord.Stop();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Console.WriteLine("Frame dropped: " + ex.Message);
                     }
                 }
             }
