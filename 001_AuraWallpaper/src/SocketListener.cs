@@ -202,6 +202,7 @@ namespace AuraWallpaper
             {
                 Console.WriteLine("Recv exceptiom: " + ex.ToString());
             }
+            socket.Close();
 
         }
 
