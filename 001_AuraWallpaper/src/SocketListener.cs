@@ -88,7 +88,9 @@ namespace AuraWallpaper
             Socket listener = (Socket)ar.AsyncState;
             Socket handler = listener.EndAccept(ar);
 
-            WaitForData(handler);
+            // The receive loop blocks for the connection's life, so it gets its own thread
+            // rather than the pool thread that runs this callback.
+            new Thread(WaitForData) { IsBackground = true }.Start(handler);
         }
 
         public static void WaitForData(object obj)
