@@ -72,8 +72,10 @@ namespace AuraWallpaper
                     allDone.WaitOne();
                 }
             }
-            catch(Exception)
+            catch(Exception ex)
             {
+                GlobalFunction.Logger.Error("[HAL Socket Listener] Aura Sync listener stopped: " + ex.ToString());
+                listener.Close();
             }
         }
 
