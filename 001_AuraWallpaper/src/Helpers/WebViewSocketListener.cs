@@ -187,31 +187,35 @@ namespace AuraWallpaper.Helpers
         /// </summary>
         public static void StartListening(object sender)
         {
-            try
+            while (true)
             {
-                IPAddress ipAddress = IPAddress.Parse("127.0.0.1");
-                IPEndPoint iPEndPoint = new IPEndPoint(ipAddress, 2000);
-                listener = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-
-                listener.Bind(iPEndPoint);
-                listener.Listen(100);
-
-                while (true)
+                try
                 {
-                    // Reset must come before BeginAccept so WaitOne blocks until AcceptCallback
-                    // calls Set.
-                    allDone.Reset();
-                    GlobalFunction.Logger.Info("[WebView Socket] Waiting for a connection...");
-                    listener.BeginAccept(new AsyncCallback(AcceptCallback), listener);
-                    allDone.WaitOne();
+                    IPAddress ipAddress = IPAddress.Parse("127.0.0.1");
+                    IPEndPoint iPEndPoint = new IPEndPoint(ipAddress, 2000);
+                    listener = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+
+                    listener.Bind(iPEndPoint);
+                    listener.Listen(100);
+
+                    while (true)
+                    {
+                        // Reset must come before BeginAccept so WaitOne blocks until AcceptCallback
+                        // calls Set.
+                        allDone.Reset();
+                        GlobalFunction.Logger.Info("[WebView Socket] Waiting for a connection...");
+                        listener.BeginAccept(new AsyncCallback(AcceptCallback), listener);
+                        allDone.WaitOne();
+                    }
                 }
-            }
-            catch (Exception e)
-            {
-                GlobalFunction.Logger.Info("[WebView Socket] WebView Socket Exception: {0}. !!", e.ToString());
-                // Frees the port from whichever process holds it, then retries from scratch.
-                KillProcessByPort.KillProcess(2000);
-                StartListening(null);
+                catch (Exception e)
+                {
+                    GlobalFunction.Logger.Info("[WebView Socket] WebView Socket Exception: {0}. !!", e.ToString());
+                    // Closes the failed listener and frees the port from whichever process holds
+                    // it; the loop then retries from scratch.
+                    listener?.Close();
+                    KillProcessByPort.KillProcess(2000);
+                }
             }
         }
 
