@@ -258,7 +258,7 @@ namespace AuraWallpaper.Helpers
             {
                 int bytesRead = handler.EndReceive(ar);
 
-                // Zero bytes means the peer closed the connection; no further receive is posted.
+                // Zero bytes means the peer closed the connection; the socket is closed too.
                 if (bytesRead > 0)
                 {
                     // Each read is treated as one whole message. Non-ASCII bytes decode as '?'.
@@ -278,11 +278,21 @@ namespace AuraWallpaper.Helpers
                         handler.BeginReceive(state.buffer, 0, 2048, 0, new AsyncCallback(ReadCallback), state);
                     }
                 }
+                else
+                {
+                    handler.Close();
+                }
             }
             catch (Exception e)
             {
                 GlobalFunction.Logger.Error("[WebView Socket] Ex:{0}", e.ToString());
                 GlobalFunction.Logger.Error("[WebView Socket] UWP Close the connection.");
+                // A failed receive ends the connection. A message that fails to be handled only
+                // ends reading: the page still gets the engine's messages through HTMLConn.
+                if (e is SocketException)
+                {
+                    handler.Close();
+                }
             }
         }
 
