@@ -512,9 +512,9 @@ namespace AuraWallpaper.Helpers
             string PoolSV = JsonConvert.SerializeObject(CarouselMode.CarouselPool);
             string SettingSV = JsonConvert.SerializeObject(CarouselMode.CarSetting);
             // Merges setting and pool into one array. Example: pool "[a,b]" becomes " a,b]",
-            // giving "[setting, a,b]"; an empty pool gives "[setting]". Every '[' in the pool text
-            // is replaced, including nested ones.
-            PoolSV = PoolSV.Replace('[', ' ');
+            // giving "[setting, a,b]"; an empty pool gives "[setting]". Only the pool's opening
+            // '[' is replaced, so a '[' inside a wallpaper name stays.
+            PoolSV = " " + PoolSV.Substring(1);
             string wallpaperjson = CarouselMode.CarouselPool.Count == 0 ? "[" + SettingSV + "]" : "[" + SettingSV + "," + PoolSV;
             File.WriteAllText(PATH, wallpaperjson);
 
