@@ -70,6 +70,7 @@ namespace AuraWallpaper
                 // they had before.
                 GlobalVariable.ACContentDirs = new List<string>(Directory.EnumerateDirectories(ACContentFolder));
                 GlobalVariable.ACContentDirCount = GlobalVariable.ACContentDirs.Count;
+                isExists = true;
             }
             catch (Exception)
             {
