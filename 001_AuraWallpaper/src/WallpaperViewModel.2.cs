@@ -209,19 +209,19 @@ namespace AuraWallpaper
                 List<WallpaperModel> SortData = data.OrderBy(x => x.DirCreatTime).ToList();
 
                 // The check is on the folder name but the search is by title; if no title matches,
-                // FindIndex returns -1 and Move throws.
+                // FindIndex returns -1 and the item is not moved.
                 if (isROG)
                 {
                     int UndergroundIndex = SortData.FindIndex(x => x.Title == "Underground Hideout");
-                    Move(SortData, UndergroundIndex, 0);
+                    if (UndergroundIndex != -1) Move(SortData, UndergroundIndex, 0);
 
                     int RCLIndex = SortData.FindIndex(x => x.Title == "ROG City Lights");
-                    Move(SortData, RCLIndex, 1);
+                    if (RCLIndex != -1) Move(SortData, RCLIndex, 1);
                 }
                 else if (isTUF)
                 {
                     int tufIndex = SortData.FindIndex(x => x.Title == "TUF GAMING");
-                    Move(SortData, tufIndex, 0);
+                    if (tufIndex != -1) Move(SortData, tufIndex, 0);
                 }
 
                 if (isGS)

@@ -246,7 +246,8 @@ namespace AuraWallpaper
         /// </summary>
         private List<WallpaperModel> SortWallpapers(List<WallpaperModel> data)
         {
-            // Presence is tested by folder name, but the items are then found by Title.
+            // Presence is tested by folder name, but the items are then found by Title; a title
+            // that is not found is left where it is.
             var isExistROG_Wallpaper = data.Exists(x => new DirectoryInfo(x.AWPInfoFolderPath).Name == "ROG_01_Underground Hideout");
             var isExistROG2_Wallpaper = data.Exists(x => new DirectoryInfo(x.AWPInfoFolderPath).Name == "TUF_01_TUF GAMING");
             var isEXonpayroll = data.Exists(x => x.Title == "Gameskeleton");
@@ -260,14 +261,14 @@ namespace AuraWallpaper
                 if (isExistROG_Wallpaper)
                 {
                     int oldIndex = tmpData.FindIndex(x => x.Title == "Underground Hideout");
-                    Move(tmpData, oldIndex, 0);
+                    if (oldIndex != -1) Move(tmpData, oldIndex, 0);
                     int oldIndex2 = tmpData.FindIndex(x => x.Title == "ROG City Lights");
-                    Move(tmpData, oldIndex2, 1);
+                    if (oldIndex2 != -1) Move(tmpData, oldIndex2, 1);
                 }
                 else if (isExistROG2_Wallpaper)
                 {
                     int oldIndex = tmpData.FindIndex(x => x.Title == "TUF GAMING");
-                    Move(tmpData, oldIndex, 0);
+                    if (oldIndex != -1) Move(tmpData, oldIndex, 0);
                 }
                 //Modify Order
                 if (isEXonpayroll)
