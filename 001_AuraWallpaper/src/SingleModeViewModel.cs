@@ -56,9 +56,14 @@ namespace AuraWallpaper
                    DispatcherPriority.Normal,
                    new ThreadStart(delegate
                    {
-                       // Null if no title matches, and SetEffect would then throw inside the
-                       // dispatcher callback.
-                       CurrentWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(libraryItem => libraryItem.Title.Equals(WallpaperName));
+                       // An unknown title keeps the current wallpaper.
+                       WallpaperModel targetWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(libraryItem => libraryItem.Title.Equals(WallpaperName));
+                       if (targetWallpaper == null)
+                       {
+                           GlobalFunction.Logger.Warn("[WebviewRequest][SingleApplyEC] Wallpaper-> {0} not found, apply skipped.", WallpaperName);
+                           return;
+                       }
+                       CurrentWallpaper = targetWallpaper;
                        SetEffect(effectType);
                        SetScaler(scaler);
                        string effectvalue = (string)GlobalFunction.Effect_conversion(effectType, ConvertOptions.EnumToEn);

@@ -400,8 +400,14 @@ namespace AuraWallpaper
             Application.Current.Dispatcher.BeginInvoke(
             DispatcherPriority.Normal, (ThreadStart)delegate ()
             {
-                // Exact, case-sensitive title match.
-                CurrentWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(libraryItem => libraryItem.Title.Equals(WallpaperName));
+                // Exact, case-sensitive title match. An unknown title keeps the current wallpaper.
+                WallpaperModel targetWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(libraryItem => libraryItem.Title.Equals(WallpaperName));
+                if (targetWallpaper == null)
+                {
+                    Logger.Warn("[WebviewRequest][SingleApplyEC] Wallpaper-> {0} not found, apply skipped.", WallpaperName);
+                    return;
+                }
+                CurrentWallpaper = targetWallpaper;
 
                 SetEffect(effectType);
                 SetScaler(scaler);
