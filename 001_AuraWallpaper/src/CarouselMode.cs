@@ -176,7 +176,7 @@ namespace AuraWallpaper
             CarTimer.Dispose();
             CarTimer = new Timer(TimerTask_Carplay);
             GlobalFunction.RegHelper.SetCarouselFlagRegistry(true);
-            List<CarPreviewInfo> preview_info = StartCarousel_And_RefreshPreviewInfos_OR_TriggerApply(true);
+            List<CarPreviewInfo> preview_info = PlayList.Count > 0 ? StartCarousel_And_RefreshPreviewInfos_OR_TriggerApply(true) : new List<CarPreviewInfo>();
             GlobalFunction.SetAWP_to_MSWP(DisplayMode.Carousel);
             Helpers.WebViewSocketListener.SendCommandToHtml(new CommandToHtml
             {
@@ -287,6 +287,9 @@ namespace AuraWallpaper
         {
             System.Windows.Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new ThreadStart(delegate
             {
+                // A round armed before the playlist was emptied has nothing to play.
+                if (PlayList.Count == 0)
+                    return;
                 PlayNextRoundCarousel();
                 SetNextRoundTask();
             }));

@@ -200,7 +200,7 @@ namespace AuraWallpaper
 
             GlobalFunction.RegHelper.SetCarouselFlagRegistry(true);
 
-            var carPreviewInfos = StartCarousel_And_RefreshPreviewInfos(true);
+            var carPreviewInfos = PlayList.Count > 0 ? StartCarousel_And_RefreshPreviewInfos(true) : new List<CarPreviewInfo>();
             GlobalFunction.SetAWP_to_MSWP(DisplayMode.Carousel);
 
             WebViewSocketListener.SendCommandToHtml(new CommandToHtml { Command = "SetCarPreview", Args = carPreviewInfos });
@@ -322,6 +322,9 @@ namespace AuraWallpaper
             Application.Current.Dispatcher.BeginInvoke(
                 DispatcherPriority.Background,
                 new ThreadStart(() => {
+                        // A round armed before the playlist was emptied has nothing to play.
+                        if (PlayList.Count == 0)
+                            return;
                         PlayNextRoundCarousel();
                         SetNextRoundTask();
                 }));
