@@ -165,12 +165,13 @@ namespace AuraWallpaper
             var filename = Path.GetFileName(del.ThumbnailPath);
             GlobalFunction.AdminOperation(AdminOperations.DeleteThumbnail, true, filename);
 
-            // If the removed item is playing, the first list item becomes current before removal.
-            // It is reapplied to screens only while the service is running.
+            // If the removed item is playing, the first other list item becomes current before
+            // removal. It is reapplied to screens only while the service is running.
             if (SingleMode.CurrentWallpaper == del)
             {
-                SingleMode.CurrentWallpaper = Program.WallpaperVM.WallpaperItems[0];
-                SingleMode.CurrentWallpaper.Effect = Program.WallpaperVM.WallpaperItems[0].Effect;
+                WallpaperModel nextWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(delegate (WallpaperModel LibraryItem) { return LibraryItem != del; }) ?? del;
+                SingleMode.CurrentWallpaper = nextWallpaper;
+                SingleMode.CurrentWallpaper.Effect = nextWallpaper.Effect;
                 GlobalVariable.WallpaperPath = SingleMode.CurrentWallpaper.AWPInfoFolderPath;
 
                 GlobalFunction.ConfirmWallpaperEffect(SingleMode.CurrentWallpaper.Effect);
