@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 using Newtonsoft.Json;
@@ -24,6 +25,8 @@ namespace AuraWallpaper
         /// to restore it.
         /// </summary>
         public static bool SwitchToECByErrorHandle = false;
+        // Titles of the wallpapers ErrorHandle moved off AuraSync; only these are swapped back.
+        private static List<string> SwitchedByErrorHandle = new List<string>();
 
         public static void InitSingleMode()
         {
@@ -164,7 +167,7 @@ namespace AuraWallpaper
                 // AWPs：即時燈效 -> AC異常退出 -> 開啟寵物會預設為EC(預期的設定是保持原樣(即時燈效))
                 foreach (var libraryItem in Program.WallpaperVM.WallpaperItems)
                 {
-                    if (libraryItem.PreEffect == EffectType.AuraSync)
+                    if (libraryItem.PreEffect == EffectType.AuraSync && SwitchedByErrorHandle.Contains(libraryItem.Title))
                     {
                         //Put current Wallpaper effect into preEffect Setting.
                         EffectType tmpEffect = libraryItem.Effect;
@@ -173,6 +176,7 @@ namespace AuraWallpaper
                         libraryItem.PreEffect = tmpEffect;
                     }
                 }
+                SwitchedByErrorHandle.Clear();
                 GlobalVariable.SyncStatus = AuraSyncStatus.SYNC;
                 ApplyWallpaper();
                 SwitchToECByErrorHandle = false;
@@ -206,6 +210,7 @@ namespace AuraWallpaper
 
                     libraryItem.Effect = libraryItem.PreEffect;
                     libraryItem.PreEffect = tmpEffect;
+                    SwitchedByErrorHandle.Add(libraryItem.Title);
                 }
             }
 

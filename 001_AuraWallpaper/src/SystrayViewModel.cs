@@ -361,11 +361,10 @@ namespace AuraWallpaper
                 SyncStatus = "1";
             }
 
-            // Swaps back only items whose PreEffect is sync, which restores the items errorhandle
-            // swapped.
+            // Swaps back only the items errorhandle swapped whose PreEffect is still sync.
             foreach (WallpaperModel wpitem in Program.WallpaperVM.WallpaperItems)
             {
-                if (wpitem.PreEffect == EffectType.AuraSync)
+                if (wpitem.PreEffect == EffectType.AuraSync && errSwappedTitles.Contains(wpitem.Title))
                 {
                     EffectType EffectTemp = wpitem.Effect;
                     wpitem.Effect = wpitem.PreEffect;
@@ -379,10 +378,13 @@ namespace AuraWallpaper
                 GlobalFunction.SendWebViewSyncMsg(WVMSG_TYPE.UPDATEWALLPAPERS, true);
             }
 
+            errSwappedTitles.Clear();
             // Cleared last, so a second call before the next error returns at once.
             errOccured = false;
         }
         private static bool errOccured = false;
+        // Titles of the items errorhandle moved off sync.
+        private static List<string> errSwappedTitles = new List<string>();
 
         /// <summary>
         /// Moves the sync effect from Effect into PreEffect on every item. Repeated calls swap
@@ -404,6 +406,7 @@ namespace AuraWallpaper
                     EffectType EffectTemp = wpitem.Effect;
                     wpitem.Effect = wpitem.PreEffect;
                     wpitem.PreEffect = EffectTemp;
+                    errSwappedTitles.Add(wpitem.Title);
                 }
             }
             if (IsACUWPExist == 1)

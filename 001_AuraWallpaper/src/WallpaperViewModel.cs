@@ -370,6 +370,8 @@ namespace AuraWallpaper
         /// ErrorEliminate.
         /// </summary>
         public static bool SwitchToECByErrorHandle = false;
+        // Titles of the wallpapers ErrorHandle moved off AuraSync; only these are swapped back.
+        private static List<string> SwitchedByErrorHandle = new List<string>();
 
         // Init SingleMode Current WP
         public static void InitSingleMode()
@@ -495,20 +497,21 @@ namespace AuraWallpaper
         public static void ErrorEliminate()
         {
             Logger.Info("[SingleModeViewModel][ErrorEliminate] ErrorEliminate invoked .");
-            // Every item whose PreEffect is AuraSync is swapped back, whether ErrorHandle or an
-            // earlier SetEffect put AuraSync there.
+            // Only the items ErrorHandle swapped are swapped back; one the user moved off AuraSync
+            // through SetEffect keeps its effect.
             if (SingleMode.CurrentWallpaper.PreEffect == EffectType.AuraSync && SwitchToECByErrorHandle)
             {
                 // Restore the sync effect on every wallpaper that was switched away from it.
                 foreach (WallpaperModel item in Program.WallpaperVM.WallpaperItems)
                 {
-                    if (item.PreEffect == EffectType.AuraSync)
+                    if (item.PreEffect == EffectType.AuraSync && SwitchedByErrorHandle.Contains(item.Title))
                     {
                         EffectType tmpEffect = item.Effect;
                         item.Effect = item.PreEffect;
                         item.PreEffect = tmpEffect;
                     }
                 }
+                SwitchedByErrorHandle.Clear();
                 // Status is restored before reapplying, and the flag is cleared only after the
                 // reapply.
                 GlobalVariable.SyncStatus = AuraSyncStatus.SYNC;
@@ -538,6 +541,7 @@ namespace AuraWallpaper
                     EffectType tmpEffect = item.Effect;
                     item.Effect = item.PreEffect;
                     item.PreEffect = tmpEffect;
+                    SwitchedByErrorHandle.Add(item.Title);
                 }
             }
 
