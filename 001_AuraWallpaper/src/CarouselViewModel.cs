@@ -124,8 +124,8 @@ namespace AuraWallpaper
                 wallpaperItem.CarEffect = (EffectType)GlobalFunction.Effect_conversion(caritem.Effect, ConvertOptions.EnToEnum);
                 wallpaperItem.CarIsSelected = caritem.IsSelected;
 
-                // CarouselIndex is 1-based here because element 0 is the settings record.
-                wallpaperItem.CarouselIndex = i;
+                // CarouselIndex is the 0-based pool position; element 0 is the settings record.
+                wallpaperItem.CarouselIndex = i - 1;
 
                 CarouselPool.Add(caritem);
             }
