@@ -292,7 +292,7 @@ namespace AuraWallpaper
                     {
                         endTime = endTime.AddDays(1);
                     }
-                    AuraWallpaper.Program.IniManager.WriteIniFile("Settings", "CarEndTime", endTime.ToString("yyyy/MM/dd hh:mm:ss"));
+                    AuraWallpaper.Program.IniManager.WriteIniFile("Settings", "CarEndTime", endTime.ToString("yyyy/MM/dd HH:mm:ss"));
                     // The cast to int limits the wait to about 24.8 days of milliseconds.
                     int dueTime = (int)(endTime - startTimeNow).TotalMilliseconds;
                     // Period -1 makes the timer one-shot. Each tick reschedules itself through
