@@ -79,12 +79,12 @@ namespace AuraWallpaper
                 }
             }
             // Caps PlayList at 10. With 13 selected, i is 3: the first 3 PlayList entries are
-            // removed and the first 3 CarouselPool entries are marked unselected.
+            // marked unselected and removed.
             if (PlayList.Count > 10)
             {
                 for (int i = PlayList.Count - 10, j = 0; j < i; j++)
                 {
-                    CarouselPool[j].IsSelected = false;
+                    PlayList[0].IsSelected = false;
                     PlayList.RemoveAt(0);
                 }
             }
