@@ -40,7 +40,7 @@ namespace AuraWallpaper
                 // Falls back to the first item when the saved title is not found; this throws if
                 // the list is empty, and the catch below logs it.
                 CurrentWallpaper = singleLastWallpaper ?? Program.WallpaperVM.WallpaperItems[0];
-                GlobalFunction.Logger.Info("[InitSingleMode] Load Last Setting: Wallpaper -> " + singleLastWallpaper);
+                GlobalFunction.Logger.Info("[InitSingleMode] Load Last Setting: Wallpaper -> " + CurrentWallpaper.Title);
 
                 // Get Effect From the corresponding Wallpaper.
                 SetEffect((EffectType)GlobalFunction.Effect_conversion(Program.IniManager.ReadIniFile(CurrentWallpaper.Title, "Effect", "Rainbow"), ConvertOptions.EnToEnum));
