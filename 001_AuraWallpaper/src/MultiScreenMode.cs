@@ -139,30 +139,34 @@ namespace AuraWallpaper
 
 
         /// <summary>
-        /// Restores AuraSync on every screen whose previous effect was AuraSync by swapping Effect
-        /// and PreEffect. If any screen was swapped, sync is marked SYNC and the mode is reapplied
-        /// with the default SaveIni behavior.
+        /// Restores AuraSync on every screen ErrorHandle moved off it by swapping Effect and
+        /// PreEffect; a screen the user moved off AuraSync keeps its effect. If any screen was
+        /// swapped, sync is marked SYNC and the mode is reapplied with the default SaveIni behavior.
         /// </summary>
         public static void ErrorEliminate()
         {
             Logger.Info("[MultiScreenViewModel][ErrorEliminate] ErrorEliminate invoked .");
             // Checked before the loop, because the swap changes PreEffect.
-            bool ErrorHappen = GlobalVariable.CurrentScreens.Exists(screen => screen.PreEffect == EffectType.AuraSync);
+            bool ErrorHappen = GlobalVariable.CurrentScreens.Exists(screen => screen.PreEffect == EffectType.AuraSync && SwitchedByErrorHandle.Contains(screen.DeviceName));
             foreach (ScreenModel screen in GlobalVariable.CurrentScreens)
             {
-                if (screen.PreEffect == EffectType.AuraSync)
+                if (screen.PreEffect == EffectType.AuraSync && SwitchedByErrorHandle.Contains(screen.DeviceName))
                 {
                     EffectType temp = screen.Effect;
                     screen.Effect = screen.PreEffect;
                     screen.PreEffect = temp;
                 }
             }
+            SwitchedByErrorHandle.Clear();
             if (ErrorHappen)
             {
                 GlobalVariable.SyncStatus = AuraSyncStatus.SYNC;
                 MultiScreenMode.ApplyWallpaper();
             }
         }
+        // Device names of the screens ErrorHandle moved off AuraSync; only these are swapped back.
+        private static List<string> SwitchedByErrorHandle = new List<string>();
+
         /// <summary>
         /// The reverse of ErrorEliminate: screens currently on AuraSync fall back to their previous
         /// effect, sync is marked UNSYNC, and the mode is reapplied with Normal behavior.
@@ -179,6 +183,7 @@ namespace AuraWallpaper
                     EffectType temp = screen.Effect;
                     screen.Effect = screen.PreEffect;
                     screen.PreEffect = temp;
+                    SwitchedByErrorHandle.Add(screen.DeviceName);
                 }
             }
             if (ErrorHappen)
