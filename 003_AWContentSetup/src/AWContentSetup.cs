@@ -171,18 +171,20 @@ namespace AWContentSetup
         /// <param name="isEnable"></param>
         public static void UpdateContentRegistry(bool isEnable)
         {
+            RegistryKey baseKey = null, parentKey = null, regKey = null;
             try {
                 // The 64-bit view makes a 32-bit process write the same key a 64-bit reader sees,
                 // not the WOW6432Node copy.
-                RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                RegistryKey regKey = baseKey.OpenSubKey("SOFTWARE\\BRIVERIA", true);
+                baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                regKey = baseKey.OpenSubKey("SOFTWARE\\BRIVERIA", true);
                 if (regKey == null) {
                     regKey = baseKey.CreateSubKey("SOFTWARE\\BRIVERIA", true);
                 }
 
                 IniManager iniManager = new IniManager(path + "version.ini");
                 if (isEnable) {
-                    regKey.CreateSubKey("Aura Wallpaper Content\\");
+                    regKey.CreateSubKey("Aura Wallpaper Content\\").Close();
+                    parentKey = regKey;
                     regKey = regKey.OpenSubKey("Aura Wallpaper Content", true);
                     // A missing file, section or key gives an empty string, and that is still
                     // stored as Version.
@@ -199,9 +201,14 @@ namespace AWContentSetup
                     }
                     WriteLog("Delete RegKey <SOFTWARE\\BRIVERIA\\Aura Wallpaper Content>");
                 }
-                regKey.Close();
 			} catch (Exception ex) {
 				WriteLog("[UpdateContentRegistry] [exception] " + ex.ToString());
+            } finally {
+                // The content key, the BRIVERIA key it was opened from and the base key are
+                // released on success and on an exception alike.
+                regKey?.Close();
+                parentKey?.Close();
+                baseKey?.Close();
             }
         }
 
