@@ -195,11 +195,14 @@ namespace AWSUninstall
         {
             // The subkeys are recreated if the uninstall removed them. The 64-bit view matches the
             // one used for reading.
-            var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA\");
-            key.CreateSubKey("Aura Wallpaper Content");
-            var auracontentkey = key.OpenSubKey("Aura Wallpaper Content", true);
-            auracontentkey.SetValue("Version", contentversion);
-            auracontentkey.Close();
+            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (var key = baseKey.CreateSubKey(@"SOFTWARE\BRIVERIA\"))
+            {
+                key.CreateSubKey("Aura Wallpaper Content").Close();
+                var auracontentkey = key.OpenSubKey("Aura Wallpaper Content", true);
+                auracontentkey.SetValue("Version", contentversion);
+                auracontentkey.Close();
+            }
         }
 
         public static string Getregversion()
@@ -208,11 +211,14 @@ namespace AWSUninstall
             {
                 // A missing key or a missing Version value makes a call here throw. The catch
                 // turns that into "0".
-                var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\BRIVERIA\");
-                key = key.OpenSubKey("Aura Wallpaper Content", true);
-                if (key != null)
+                using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (var briveriaKey = baseKey.OpenSubKey(@"SOFTWARE\BRIVERIA\"))
+                using (var key = briveriaKey.OpenSubKey("Aura Wallpaper Content", true))
                 {
-                    return key.GetValue("Version").ToString();
+                    if (key != null)
+                    {
+                        return key.GetValue("Version").ToString();
+                    }
                 }
             }
             catch (Exception)
