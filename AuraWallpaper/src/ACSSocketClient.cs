@@ -178,7 +178,7 @@ namespace AuraWallpaper
             bWork.DoWork += new DoWorkEventHandler(ACSConnnectionLoop);
             bWork.RunWorkerAsync();
         }
-        private void ACSConnnectionLoop(object o, DoWorkEventArgs oo)
+        private void ACSConnnectionLoop(object sender, DoWorkEventArgs e)
         {
             while (!_isExit)
             {
