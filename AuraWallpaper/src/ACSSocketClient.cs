@@ -174,9 +174,9 @@ namespace AuraWallpaper
 
         public void Start()
         {
-            BackgroundWorker bWork = new BackgroundWorker();
-            bWork.DoWork += new DoWorkEventHandler(ACSConnnectionLoop);
-            bWork.RunWorkerAsync();
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += new DoWorkEventHandler(ACSConnnectionLoop);
+            worker.RunWorkerAsync();
         }
         private void ACSConnnectionLoop(object sender, DoWorkEventArgs e)
         {
