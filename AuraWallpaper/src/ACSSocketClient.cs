@@ -214,8 +214,8 @@ namespace AuraWallpaper
                 return;
             }
 
-            string ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            SendToServer(ACMSG_TYPE.ACS_VERSION, ver);
+            string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            SendToServer(ACMSG_TYPE.ACS_VERSION, version);
             while (true)
             {
                 Message msg;
