@@ -232,14 +232,14 @@ namespace AuraWallpaper
                     return;
                 }
 
-                MsgCallback cb;
+                MsgCallback callback;
                 if (msg != null)
                 {
-                    if (commandProcessTable.TryGetValue(msg.What, out cb))
+                    if (commandProcessTable.TryGetValue(msg.What, out callback))
                     {
                         try
                         {
-                            cb(msg);
+                            callback(msg);
                         }
                         catch (Exception ex)
                         {
