@@ -263,9 +263,9 @@ namespace AuraWallpaper
 
         async private Task connectToACS()
         {
-            int _port_no = 13031;
-            IPAddress ipadd = IPAddress.Parse("127.0.0.1");
-            IPEndPoint ipe = new IPEndPoint(ipadd, _port_no);
+            int port = 13031;
+            IPAddress ipAddress = IPAddress.Parse("127.0.0.1");
+            IPEndPoint endPoint = new IPEndPoint(ipAddress, port);
             int retryCount = 1;
             Stopwatch stopWatch = new Stopwatch();
             while (!IsConnection && stopWatch.ElapsedMilliseconds < 5000)
@@ -274,7 +274,7 @@ namespace AuraWallpaper
                 stopWatch.Start();
                 try
                 {
-                    clientSocket.Connect(ipe);
+                    clientSocket.Connect(endPoint);
                 }
                 catch (Exception)
                 {
