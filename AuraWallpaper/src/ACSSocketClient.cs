@@ -443,9 +443,6 @@ namespace AuraWallpaper
             }
             Header header = new Header(headerBuffer);
             
-            byte headerSignature = header.Signature;
-            byte mySignature     = SIGNATURE;
-
             byte[] body = null;
             if (header.ContentSize > 0)
             {
