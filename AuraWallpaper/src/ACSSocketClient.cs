@@ -361,7 +361,7 @@ namespace AuraWallpaper
         private void Process_BRIVERIA_USERID(Message msg)
         {
             BriveriaUserId = Encoding.ASCII.GetString(msg.Body).Split('|')[0];
-            string CPpath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString() +
+            string CPpath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) +
                                 @"\Packages\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\LocalState\UserContent\" + BriveriaUserId + @"\aura_wallpaper");
 
             Program.IniManager.WriteIniFile("Settings", "CPpath", CPpath);
