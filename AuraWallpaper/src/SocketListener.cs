@@ -97,10 +97,10 @@ namespace AuraWallpaper
 
         public static void WaitForData(object obj)
         {
-            StateObject c_buffer = new StateObject();
+            StateObject state = new StateObject();
             
             Socket socket = (Socket)obj;
-            c_buffer.workSocket = socket;
+            state.workSocket = socket;
             socket.NoDelay = true; //Set Socket Send Polity for enormous data
             Thread.CurrentThread.Priority = ThreadPriority.Highest;
             string dev_name = "";
@@ -116,7 +116,7 @@ namespace AuraWallpaper
                     // A part that fails its check leaves the rest of the frame unread, and the
                     // stream cannot be followed past it: the connection ends.
                     int index = 0;
-                    if (!ReceiveAll(socket, c_buffer.buffer, index, 12))
+                    if (!ReceiveAll(socket, state.buffer, index, 12))
                     {
                         break;
                     }
@@ -127,7 +127,7 @@ namespace AuraWallpaper
                         UInt32 led_num;
 
                         byte[] header = new byte[8];
-                        Buffer.BlockCopy(c_buffer.buffer, 0, header, 0, 8);
+                        Buffer.BlockCopy(state.buffer, 0, header, 0, 8);
                         index += 8;
                         if (Encoding.ASCII.GetString(header) != ("AURASYNC"))
                         {
@@ -135,7 +135,7 @@ namespace AuraWallpaper
                             break;
                         }
 
-                        dev_name_len = BitConverter.ToUInt32(c_buffer.buffer, index);
+                        dev_name_len = BitConverter.ToUInt32(state.buffer, index);
                         index += 4;
                         if (dev_name_len == 0)
                         {
@@ -147,25 +147,25 @@ namespace AuraWallpaper
                             Console.WriteLine("Dev name length too large: " + dev_name_len);
                             break;
                         }
-                        if (!ReceiveAll(socket, c_buffer.buffer, index, (int)dev_name_len + 4))
+                        if (!ReceiveAll(socket, state.buffer, index, (int)dev_name_len + 4))
                         {
                             break;
                         }
 
                         byte[] dev_name_data = new byte[dev_name_len];
 
-                        Buffer.BlockCopy(c_buffer.buffer, index, dev_name_data, 0, (int)dev_name_len);
+                        Buffer.BlockCopy(state.buffer, index, dev_name_data, 0, (int)dev_name_len);
                         index += (int)dev_name_len;
                         dev_name = Encoding.UTF8.GetString(dev_name_data);
 
-                        led_num = BitConverter.ToUInt32(c_buffer.buffer, index);
+                        led_num = BitConverter.ToUInt32(state.buffer, index);
                         index += 4;
                         if (led_num > (uint)((StateObject.BufferSize - index) / 6))
                         {
                             Console.WriteLine("LED number too large: " + led_num);
                             break;
                         }
-                        if (!ReceiveAll(socket, c_buffer.buffer, index, (int)led_num * 6))
+                        if (!ReceiveAll(socket, state.buffer, index, (int)led_num * 6))
                         {
                             break;
                         }
@@ -175,7 +175,7 @@ namespace AuraWallpaper
                         {
                             for (int i = 0; i < led_num; i++)
                             {
-                                UInt16 led_index = BitConverter.ToUInt16(c_buffer.buffer, index);
+                                UInt16 led_index = BitConverter.ToUInt16(state.buffer, index);
                                 index += 2;
 
                                 if (led_index >= GlobalVariable.DevDict[dev_name].ledProperties.Length)
@@ -185,10 +185,10 @@ namespace AuraWallpaper
                                 }
 
                                 GlobalVariable.DevDict[dev_name].ledProperties[led_index].AuraColor = Color.FromArgb(
-                                        c_buffer.buffer[index + 3],
-                                        c_buffer.buffer[index],
-                                        c_buffer.buffer[index + 1],
-                                        c_buffer.buffer[index + 2]
+                                        state.buffer[index + 3],
+                                        state.buffer[index],
+                                        state.buffer[index + 1],
+                                        state.buffer[index + 2]
                                 );
                                 index += 4;
 
