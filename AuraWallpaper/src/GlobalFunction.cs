@@ -65,14 +65,14 @@ namespace AuraWallpaper
         private const double LayoutWidth = 376;
 
         #region ---ACS / web page / service---
-        public static void ACS_SendRequest(ACSAuraRequest request, bool flag = false, string data = "")
+        public static void ACS_SendRequest(ACSAuraRequest request, bool isOn = false, string data = "")
         {
-            Logger.Info("[ACS_SendRequest] {0}, flag: {1}, data: {2}", request, flag, data);
+            Logger.Info("[ACS_SendRequest] {0}, flag: {1}, data: {2}", request, isOn, data);
             ACSSocketClient client = ACSSocketClient.GetInstance();
             switch (request)
             {
                 case ACSAuraRequest.Ingroup:
-                    client.SendToServer(ACSSocketClient.ACMSG_TYPE.MSG_TYPE_WALLPAPER_INGROUP, flag ? "1" : "0");
+                    client.SendToServer(ACSSocketClient.ACMSG_TYPE.MSG_TYPE_WALLPAPER_INGROUP, isOn ? "1" : "0");
                     break;
                 case ACSAuraRequest.Rescan:
                     client.SendToServer(ACSSocketClient.ACMSG_TYPE.MSG_TYPE_WALLPAPER_RESCAN, "Rescan");
@@ -84,7 +84,7 @@ namespace AuraWallpaper
                     client.SendToServer(ACSSocketClient.ACMSG_TYPE.MSG_TYPE_WALLPAPER_NAME_EFFECT, data);
                     break;
                 case ACSAuraRequest.ShowNewBadge:
-                    client.SendToServer(ACSSocketClient.ACMSG_TYPE.MSG_TYPE_WALLPAPER_SHOW_NEWBADGE, flag ? "1" : "0");
+                    client.SendToServer(ACSSocketClient.ACMSG_TYPE.MSG_TYPE_WALLPAPER_SHOW_NEWBADGE, isOn ? "1" : "0");
                     break;
             }
         }
