@@ -130,12 +130,12 @@ namespace AuraWallpaper
             ACS_SendRequest(ACSAuraRequest.Data_Name_Effect, false, "Mode," + mode);
         }
 
-        public static void AdminOperation(AdminOperations operation, bool flag, string arg)
+        public static void AdminOperation(AdminOperations operation, bool isEnable, string arg)
         {
             switch (operation)
             {
                 case AdminOperations.UpdateEnableWallpaperRegistry:
-                    RegHelper.UpdateEnableWallpaperRegistry(flag);
+                    RegHelper.UpdateEnableWallpaperRegistry(isEnable);
                     break;
                 case AdminOperations.CopyThumbnail:
                     FileOperations.CopyThumbnail(arg);
