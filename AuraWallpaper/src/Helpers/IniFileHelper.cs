@@ -130,13 +130,13 @@ namespace AuraWallpaper.Helpers
         }
 
         /// <summary>
-        /// 儲存閒置時間(only second)
+        /// 儲存閒置時間(only millisecond)
         /// </summary>
-        /// <param name="seconds"></param>
-        public void SaveIdletime(double seconds)
+        /// <param name="milliseconds"></param>
+        public void SaveIdletime(double milliseconds)
         {
-            //Only write second value
-            IniManager.WriteIniFile("Settings", "IdleTime", seconds);
+            //Only write millisecond value
+            IniManager.WriteIniFile("Settings", "IdleTime", milliseconds);
         }
 
         public AuraSyncStatus LoadSyncStatus()
