@@ -203,9 +203,9 @@ namespace AuraWallpaper.Helpers
         /// <summary>
         /// 儲存幻燈片比例
         /// </summary>
-        public void SaveCarScaler(string sacler)
+        public void SaveCarScaler(string scaler)
         {
-            IniManager.WriteIniFile("Settings", "CarScaler", sacler);
+            IniManager.WriteIniFile("Settings", "CarScaler", scaler);
         }
 
 
