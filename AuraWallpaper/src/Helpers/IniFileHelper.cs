@@ -300,7 +300,7 @@ namespace AuraWallpaper.Helpers
         public int LoadCarIndexByScreenDeviceName(string DeviceName)
         {
             // Same key name as the global CarIndex, but kept in the screen's own section.
-            return int.Parse(IniManager.ReadIniFile(DeviceName, "CarIndex", 0.ToString()));
+            return int.Parse(IniManager.ReadIniFile(DeviceName, "CarIndex", "0"));
         }
 
         public void SaveCarIndexByScreenDeviceName(string DeviceName, int Carindex)
