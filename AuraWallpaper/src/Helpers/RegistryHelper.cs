@@ -114,14 +114,14 @@ namespace AuraWallpaper.Helpers
 
                 // Null when the value is absent, so the first call always writes. A non-string
                 // value makes the cast throw, which is logged below.
-                var cf = (string)key.GetValue("CarouselFlag");
+                var carouselFlag = (string)key.GetValue("CarouselFlag");
 
                 // Writes only when the stored flag differs from the requested one.
-                if (isEnable == true && cf != "1")
+                if (isEnable == true && carouselFlag != "1")
                 {
                     key.SetValue("CarouselFlag", "1", RegistryValueKind.String);
                 }
-                else if (isEnable == false && cf != "0")
+                else if (isEnable == false && carouselFlag != "0")
                 {
                     key.SetValue("CarouselFlag", "0", RegistryValueKind.String);
                 }
