@@ -13,9 +13,9 @@ public static class JsonStorage<T>
     {
         using var reader = File.OpenText(filePath);
 
-        var fileText = new JsonSerializer();
+        var serializer = new JsonSerializer();
 
-        if (fileText.Deserialize(reader, typeof(T)) is not T returnData)
+        if (serializer.Deserialize(reader, typeof(T)) is not T returnData)
             throw new ArgumentNullException("json null/corrupt");
 
         return returnData;
