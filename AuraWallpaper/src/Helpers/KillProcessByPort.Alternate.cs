@@ -7,7 +7,7 @@ public static class KillProcessByPort
     /// </summary>
     public static void KillProcess(int port)
     {
-        var PM = new ProcManager();
-        PM.KillByPort(port);
+        var processManager = new ProcManager();
+        processManager.KillByPort(port);
     }
 }
