@@ -14,10 +14,10 @@ namespace AuraWallpaper.Helpers
             using (StreamReader reader = File.OpenText(filePath))
             {
                 var serializer = new JsonSerializer();
-                var obj = (T)serializer.Deserialize(reader, typeof(T));
-                if (obj == null)
+                var data = (T)serializer.Deserialize(reader, typeof(T));
+                if (data == null)
                     throw new ArgumentNullException("json null/corrupt");
-                return obj;
+                return data;
             }
         }
         public static void StoreData(string filePath, T data)
