@@ -22,9 +22,9 @@ public class EnumConverter : IValueConverter
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        var myEnum = 0;
-        if (parameter is Type) myEnum = (int)Enum.Parse((Type)parameter, value.ToString()!);
+        var intValue = 0;
+        if (parameter is Type) intValue = (int)Enum.Parse((Type)parameter, value.ToString()!);
 
-        return myEnum;
+        return intValue;
     }
 }
