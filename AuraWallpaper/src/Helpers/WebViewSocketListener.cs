@@ -24,9 +24,9 @@ namespace AuraWallpaper.Helpers
         /// </summary>
         public static void BehaviorIdentify(string[] buffer)
         {
-            WVMSG_TYPE WVMSG_TYPE = (WVMSG_TYPE)Enum.Parse(typeof(WVMSG_TYPE), buffer[1], true);
+            WVMSG_TYPE type = (WVMSG_TYPE)Enum.Parse(typeof(WVMSG_TYPE), buffer[1], true);
 
-            switch (WVMSG_TYPE)
+            switch (type)
             {
                 case WVMSG_TYPE.SINGLEMODEAPPLY:
                 case WVMSG_TYPE.SETWALLPAPER:
