@@ -116,9 +116,9 @@ namespace AuraWallpaper.Helpers
                 case WVMSG_TYPE.COMMANDARGS:
                     // The JSON payload must contain no '|', or the split above cuts it short.
                     CommandToHtml Commandargs = JsonConvert.DeserializeObject<CommandToHtml>(buffer[2]);
-                    CommandFromHTML CommandFromHTML = (CommandFromHTML)Enum.Parse(typeof(CommandFromHTML), Commandargs.Command, true);
+                    CommandFromHTML command = (CommandFromHTML)Enum.Parse(typeof(CommandFromHTML), Commandargs.Command, true);
 
-                    if (CommandFromHTML == CommandFromHTML.OpenEditor)
+                    if (command == CommandFromHTML.OpenEditor)
                     {
                         // The path is built from the system drive root, e.g. "C:\" followed by
                         // "Program Files\...".
