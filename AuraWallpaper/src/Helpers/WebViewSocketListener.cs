@@ -122,7 +122,7 @@ namespace AuraWallpaper.Helpers
                     {
                         // The path is built from the system drive root, e.g. "C:\" followed by
                         // "Program Files\...".
-                        Process.Start(Path.GetPathRoot(Environment.SystemDirectory).ToString() + "Program Files\\BRIVERIA\\Aura Wallpaper Creator\\aura-wallpaper-editor.exe");
+                        Process.Start(Path.GetPathRoot(Environment.SystemDirectory) + "Program Files\\BRIVERIA\\Aura Wallpaper Creator\\aura-wallpaper-editor.exe");
                     }
                     break;
                 // These types are accepted but trigger no action here.
