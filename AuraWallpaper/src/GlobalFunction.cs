@@ -213,7 +213,7 @@ namespace AuraWallpaper
         public static void ConfirmWallpaperEffect(EffectType effect)
         {
             if (effect != EffectType.AuraSync)
-                GlobalVariable.ecModeType = (ECmodeType)(int)effect;
+                GlobalVariable.ecModeType = (ECmodeType)effect;
         }
 
         /// <summary>
