@@ -449,7 +449,7 @@ namespace AuraWallpaper.Helpers
             GlobalFunction.Logger.Info("[WebView Socket] UpdateScreens. notify AC :{0}", NotifyAC);
             // Item1 and Item2 are the total width and height. Item3 holds the per-screen
             // rectangles, indexed in step with CurrentScreens.
-            var Total_wh = GlobalFunction.DrawScreenLayout(GlobalVariable.CurrentScreens);
+            var layout = GlobalFunction.DrawScreenLayout(GlobalVariable.CurrentScreens);
             List<ScreenTemp> screens = new List<ScreenTemp>();
             // With an empty playlist there is no carousel preview, and every screen falls back below.
             List<CarPreviewInfo> CurrentCarWP = CarouselMode.PlayList.Count > 0 ? CarouselMode.StartCarousel_And_RefreshPreviewInfos_OR_TriggerApply(false) : new List<CarPreviewInfo>();
@@ -464,12 +464,12 @@ namespace AuraWallpaper.Helpers
                     id = GlobalVariable.CurrentScreens[i].DeviceNumber,
                     Checked = GlobalVariable.CurrentScreens[i].Apply,
                     Scaler = GlobalFunction.StrScaler_WPF2En(GlobalVariable.CurrentScreens[i].Scaler),
-                    x = Convert.ToInt32(Total_wh.Item3[i].X),
-                    y = Convert.ToInt32(Total_wh.Item3[i].Y),
-                    w = Convert.ToInt32(Total_wh.Item3[i].Width),
-                    h = Convert.ToInt32(Total_wh.Item3[i].Height),
-                    total_w = Convert.ToInt32(Total_wh.Item1),
-                    total_h = Convert.ToInt32(Total_wh.Item2),
+                    x = Convert.ToInt32(layout.Item3[i].X),
+                    y = Convert.ToInt32(layout.Item3[i].Y),
+                    w = Convert.ToInt32(layout.Item3[i].Width),
+                    h = Convert.ToInt32(layout.Item3[i].Height),
+                    total_w = Convert.ToInt32(layout.Item1),
+                    total_h = Convert.ToInt32(layout.Item2),
                     effect = (string)GlobalFunction.Effect_conversion(GlobalVariable.CurrentScreens[i].Effect, ConvertOptions.EnumToEn),
                     WallpaperName = GlobalVariable.CurrentScreens[i].WallpaperItem.Title,
                     CurrentCarWP = WPName
