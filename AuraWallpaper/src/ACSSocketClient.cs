@@ -35,7 +35,7 @@ namespace AuraWallpaper
         private const int ConnectRetryDelay = 5000;
         static ACSSocketClient self;
         public string WP_SyncStatus;
-        string s_body;
+        string WP_ShowNewBadge;
         public string ACSVersion;
         string WP_isIngroupSuccess;
         string WP_Launch;
@@ -325,7 +325,7 @@ namespace AuraWallpaper
 
         private void Process_WALLPAPER_SHOW_NEWBADGE(Message msg)
         {
-            s_body = Encoding.ASCII.GetString(msg.Body);
+            WP_ShowNewBadge = Encoding.ASCII.GetString(msg.Body);
         }
 
         private void Process_WALLPAPER_WALLPAPER_RESCAN(Message msg)
