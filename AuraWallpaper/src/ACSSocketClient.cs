@@ -143,13 +143,13 @@ namespace AuraWallpaper
                 this.ContentSize = size;
             }
 
-            public Header(byte[] b_arr)
+            public Header(byte[] headerBytes)
             {
-                this.Signature = b_arr[(int)HEADER_STRUCT.Signature];
-                this.Version = b_arr[(int)HEADER_STRUCT.Version];
-                this.Sender = b_arr[(int)HEADER_STRUCT.Sender];
-                this.ContentType = b_arr[(int)HEADER_STRUCT.ContentType];
-                this.ContentSize = BitConverter.ToInt32(b_arr, (int)HEADER_STRUCT.ContentSize);
+                this.Signature = headerBytes[(int)HEADER_STRUCT.Signature];
+                this.Version = headerBytes[(int)HEADER_STRUCT.Version];
+                this.Sender = headerBytes[(int)HEADER_STRUCT.Sender];
+                this.ContentType = headerBytes[(int)HEADER_STRUCT.ContentType];
+                this.ContentSize = BitConverter.ToInt32(headerBytes, (int)HEADER_STRUCT.ContentSize);
             }
         }
 
