@@ -241,9 +241,9 @@ namespace AuraWallpaper.Helpers
                 // StateObject.buffer must hold at least 2048 bytes.
                 webViewSocket.BeginReceive(state.buffer, 0, 2048, 0, new AsyncCallback(ReadCallback), state);
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                GlobalFunction.Logger.Error(e2.ToString());
+                GlobalFunction.Logger.Error(e.ToString());
             }
         }
 
