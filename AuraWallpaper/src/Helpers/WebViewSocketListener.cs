@@ -375,8 +375,8 @@ namespace AuraWallpaper.Helpers
             settingsTemp.ErrorHandle = GlobalVariable.IsExistCrucialService ? 1 : 0;
 
             string PATH = GlobalFunction.CreateACProfilePath("AuraWallpaperSettings.json");
-            string wallpaperjson = JsonConvert.SerializeObject(settingsTemp);
-            File.WriteAllText(PATH, wallpaperjson);
+            string settingsjson = JsonConvert.SerializeObject(settingsTemp);
+            File.WriteAllText(PATH, settingsjson);
 
             GlobalFunction.SendWebViewSyncMsg(WVMSG_TYPE.UPDATESETTINGS, true);
         }
