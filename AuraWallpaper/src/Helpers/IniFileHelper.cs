@@ -141,11 +141,11 @@ namespace AuraWallpaper.Helpers
 
         public AuraSyncStatus LoadSyncStatus()
         {
-            AuraSyncStatus SyncStatus;
+            AuraSyncStatus syncStatus;
             // Enum.TryParse also accepts numeric text, so the default "-1" gives the value -1 even
             // when no member is defined as -1.
-            Enum.TryParse(IniManager.ReadIniFile("Settings", "SyncStatus", "-1"), out SyncStatus);
-            return SyncStatus;
+            Enum.TryParse(IniManager.ReadIniFile("Settings", "SyncStatus", "-1"), out syncStatus);
+            return syncStatus;
         }
 
         public void SaveSyncStatus(AuraSyncStatus syncStatus)
