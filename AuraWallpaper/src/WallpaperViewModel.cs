@@ -54,7 +54,7 @@ namespace AuraWallpaper
 
             // Root of the system drive including its trailing separator, e.g. "C:\", which is why
             // the paths below are joined without one.
-            string programFilefolder = Path.GetPathRoot(System.Environment.SystemDirectory).ToString();
+            string programFilefolder = Path.GetPathRoot(System.Environment.SystemDirectory);
             string WPinstalleDir = programFilefolder + "Program Files\\BRIVERIA\\Aura Wallpaper Service\\Wallpaper"; // Original directory.
             bool isWPinstalleDirExist = Directory.Exists(WPinstalleDir);
             wallpaperScanFolders.Add(WPinstalleDir);
@@ -71,14 +71,14 @@ namespace AuraWallpaper
                 if(accountID != "" && accountID != "null")
                 {
                     string ACpackageFamilyName = GetCurrentACPFN();
-                    WPexDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString() + @"\Packages\" + ACpackageFamilyName + @"\LocalState\UserContent\" + accountID + @"\aura_wallpaper");
+                    WPexDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Packages\" + ACpackageFamilyName + @"\LocalState\UserContent\" + accountID + @"\aura_wallpaper");
                     wallpaperScanFolders.Add(WPexDir);
                 }
                 else
                 {
                     // With no account ID, the first subfolder of UserContent is used. ElementAt(0)
                     // throws when there is none, and the catch below handles it.
-                    WPexDir = Directory.EnumerateDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString() + @"\Packages\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\LocalState\UserContent")).Select(dir => dir).ElementAt(0) + @"\aura_wallpaper";
+                    WPexDir = Directory.EnumerateDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Packages\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\LocalState\UserContent")).Select(dir => dir).ElementAt(0) + @"\aura_wallpaper";
                     wallpaperScanFolders.Add(WPexDir);
                 }
 
