@@ -42,7 +42,7 @@ namespace AuraWallpaper
             // An empty id means no user is signed in, so the first user folder found under
             // UserContent is used instead.
             var currentFolderPath = ACSSocketClient.BriveriaUserId;
-            var contentFolder = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Wallpaper").ToString();
+            var contentFolder = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Wallpaper");
             bool isDirRF = Directory.Exists(contentFolder);
 
             wallpaperScanFolders.Add(contentFolder);
@@ -54,7 +54,7 @@ namespace AuraWallpaper
             {
                 if (currentFolderPath != string.Empty)
                 {
-                    ACContentFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString() + "\\Packages\\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\\LocalState\\UserContent\\" + currentFolderPath + "\\aura_wallpaper");
+                    ACContentFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Packages\\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\\LocalState\\UserContent\\" + currentFolderPath + "\\aura_wallpaper");
                     wallpaperScanFolders.Add(ACContentFolder);
                 }
                 else
@@ -62,7 +62,7 @@ namespace AuraWallpaper
                     // ElementAt(0) throws when UserContent has no subfolders; the catch below then
                     // leaves ACContentFolder empty, so only the app's own folder can satisfy the
                     // check.
-                    ACContentFolder = Directory.EnumerateDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString() + "\\Packages\\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\\LocalState\\UserContent")).Select(dir => dir).ElementAt(0) + "\\aura_wallpaper";
+                    ACContentFolder = Directory.EnumerateDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Packages\\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\\LocalState\\UserContent")).Select(dir => dir).ElementAt(0) + "\\aura_wallpaper";
                     wallpaperScanFolders.Add(ACContentFolder);
                 }
 
