@@ -54,12 +54,12 @@ namespace AuraWallpaper
 
             // Root of the system drive including its trailing separator, e.g. "C:\", which is why
             // the paths below are joined without one.
-            string programFilefolder = Path.GetPathRoot(System.Environment.SystemDirectory);
-            string WPinstalleDir = programFilefolder + "Program Files\\BRIVERIA\\Aura Wallpaper Service\\Wallpaper"; // Original directory.
+            string systemDriveRoot = Path.GetPathRoot(System.Environment.SystemDirectory);
+            string WPinstalleDir = systemDriveRoot + "Program Files\\BRIVERIA\\Aura Wallpaper Service\\Wallpaper"; // Original directory.
             bool isWPinstalleDirExist = Directory.Exists(WPinstalleDir);
             wallpaperScanFolders.Add(WPinstalleDir);
 
-            string allUserFolder = programFilefolder + "ProgramData\\BRIVERIA\\Aura Wallpaper Creator\\Wallpaper"; // All User directory.
+            string allUserFolder = systemDriveRoot + "ProgramData\\BRIVERIA\\Aura Wallpaper Creator\\Wallpaper"; // All User directory.
             wallpaperScanFolders.Add(allUserFolder);
 
             string WPexDir = string.Empty;
