@@ -143,7 +143,7 @@ namespace AuraWallpaper
                 }
             }
             // Read wallpaper
-            var Widgetdata = new List<WallpaperModel>();
+            var wallpapers = new List<WallpaperModel>();
             for (int j = 0; j < directories.Count; j++)
             {
                 for (int k = 0; k < directories[j].Length; k++)
@@ -155,10 +155,10 @@ namespace AuraWallpaper
 
                     WallpaperModel result = ScanWallpaperFolder(p_Path, s_dt, false);
                     if (result != null)
-                        Widgetdata.Add(result);
+                        wallpapers.Add(result);
                 }
             }
-            return SortWallpapers(Widgetdata);
+            return SortWallpapers(wallpapers);
         }
 
         /// <summary>
