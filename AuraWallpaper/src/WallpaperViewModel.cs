@@ -149,11 +149,11 @@ namespace AuraWallpaper
                 for (int k = 0; k < directories[j].Length; k++)
                 {
                     //Get folder creation time
-                    string p_Path = directories[j][k];
+                    string wallpaperFolder = directories[j][k];
                     // The creation time is kept for the oldest-first ordering in SortWallpapers.
-                    DateTime s_dt = Directory.GetCreationTime(p_Path);
+                    DateTime creationTime = Directory.GetCreationTime(wallpaperFolder);
 
-                    WallpaperModel result = ScanWallpaperFolder(p_Path, s_dt, false);
+                    WallpaperModel result = ScanWallpaperFolder(wallpaperFolder, creationTime, false);
                     if (result != null)
                         wallpapers.Add(result);
                 }
