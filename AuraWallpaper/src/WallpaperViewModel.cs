@@ -205,8 +205,8 @@ namespace AuraWallpaper
                     var backfillPath = Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories).Where(s => s.EndsWith("AWEBackFill.json"));
                     // A plain substring test on the full path. Either this or an AWEBackFill.json
                     // anywhere below marks the wallpaper as external.
-                    bool s1 = folderPath.Contains(Path.GetPathRoot(System.Environment.SystemDirectory) + @"ProgramData\BRIVERIA\Aura Wallpaper Creator");
-                    if (backfillPath.FirstOrDefault() != null || s1)
+                    bool isInAllUserFolder = folderPath.Contains(Path.GetPathRoot(System.Environment.SystemDirectory) + @"ProgramData\BRIVERIA\Aura Wallpaper Creator");
+                    if (backfillPath.FirstOrDefault() != null || isInAllUserFolder)
                     {
                         isExWP = true;
                     }
