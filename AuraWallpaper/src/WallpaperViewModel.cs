@@ -195,11 +195,11 @@ namespace AuraWallpaper
                         return null;
                     }
 
-                    var PlayListPath = Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories).Where(s => s.EndsWith(".mp4"));
-                    if (PlayListPath != null && PlayListPath.FirstOrDefault() != null)
+                    var videoPaths = Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories).Where(s => s.EndsWith(".mp4"));
+                    if (videoPaths != null && videoPaths.FirstOrDefault() != null)
                     {
                         // First .mp4 in enumeration order. vPath stays null when there is none.
-                        vPath = PlayListPath.ToList()[0];
+                        vPath = videoPaths.ToList()[0];
                     }
 
                     var backfillPath = Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories).Where(s => s.EndsWith("AWEBackFill.json"));
