@@ -180,11 +180,11 @@ namespace AuraWallpaper
                 bool isBuiltInWP = false;
                 try
                 {
-                    string getDirectoryName = new DirectoryInfo(folderPath).Name;
+                    string folderName = new DirectoryInfo(folderPath).Name;
                     // Built-in status comes from the folder name, not from the config title.
-                    if (getDirectoryName == "ROG_01_Underground Hideout" ||
-                        getDirectoryName == "ROG_02_ROG City Light" ||
-                        getDirectoryName == "TUF_01_TUF GAMING")
+                    if (folderName == "ROG_01_Underground Hideout" ||
+                        folderName == "ROG_02_ROG City Light" ||
+                        folderName == "TUF_01_TUF GAMING")
                         isBuiltInWP = true;
 
                     aweConfig = JsonStorage<ConfigJsonModel>.LoadData(Path.Combine(folderPath, "config.json"));
