@@ -249,7 +249,7 @@ namespace AuraWallpaper
             // Presence is tested by folder name, but the items are then found by Title; a title
             // that is not found is left where it is.
             var isExistROG_Wallpaper = data.Exists(x => new DirectoryInfo(x.AWPInfoFolderPath).Name == "ROG_01_Underground Hideout");
-            var isExistROG2_Wallpaper = data.Exists(x => new DirectoryInfo(x.AWPInfoFolderPath).Name == "TUF_01_TUF GAMING");
+            var isExistTUF_Wallpaper = data.Exists(x => new DirectoryInfo(x.AWPInfoFolderPath).Name == "TUF_01_TUF GAMING");
             var isEXonpayroll = data.Exists(x => x.Title == "Gameskeleton");
             var isEXonpayroll2 = data.Exists(x => x.Title == "Zephyrus S 15");
 
@@ -265,7 +265,7 @@ namespace AuraWallpaper
                     int oldIndex2 = tmpData.FindIndex(x => x.Title == "ROG City Lights");
                     if (oldIndex2 != -1) Move(tmpData, oldIndex2, 1);
                 }
-                else if (isExistROG2_Wallpaper)
+                else if (isExistTUF_Wallpaper)
                 {
                     int oldIndex = tmpData.FindIndex(x => x.Title == "TUF GAMING");
                     if (oldIndex != -1) Move(tmpData, oldIndex, 0);
