@@ -250,8 +250,8 @@ namespace AuraWallpaper
             // that is not found is left where it is.
             var isExistROG_Wallpaper = data.Exists(x => new DirectoryInfo(x.AWPInfoFolderPath).Name == "ROG_01_Underground Hideout");
             var isExistTUF_Wallpaper = data.Exists(x => new DirectoryInfo(x.AWPInfoFolderPath).Name == "TUF_01_TUF GAMING");
-            var isEXonpayroll = data.Exists(x => x.Title == "Gameskeleton");
-            var isEXonpayroll2 = data.Exists(x => x.Title == "Zephyrus S 15");
+            var isExistGameskeleton = data.Exists(x => x.Title == "Gameskeleton");
+            var isExistZephyrus = data.Exists(x => x.Title == "Zephyrus S 15");
 
 
             try
@@ -271,17 +271,17 @@ namespace AuraWallpaper
                     if (oldIndex != -1) Move(tmpData, oldIndex, 0);
                 }
                 //Modify Order
-                if (isEXonpayroll)
+                if (isExistGameskeleton)
                 {
                     int oldIndex = tmpData.FindIndex(x => x.Title == "Gameskeleton");
                     Move(tmpData, oldIndex, (isExistROG_Wallpaper) ? 2 : 1);
                 }
-                if (isEXonpayroll2)
+                if (isExistZephyrus)
                 {
                     int oldIndex = tmpData.FindIndex(x => x.Title == "Zephyrus S 15");
                     // The target skips the slots already taken above: 3 with both the ROG pair and
                     // Gameskeleton, 1 with neither.
-                    Move(tmpData, oldIndex, (isExistROG_Wallpaper) ? (isEXonpayroll ? 3 : 2) : (isEXonpayroll ? 2 : 1));
+                    Move(tmpData, oldIndex, (isExistROG_Wallpaper) ? (isExistGameskeleton ? 3 : 2) : (isExistGameskeleton ? 2 : 1));
                 }
                 return tmpData;
             }
