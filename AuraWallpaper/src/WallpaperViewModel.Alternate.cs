@@ -298,17 +298,17 @@ namespace AuraWallpaper
             WallpaperItems.Insert(newIndex, item);
         }
 
-        private int BinarySearch(ObservableCollection<WallpaperModel> item, string x)
+        private int BinarySearch(ObservableCollection<WallpaperModel> items, string x)
         {
             if (x == null)
                 throw new ArgumentNullException(nameof(x));
             int left = 0;
-            int right = item.Count - 1;
+            int right = items.Count - 1;
 
             while (left <= right)
             {
                 int index = (left + right) / 2;
-                int res = string.Compare(x, item[index].Title);
+                int res = string.Compare(x, items[index].Title);
                 if (res == 0)
                     return index;
                 if (res > 0)

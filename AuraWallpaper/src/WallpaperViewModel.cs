@@ -339,17 +339,17 @@ namespace AuraWallpaper
         /// this gives 2, and an empty collection gives 0. With duplicate titles, any one of the
         /// matches may be returned.
         /// </summary>
-        private int BinarySearch(ObservableCollection<WallpaperModel> item, string x)
+        private int BinarySearch(ObservableCollection<WallpaperModel> items, string x)
         {
             if (x == null)
                 throw new ArgumentNullException("x");
 
             int lo = 0;
-            int hi = item.Count - 1;
+            int hi = items.Count - 1;
             while (lo <= hi)
             {
                 int i = (lo + hi) / 2;
-                int comparison = string.Compare(x, item[i].Title);
+                int comparison = string.Compare(x, items[i].Title);
                 if (comparison == 0) return i;
                 if (comparison > 0)
                     lo = i + 1;
