@@ -41,7 +41,7 @@ namespace AuraWallpaper
         {
             // An empty id means no user is signed in, so the first user folder found under
             // UserContent is used instead.
-            var currentFolderPath = ACSSocketClient.BriveriaUserId;
+            var accountID = ACSSocketClient.BriveriaUserId;
             var contentFolder = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Wallpaper");
             bool isDirRF = Directory.Exists(contentFolder);
 
@@ -52,9 +52,9 @@ namespace AuraWallpaper
             // 根據當前是否登入使用者帳號，以決定從哪個資料夾載入桌布。
             try
             {
-                if (currentFolderPath != string.Empty)
+                if (accountID != string.Empty)
                 {
-                    ACContentFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Packages\\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\\LocalState\\UserContent\\" + currentFolderPath + "\\aura_wallpaper");
+                    ACContentFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Packages\\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\\LocalState\\UserContent\\" + accountID + "\\aura_wallpaper");
                     wallpaperScanFolders.Add(ACContentFolder);
                 }
                 else
