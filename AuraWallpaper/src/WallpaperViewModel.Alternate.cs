@@ -43,11 +43,11 @@ namespace AuraWallpaper
             // UserContent is used instead.
             var accountID = ACSSocketClient.BriveriaUserId;
             var contentFolder = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Wallpaper");
-            bool isDirRF = Directory.Exists(contentFolder);
+            bool isContentFolderExist = Directory.Exists(contentFolder);
 
             wallpaperScanFolders.Add(contentFolder);
             string ACContentFolder = string.Empty;
-            bool isExists = false;
+            bool isACContentFolderExist = false;
 
             // 根據當前是否登入使用者帳號，以決定從哪個資料夾載入桌布。
             try
@@ -70,19 +70,19 @@ namespace AuraWallpaper
                 // they had before.
                 GlobalVariable.ACContentDirs = new List<string>(Directory.EnumerateDirectories(ACContentFolder));
                 GlobalVariable.ACContentDirCount = GlobalVariable.ACContentDirs.Count;
-                isExists = true;
+                isACContentFolderExist = true;
             }
             catch (Exception)
             {
                 // Reached on any exception above; the companion folder still counts as present if
                 // it exists even though listing it failed.
-                isExists = Directory.Exists(ACContentFolder);
+                isACContentFolderExist = Directory.Exists(ACContentFolder);
                 GlobalFunction.Logger.Info("[WallpaperViewModel] ContentFolder 不存在");
             }
 
             // True when at least one source folder exists; the scan itself tolerates the other
             // being missing.
-            return isDirRF || isExists;
+            return isContentFolderExist || isACContentFolderExist;
         }
 
         // 初始化桌布資料。
