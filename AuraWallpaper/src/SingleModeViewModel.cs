@@ -98,24 +98,24 @@ namespace AuraWallpaper
         {
             // IngroupFromAC skips the registry screen write and the requests sent back to the
             // companion app.
-            var isIntergroup = behavior == SetupWallpaperBehavior.IngroupFromAC;
+            var isIngroupFromAC = behavior == SetupWallpaperBehavior.IngroupFromAC;
 
             //set
             GlobalFunction.SetCurrentMode(DisplayMode.Single);
-            GlobalFunction.CheckPremodeIsCarousel(isIntergroup);
+            GlobalFunction.CheckPremodeIsCarousel(isIngroupFromAC);
             // The INI is written before the wallpaper is shown, so the saved settings match what
             // is shown even if a later step fails.
             PrintandSaveIniSetting();
 
             // 只有非同步呼叫函式時須執行。
-            if (!isIntergroup)
+            if (!isIngroupFromAC)
             {
                 GlobalFunction.RegHelper.SetScreenRegistry(DisplayMode.Single, CurrentWallpaper);
             }
 
             if (CurrentWallpaper.Effect == EffectType.AuraSync)
             {
-                if (!isIntergroup)
+                if (!isIngroupFromAC)
                 {
                     GlobalFunction.ACS_SendRequest(ACSAuraRequest.Rescan);
                 }
@@ -129,7 +129,7 @@ namespace AuraWallpaper
                 if (GlobalVariable.SyncStatus != AuraSyncStatus.UNSYNC)
                 {
                     // 只有非同步呼叫函式時須執行。
-                    if (!isIntergroup)
+                    if (!isIngroupFromAC)
                     {
                         GlobalFunction.ACS_SendRequest(ACSAuraRequest.Ingroup);
                     }
