@@ -33,8 +33,8 @@ namespace AuraWallpaper
                 // DivideByZeroException.
                 if (wallpaperItem == null)
                 {
-                    int rangenum = AuraWallpaper.Program.WallpaperVM.WallpaperItems.Count;
-                    GlobalVariable.CurrentScreens[i].WallpaperItem = AuraWallpaper.Program.WallpaperVM.WallpaperItems[i % rangenum];
+                    int wallpaperCount = AuraWallpaper.Program.WallpaperVM.WallpaperItems.Count;
+                    GlobalVariable.CurrentScreens[i].WallpaperItem = AuraWallpaper.Program.WallpaperVM.WallpaperItems[i % wallpaperCount];
                 }
                 else
                 {
