@@ -276,17 +276,17 @@ namespace AuraWallpaper
             {
                 var startTime = DateTime.ParseExact(startTimeStr, "yyyy/MM/dd HH:mm:ss", null);
                 var pausedTime = DateTime.ParseExact(pausedTimeStr, "yyyy/MM/dd HH:mm:ss", null);
-                // Both this value and the next are seconds, whatever their names say. Example:
+                // Both this value and the next are seconds. Example:
                 // interval 600, started 10:00:00, paused 10:04:00, so 240 have passed and the
                 // timer fires 360 seconds from now.
-                var passedTimeMs = (int)(pausedTime - startTime).TotalSeconds;
-                var remainingTimeMs = intervalSecs - passedTimeMs;
-                if (remainingTimeMs > 0)
+                var passedTimeSec = (int)(pausedTime - startTime).TotalSeconds;
+                var remainingTimeSec = intervalSecs - passedTimeSec;
+                if (remainingTimeSec > 0)
                 {
                     var startTimeNow = DateTime.Now;
                     GlobalFunction.SetCarStartTime(startTimeNow);
                     GlobalFunction.SetCarPauseTime(true);
-                    var endTime = startTimeNow.AddSeconds(remainingTimeMs);
+                    var endTime = startTimeNow.AddSeconds(remainingTimeSec);
                     // when timer BOOT is slow, and the end time become legacy date time
                     if (startTimeNow > endTime)
                     {
