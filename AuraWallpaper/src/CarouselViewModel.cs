@@ -297,7 +297,7 @@ namespace AuraWallpaper
                     int dueTime = (int)(endTime - startTimeNow).TotalMilliseconds;
                     // Period -1 makes the timer one-shot. Each tick reschedules itself through
                     // SetNextRoundTask, so every round rereads the stored start and pause times.
-                    CarTimer.Change(dueTime, -1);
+                    CarTimer.Change(dueTime, Timeout.Infinite);
                     return;
                 }
             }
@@ -312,7 +312,7 @@ namespace AuraWallpaper
                     endTime = endTime.AddDays(1);
                 }
                 var dueTime = (int)(endTime - startTime).TotalMilliseconds;
-                CarTimer.Change(dueTime, -1);
+                CarTimer.Change(dueTime, Timeout.Infinite);
             }
         }
         private static void TimerTask_Carplay(object state)
