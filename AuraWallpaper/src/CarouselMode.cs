@@ -260,7 +260,7 @@ namespace AuraWallpaper
                     GlobalFunction.IniHelper.SaveCarEndTime(NextRoundTime);
                     int NextRoundTime_durationms = (int)(NextRoundTime - NewStartTime).TotalMilliseconds;
                     // Period -1 makes the timer one-shot. Each round re-arms it after playing.
-                    CarTimer.Change(NextRoundTime_durationms, -1);
+                    CarTimer.Change(NextRoundTime_durationms, Timeout.Infinite);
                     return;
                 }
             }
@@ -274,7 +274,7 @@ namespace AuraWallpaper
                 if (NewStartTime > NextRoundTime)
                     NextRoundTime = NextRoundTime.AddDays(1);
                 int NextRoundTime_durationms = (int)(NextRoundTime - NewStartTime).TotalMilliseconds;
-                CarTimer.Change(NextRoundTime_durationms, -1);
+                CarTimer.Change(NextRoundTime_durationms, Timeout.Infinite);
             }
 
         }
