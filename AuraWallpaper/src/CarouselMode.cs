@@ -237,7 +237,7 @@ namespace AuraWallpaper
         /// </summary>
         private static void SetNextRoundTask()
         {
-            int sets = GlobalFunction.IntervalIndexToSeconds(CarSetting.intervalIndex); //設定秒數
+            int intervalSecs = GlobalFunction.IntervalIndexToSeconds(CarSetting.intervalIndex); //設定秒數
 
             string startTimeStr = GlobalFunction.IniHelper.LoadCarStartTime();
             string pauseTimeStr = GlobalFunction.IniHelper.LoadCarPauseTime();
@@ -247,7 +247,7 @@ namespace AuraWallpaper
                 DateTime startTime = DateTime.ParseExact(startTimeStr, "yyyy/MM/dd HH:mm:ss", null);
                 DateTime pauseTime = DateTime.ParseExact(pauseTimeStr, "yyyy/MM/dd HH:mm:ss", null);
                 int passedTimeSec = (int)(pauseTime - startTime).TotalSeconds;
-                int TimerTimeSec = sets - passedTimeSec;
+                int TimerTimeSec = intervalSecs - passedTimeSec;
                 // If the pause came at or after a full interval, the full interval is used below.
                 if (TimerTimeSec > 0)
                 {
@@ -270,7 +270,7 @@ namespace AuraWallpaper
                 DateTime NewStartTime = DateTime.Now;
                 GlobalFunction.IniHelper.SaveCarStartTime(NewStartTime);
                 GlobalFunction.IniHelper.SaveCarPauseTime(true);
-                DateTime NextRoundTime = NewStartTime.AddSeconds(sets);
+                DateTime NextRoundTime = NewStartTime.AddSeconds(intervalSecs);
                 if (NewStartTime > NextRoundTime)
                     NextRoundTime = NextRoundTime.AddDays(1);
                 int NextRoundTime_durationms = (int)(NextRoundTime - NewStartTime).TotalMilliseconds;
