@@ -195,7 +195,7 @@ namespace AuraWallpaper
         public static List<CarPreviewInfo> StartCarousel_And_RefreshPreviewInfos_OR_TriggerApply(bool trigger)
         {
             List<CarPreviewInfo> preview_info = new List<CarPreviewInfo>();
-            int calulate_tempIndex = 0;
+            int firstScreenCarIndex = 0;
             for (int i = 0; i < GlobalVariable.CurrentScreens.Count; i += 1)
             {
                 // With different start, only the first screen's saved index is read and each later
@@ -203,11 +203,11 @@ namespace AuraWallpaper
                 // items are positions 4, 0, 1.
                 if (i == 0 && CarSetting.isDifferentStart)
                 {
-                    calulate_tempIndex = GlobalFunction.IniHelper.LoadCarIndexByScreenDeviceName(GlobalVariable.CurrentScreens[i].DeviceName);
+                    firstScreenCarIndex = GlobalFunction.IniHelper.LoadCarIndexByScreenDeviceName(GlobalVariable.CurrentScreens[i].DeviceName);
                 }
                 if (CarSetting.isDifferentStart)
                 {
-                    GlobalVariable.CurrentScreens[i].CarIndex = calulate_tempIndex + i;
+                    GlobalVariable.CurrentScreens[i].CarIndex = firstScreenCarIndex + i;
                 }
                 else
                 {
