@@ -218,7 +218,7 @@ namespace AuraWallpaper
         public static List<CarPreviewInfo> StartCarousel_And_RefreshPreviewInfos(bool triggerStart)
         {
             List<CarPreviewInfo> carPreviewInfos = new List<CarPreviewInfo>();
-            int CarIndex_Temp = 0;
+            int firstScreenCarIndex = 0;
             for (int i = 0; i < GlobalVariable.CurrentScreens.Count; i++)
             {
                 // First DisPlay read ini and different start
@@ -227,12 +227,12 @@ namespace AuraWallpaper
                     // With staggered starts, only the first screen's stored index is read. Screen
                     // i then starts at base + i, so base 2 with 3 screens and 4 items gives 2, 3,
                     // 0.
-                    CarIndex_Temp = int.Parse(AuraWallpaper.Program.IniManager.ReadIniFile(GlobalVariable.CurrentScreens[i].DeviceName, "CarIndex", 0.ToString()));
+                    firstScreenCarIndex = int.Parse(AuraWallpaper.Program.IniManager.ReadIniFile(GlobalVariable.CurrentScreens[i].DeviceName, "CarIndex", 0.ToString()));
                 }
 
                 if (CarSetting.isDifferentStart)
                 {
-                    GlobalVariable.CurrentScreens[i].CarIndex = CarIndex_Temp + i;
+                    GlobalVariable.CurrentScreens[i].CarIndex = firstScreenCarIndex + i;
                 }
                 else
                 {
