@@ -227,7 +227,7 @@ namespace AuraWallpaper
                     // With staggered starts, only the first screen's stored index is read. Screen
                     // i then starts at base + i, so base 2 with 3 screens and 4 items gives 2, 3,
                     // 0.
-                    firstScreenCarIndex = int.Parse(AuraWallpaper.Program.IniManager.ReadIniFile(GlobalVariable.CurrentScreens[i].DeviceName, "CarIndex", 0.ToString()));
+                    firstScreenCarIndex = int.Parse(AuraWallpaper.Program.IniManager.ReadIniFile(GlobalVariable.CurrentScreens[i].DeviceName, "CarIndex", "0"));
                 }
 
                 if (CarSetting.isDifferentStart)
