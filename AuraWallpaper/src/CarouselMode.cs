@@ -73,8 +73,8 @@ namespace AuraWallpaper
             //撐底命中了 改成10個
             if (PlayList.Count > 10)
             {
-                var Count = PlayList.Count - 10;
-                for (var i = 0; i < Count; i++)
+                var excessCount = PlayList.Count - 10;
+                for (var i = 0; i < excessCount; i++)
                 {
                     PlayList[0].IsSelected = false;
                     PlayList.RemoveAt(0);
