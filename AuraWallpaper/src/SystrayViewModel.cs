@@ -158,18 +158,18 @@ namespace AuraWallpaper
         /// </summary>
         private async static void RemoveContent_fn(string deletedContentPath)
         {
-            WallpaperModel del = Program.WallpaperVM.WallpaperItems.FirstOrDefault(delegate (WallpaperModel LibraryItem) { return LibraryItem.AWPInfoFolderPath.Equals(deletedContentPath); });
-            if (del == null)
+            WallpaperModel deletedItem = Program.WallpaperVM.WallpaperItems.FirstOrDefault(delegate (WallpaperModel LibraryItem) { return LibraryItem.AWPInfoFolderPath.Equals(deletedContentPath); });
+            if (deletedItem == null)
                 return;
 
-            var filename = Path.GetFileName(del.ThumbnailPath);
+            var filename = Path.GetFileName(deletedItem.ThumbnailPath);
             GlobalFunction.AdminOperation(AdminOperations.DeleteThumbnail, true, filename);
 
             // If the removed item is playing, the first other list item becomes current before
             // removal. It is reapplied to screens only while the service is running.
-            if (SingleMode.CurrentWallpaper == del)
+            if (SingleMode.CurrentWallpaper == deletedItem)
             {
-                WallpaperModel nextWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(delegate (WallpaperModel LibraryItem) { return LibraryItem != del; }) ?? del;
+                WallpaperModel nextWallpaper = Program.WallpaperVM.WallpaperItems.FirstOrDefault(delegate (WallpaperModel LibraryItem) { return LibraryItem != deletedItem; }) ?? deletedItem;
                 SingleMode.CurrentWallpaper = nextWallpaper;
                 SingleMode.CurrentWallpaper.Effect = nextWallpaper.Effect;
                 GlobalVariable.WallpaperPath = SingleMode.CurrentWallpaper.AWPInfoFolderPath;
@@ -189,16 +189,16 @@ namespace AuraWallpaper
             ToolStripMenuItem ddSelect = new ToolStripMenuItem();
             foreach (var item in Systray.NotifyIcon.ContextMenuStrip.Items)
             {
-                if (item is ToolStripMenuItem && ((ToolStripMenuItem)item).Text == del.Title)
+                if (item is ToolStripMenuItem && ((ToolStripMenuItem)item).Text == deletedItem.Title)
                     ddSelect = (ToolStripMenuItem)item;
             }
             Systray.NotifyIcon.ContextMenuStrip.Items.Remove(ddSelect);
-            Program.WallpaperVM.WallpaperItems.Remove(del);
+            Program.WallpaperVM.WallpaperItems.Remove(deletedItem);
 
 
             await Task.Delay(1000);
 
-            GlobalFunction.SendWebViewSyncMsg(WVMSG_TYPE.DELETEWALLPAPER, del.Title);
+            GlobalFunction.SendWebViewSyncMsg(WVMSG_TYPE.DELETEWALLPAPER, deletedItem.Title);
             GlobalFunction.Logger.Info("[ContentChangeEvent] Remove Content success.");
         }
         public static int ACContentDirCount = 0;
