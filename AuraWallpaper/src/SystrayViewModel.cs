@@ -186,13 +186,13 @@ namespace AuraWallpaper
             // The menu entry is found by matching its Text to the title; if several match, the
             // last one wins. If none matches, removing the placeholder item leaves the menu
             // unchanged.
-            ToolStripMenuItem ddSelect = new ToolStripMenuItem();
+            ToolStripMenuItem deletedMenuItem = new ToolStripMenuItem();
             foreach (var item in Systray.NotifyIcon.ContextMenuStrip.Items)
             {
                 if (item is ToolStripMenuItem && ((ToolStripMenuItem)item).Text == deletedItem.Title)
-                    ddSelect = (ToolStripMenuItem)item;
+                    deletedMenuItem = (ToolStripMenuItem)item;
             }
-            Systray.NotifyIcon.ContextMenuStrip.Items.Remove(ddSelect);
+            Systray.NotifyIcon.ContextMenuStrip.Items.Remove(deletedMenuItem);
             Program.WallpaperVM.WallpaperItems.Remove(deletedItem);
 
 
