@@ -51,12 +51,12 @@ namespace AuraWallpaper
                             return;
                         }
 
-                        string docPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Packages\\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\\LocalState\\UserContent\\" + acUserId + "\\aura_wallpaper");
+                        string contentFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Packages\\B9ECED6F.ArmouryCrate_qmba6cd70vzyy\\LocalState\\UserContent\\" + acUserId + "\\aura_wallpaper");
                         await Task.Delay(1000);
 
                         // Throws if the folder is missing. The catch below logs it, and the
                         // snapshot keeps its old values.
-                        var newDirs = new List<string>(Directory.EnumerateDirectories(docPath));
+                        var newDirs = new List<string>(Directory.EnumerateDirectories(contentFolder));
                         var newCount = newDirs.Count;
 
                         // Only the count decides whether to add or remove; the set difference
