@@ -183,8 +183,7 @@ namespace AuraWallpaper.Helpers
 		{
 			string text = "None";
 			int num = 1;
-			string text2 = arg2;
-			switch (text2)
+			switch (arg2)
 			{
 			case "0":
 				text = Resources.Static;
