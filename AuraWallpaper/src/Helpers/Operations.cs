@@ -181,31 +181,31 @@ namespace AuraWallpaper.Helpers
 		/// </summary>
 		public static void SetWallpaper(string arg1, string arg2, string arg3)
 		{
-			string text = "None";
+			string effect = "None";
 			int num = 1;
 			switch (arg2)
 			{
 			case "0":
-				text = Resources.Static;
+				effect = Resources.Static;
 				break;
 			case "1":
-				text = Resources.Breathing;
+				effect = Resources.Breathing;
 				break;
 			case "2":
-				text = Resources.Strobing;
+				effect = Resources.Strobing;
 				break;
 			case "3":
-				text = Resources.Color_Cycle;
+				effect = Resources.Color_Cycle;
 				break;
 			case "4":
-				text = Resources.Rainbow;
+				effect = Resources.Rainbow;
 				break;
 			case "5":
-				text = Resources.AURA_SYNC;
+				effect = Resources.AURA_SYNC;
 				num = 0;
 				break;
 			default:
-				text = Resources.Rainbow;
+				effect = Resources.Rainbow;
 				break;
 			}
 			if (arg3 != "")
@@ -225,7 +225,7 @@ namespace AuraWallpaper.Helpers
 				Operations.AuraSyncBtn_Click_behavior(arg1);
 				return;
 			case 1:
-				Operations.Effect_Click_behavior(arg1, text);
+				Operations.Effect_Click_behavior(arg1, effect);
 				return;
 			default:
 				return;
