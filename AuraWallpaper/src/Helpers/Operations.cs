@@ -182,7 +182,7 @@ namespace AuraWallpaper.Helpers
 		public static void SetWallpaper(string arg1, string arg2, string arg3)
 		{
 			string effect = "None";
-			int num = 1;
+			int clickBehavior = 1;
 			switch (arg2)
 			{
 			case "0":
@@ -202,7 +202,7 @@ namespace AuraWallpaper.Helpers
 				break;
 			case "5":
 				effect = Resources.AURA_SYNC;
-				num = 0;
+				clickBehavior = 0;
 				break;
 			default:
 				effect = Resources.Rainbow;
@@ -219,7 +219,7 @@ namespace AuraWallpaper.Helpers
 					SystrayViewModel.remainingScreens[i].Scaler = GlobalFunction.StrScaler_En2WPF(list[i].Scaler);
 				}
 			}
-			switch (num)
+			switch (clickBehavior)
 			{
 			case 0:
 				Operations.AuraSyncBtn_Click_behavior(arg1);
