@@ -176,14 +176,14 @@ namespace AuraWallpaper.Helpers
 		}
 
 		/// <summary>
-		/// arg1 is the wallpaper title. arg2 is an effect code from "0" to "5", and unknown codes
+		/// wallpaperName is the wallpaper title. effectCode runs from "0" to "5", and unknown codes
 		/// give Rainbow. Code "5" takes the Aura Sync path instead of an effect.
 		/// </summary>
-		public static void SetWallpaper(string arg1, string arg2, string arg3)
+		public static void SetWallpaper(string wallpaperName, string effectCode, string screensJson)
 		{
 			string effect = "None";
 			int clickBehavior = 1;
-			switch (arg2)
+			switch (effectCode)
 			{
 			case "0":
 				effect = Resources.Static;
@@ -208,11 +208,11 @@ namespace AuraWallpaper.Helpers
 				effect = Resources.Rainbow;
 				break;
 			}
-			if (arg3 != "")
+			if (screensJson != "")
 			{
 				// The JSON list is matched to remainingScreens by index. A list longer than
 				// remainingScreens throws.
-				List<ScreenTemp> list = JsonConvert.DeserializeObject<List<ScreenTemp>>(arg3);
+				List<ScreenTemp> list = JsonConvert.DeserializeObject<List<ScreenTemp>>(screensJson);
 				for (int i = 0; i < list.Count; i++)
 				{
 					SystrayViewModel.remainingScreens[i].Apply = list[i].Checked;
@@ -222,10 +222,10 @@ namespace AuraWallpaper.Helpers
 			switch (clickBehavior)
 			{
 			case 0:
-				Operations.AuraSyncBtn_Click_behavior(arg1);
+				Operations.AuraSyncBtn_Click_behavior(wallpaperName);
 				return;
 			case 1:
-				Operations.Effect_Click_behavior(arg1, effect);
+				Operations.Effect_Click_behavior(wallpaperName, effect);
 				return;
 			default:
 				return;
