@@ -212,11 +212,11 @@ namespace AuraWallpaper.Helpers
 			{
 				// The JSON list is matched to remainingScreens by index. A list longer than
 				// remainingScreens throws.
-				List<ScreenTemp> list = JsonConvert.DeserializeObject<List<ScreenTemp>>(screensJson);
-				for (int i = 0; i < list.Count; i++)
+				List<ScreenTemp> screenSettings = JsonConvert.DeserializeObject<List<ScreenTemp>>(screensJson);
+				for (int i = 0; i < screenSettings.Count; i++)
 				{
-					SystrayViewModel.remainingScreens[i].Apply = list[i].Checked;
-					SystrayViewModel.remainingScreens[i].Scaler = GlobalFunction.StrScaler_En2WPF(list[i].Scaler);
+					SystrayViewModel.remainingScreens[i].Apply = screenSettings[i].Checked;
+					SystrayViewModel.remainingScreens[i].Scaler = GlobalFunction.StrScaler_En2WPF(screenSettings[i].Scaler);
 				}
 			}
 			switch (clickBehavior)
