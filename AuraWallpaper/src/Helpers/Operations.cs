@@ -122,12 +122,12 @@ namespace AuraWallpaper.Helpers
 						GlobalFunction.IniHelper.SaveAWPSStatus(true);
 						GlobalFunction.Logger.Info("Save Last Setting: Status -> on");
 						GlobalFunction.AdminOperation(AdminOperations.UpdateEnableWallpaperRegistry, true, "");
-						foreach (object obj2 in Systray.NotifyIcon.ContextMenuStrip.Items)
+						foreach (object obj in Systray.NotifyIcon.ContextMenuStrip.Items)
 						{
-							ToolStripMenuItem toolStripMenuItem2 = obj2 as ToolStripMenuItem;
-							if (toolStripMenuItem2 != null)
+							ToolStripMenuItem toolStripMenuItem = obj as ToolStripMenuItem;
+							if (toolStripMenuItem != null)
 							{
-								toolStripMenuItem2.Enabled = true;
+								toolStripMenuItem.Enabled = true;
 							}
 						}
 						if (SystrayViewModel.NowPlayWallpaper != null)
