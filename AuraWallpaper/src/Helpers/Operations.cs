@@ -278,9 +278,9 @@ namespace AuraWallpaper.Helpers
 				GlobalVariable.Config = JsonStorage<ConfigJsonModel>.LoadData(Path.Combine(GlobalVariable.WallpaperPath, "config.json"));
 				for (int i = 0; i < GlobalVariable.Config.ECmode.Length; i++)
 				{
-					ToolStripMenuItem toolStripMenuItem2 = Systray.SettingToolStripMenuItem(GlobalFunction.strParseEffectFromConfig(GlobalVariable.Config.ECmode[i]), Systray.TsmiEffectWidth, "", "aura_bg.png");
-					toolStripMenuItem2.Click += Systray.Effect_Click;
-					Systray.ModeMenu.DropDownItems.Add(toolStripMenuItem2);
+					ToolStripMenuItem effectItem = Systray.SettingToolStripMenuItem(GlobalFunction.strParseEffectFromConfig(GlobalVariable.Config.ECmode[i]), Systray.TsmiEffectWidth, "", "aura_bg.png");
+					effectItem.Click += Systray.Effect_Click;
+					Systray.ModeMenu.DropDownItems.Add(effectItem);
 				}
 				Systray.AuraSyncBtn = Systray.SettingToolStripMenuItem(Resources.AURA_SYNC, Systray.TsmiEffectWidth, "", "aura_bg.png");
 				Systray.AuraSyncBtn.Click += Systray.AuraSyncBtn_Click;
