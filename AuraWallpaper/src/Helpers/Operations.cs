@@ -68,13 +68,13 @@ namespace AuraWallpaper.Helpers
 		/// Only "0" turns the service off; any other value turns it on. An exception is logged, and
 		/// a failure midway can leave the state half-switched.
 		/// </summary>
-		public static void Turn_ONorOFF(string arg1)
+		public static void Turn_ONorOFF(string status)
 		{
 			Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(delegate
 			{
 				try
 				{
-					if (arg1 == "0")
+					if (status == "0")
 					{
 						GlobalFunction.Logger.Info("[Device Page][Turn_ONorOFF] turn off.");
 						Program.ServiceStatus = false;
