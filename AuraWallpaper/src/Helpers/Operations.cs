@@ -238,19 +238,19 @@ namespace AuraWallpaper.Helpers
 		}
 
 		/// <summary>
-		/// Matches arg against menu item text and library titles. Rebuilds the mode submenu from
+		/// Matches wallpaperName against menu item text and library titles. Rebuilds the mode submenu from
 		/// the ECmode entries in the wallpaper's config.json, with Aura Sync added last and
 		/// disabled when ServiceNeeded is false.
 		/// </summary>
-		public static void Wp_Click_behavior(string arg)
+		public static void Wp_Click_behavior(string wallpaperName)
 		{
 			Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(delegate
 			{
-				GlobalFunction.Logger.Info("[Device Page][Wp_Click_behavior] Webview request rececive, Do Wp_Click_behavior, <arg> -> " + arg);
-				WallpaperModel wallpaperModel = Program.WallpaperVM.WallpaperItems.FirstOrDefault((WallpaperModel libraryItem) => libraryItem.Title.Equals(arg));
+				GlobalFunction.Logger.Info("[Device Page][Wp_Click_behavior] Webview request rececive, Do Wp_Click_behavior, <arg> -> " + wallpaperName);
+				WallpaperModel wallpaperModel = Program.WallpaperVM.WallpaperItems.FirstOrDefault((WallpaperModel libraryItem) => libraryItem.Title.Equals(wallpaperName));
 				if (wallpaperModel == null)
 				{
-					GlobalFunction.Logger.Info("[Device Page][Wp_Click_behavior] No wallpaper titled " + arg + ", keep the current one.");
+					GlobalFunction.Logger.Info("[Device Page][Wp_Click_behavior] No wallpaper titled " + wallpaperName + ", keep the current one.");
 					return;
 				}
 				foreach (object obj in Systray.NotifyIcon.ContextMenuStrip.Items)
@@ -258,7 +258,7 @@ namespace AuraWallpaper.Helpers
 					ToolStripMenuItem toolStripMenuItem = obj as ToolStripMenuItem;
 					if (toolStripMenuItem != null)
 					{
-						if (arg == toolStripMenuItem.Text)
+						if (wallpaperName == toolStripMenuItem.Text)
 						{
 							toolStripMenuItem.Checked = true;
 						}
@@ -293,9 +293,9 @@ namespace AuraWallpaper.Helpers
 			}));
 		}
 
-		public static void Effect_Click_behavior(string arg1, string effect)
+		public static void Effect_Click_behavior(string wallpaperName, string effect)
 		{
-			Operations.Wp_Click_behavior(arg1);
+			Operations.Wp_Click_behavior(wallpaperName);
 			// Wp_Click_behavior only queues its work. Both delegates use Normal priority, so the
 			// menu rebuild runs before this selection. The sleep delays the calling thread by one
 			// second.
@@ -325,9 +325,9 @@ namespace AuraWallpaper.Helpers
 			}));
 		}
 
-		public static void AuraSyncBtn_Click_behavior(string arg1)
+		public static void AuraSyncBtn_Click_behavior(string wallpaperName)
 		{
-			Operations.Wp_Click_behavior(arg1);
+			Operations.Wp_Click_behavior(wallpaperName);
 			Thread.Sleep(1000);
 			Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(delegate
 			{
