@@ -232,9 +232,9 @@ namespace AuraWallpaper.Helpers
 			}
 		}
 
-		public static void Setting_IdleTime(string arg1)
+		public static void Setting_IdleTime(string minutes)
 		{
-			Operations.idle_behavior(arg1);
+			Operations.idle_behavior(minutes);
 		}
 
 		/// <summary>
@@ -340,25 +340,25 @@ namespace AuraWallpaper.Helpers
 		}
 
 		/// <summary>
-		/// arg is in minutes, and "-1" is stored as -1. For example, "5" gives 5 × 60 × 1000 =
+		/// minutes is the idle time, and "-1" is stored as -1. For example, "5" gives 5 × 60 × 1000 =
 		/// 300000 ms. The detector is stopped here; setting GlobalVariable.DefaultIdletime starts a
 		/// new one when the service is on and the time is not -1. Non-numeric input throws inside
 		/// the try, leaving the old time and a stopped detector.
 		/// </summary>
-		public static void idle_behavior(string arg)
+		public static void idle_behavior(string minutes)
 		{
 			Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(delegate
 			{
 				try
 				{
 					SystrayViewModel.IdleDetector.IdleDectionStop();
-					if (arg.Equals("-1"))
+					if (minutes.Equals("-1"))
 					{
 						GlobalVariable.DefaultIdletime = -1.0;
 					}
 					else
 					{
-						GlobalVariable.DefaultIdletime = Convert.ToDouble(arg) * 60.0 * 1000.0;
+						GlobalVariable.DefaultIdletime = Convert.ToDouble(minutes) * 60.0 * 1000.0;
 					}
 				}
 				catch (Exception)
