@@ -44,10 +44,10 @@ internal class WebviewRequest
                     string indexStr;
                     if (buffer.Length > 4) indexStr = buffer[4]; else indexStr = "";
 
-                    string modeValue;
-                    if (buffer.Length > 6) modeValue = buffer[6]; else modeValue = "";
+                    string scalerValue;
+                    if (buffer.Length > 6) scalerValue = buffer[6]; else scalerValue = "";
 
-                    SingleModeViewModel.WV_Single_Apply(name, GlobalFunction.EffectIndexToEnum(indexStr), GlobalFunction.StrScaler_En2WPF(modeValue));
+                    SingleModeViewModel.WV_Single_Apply(name, GlobalFunction.EffectIndexToEnum(indexStr), GlobalFunction.StrScaler_En2WPF(scalerValue));
                 }));
                 break;
             case WVMSG_TYPE.SETSCREEN:
