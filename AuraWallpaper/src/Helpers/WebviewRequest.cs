@@ -90,9 +90,9 @@ internal class WebviewRequest
                     
                     foreach (var item in Systray.ModeMenu.DropDownItems)
                     {
-                        ToolStripMenuItem? i = item as ToolStripMenuItem;
-                        int modeIndex = Systray.ModeMenu.DropDownItems.IndexOf(i);
-                        i!.Checked = modeIndex == modeIdx;
+                        ToolStripMenuItem? modeItem = item as ToolStripMenuItem;
+                        int modeIndex = Systray.ModeMenu.DropDownItems.IndexOf(modeItem);
+                        modeItem!.Checked = modeIndex == modeIdx;
                     }
 
                     if (!Systray.UserPowerStatus && GlobalVariable.DefaultIdletime != -1)
