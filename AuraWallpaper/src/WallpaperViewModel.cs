@@ -135,7 +135,7 @@ namespace AuraWallpaper
                 try
                 {
                     directories.Add(Directory.GetDirectories(folderPaths[i], "*", SearchOption.TopDirectoryOnly));
-                    DateTime createTime = Directory.GetCreationTime(folderPaths[i]);
+                    Directory.GetCreationTime(folderPaths[i]);
                 }
                 catch (Exception e)
                 {
