@@ -122,12 +122,12 @@ internal class WebviewRequest
     {
     }
 
-    public static void SetIdleTime(string arg1)
+    public static void SetIdleTime(string minutes)
     {
-        idle_behavior(arg1);
+        idle_behavior(minutes);
     }
 
-    public static void idle_behavior(String arg)
+    public static void idle_behavior(String minutes)
     {
         Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(() =>
         {
@@ -140,7 +140,7 @@ internal class WebviewRequest
                 GlobalVariable.IdleDetector.IdleDectionStop();
 
                 // Only the exact text "-1" is stored unscaled.
-                if (arg.Equals("-1"))
+                if (minutes.Equals("-1"))
                 {
                     GlobalVariable.DefaultIdletime = -1;
                 }
@@ -148,7 +148,7 @@ internal class WebviewRequest
                 {
                     // Converts minutes to milliseconds, so "5" gives 300000. Parsing follows the
                     // current culture.
-                    GlobalVariable.DefaultIdletime = Convert.ToDouble(arg) * 60 * 1000; // 1000 is 1s
+                    GlobalVariable.DefaultIdletime = Convert.ToDouble(minutes) * 60 * 1000; // 1000 is 1s
                 }
             }
             catch (Exception)
