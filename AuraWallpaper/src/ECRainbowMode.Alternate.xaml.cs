@@ -624,12 +624,12 @@ namespace AuraWallpaper
         {
             // The result is compared with the previous tick so that pause and resume are logged
             // and applied only on a change.
-            var (overLayerName, result) = WindowOperations.IsWallpaperOverLay(WallpaperWindowHandle);
-            if (IsOverLay != result)
+            var (windowName, isOverlaid) = WindowOperations.IsWallpaperOverLayed(WallpaperWindowHandle);
+            if (IsOverLay != isOverlaid)
             {
-                if (result == 1)
+                if (isOverlaid == 1)
                 {
-                    GlobalFunction.Logger.Info("OverLay Window Name: " + overLayerName);
+                    GlobalFunction.Logger.Info("OverLay Window Name: " + windowName);
                     GlobalFunction.Logger.Info(DeviceName + " Pause");
                     // Stopping releases the clocks so a covered wallpaper does no animation work.
                     // Play then restarts the cycle from its first colour rather than resuming
@@ -642,7 +642,7 @@ namespace AuraWallpaper
                     this.Play();
                 }
             }
-            IsOverLay = result;
+            IsOverLay = isOverlaid;
         }
         #endregion
 

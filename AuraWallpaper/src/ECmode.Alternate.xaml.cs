@@ -395,16 +395,16 @@ namespace AuraWallpaper
 
         private void OverlayWatchTimer_Tick(object sender, EventArgs e)
         {
-            // Only callOverLay decides the state. The first tuple value is used only for logging.
-            var (isOverLay, callOverLay) = WindowOperations.IsWallpaperOverLay(WallpaperWindowHandle);
+            // Only isOverlaid decides the state. The first tuple value is used only for logging.
+            var (windowName, isOverlaid) = WindowOperations.IsWallpaperOverLayed(WallpaperWindowHandle);
 
             // The state is acted on only when it changes, so the storyboard is not paused or
             // resumed on every tick.
-            if (IsOverLay != callOverLay)
+            if (IsOverLay != isOverlaid)
             {
-                if (callOverLay == 1)
+                if (isOverlaid == 1)
                 {
-                    GlobalFunction.Logger.Info("OverLay Window Name: " + isOverLay);
+                    GlobalFunction.Logger.Info("OverLay Window Name: " + windowName);
                     GlobalFunction.Logger.Info(DeviceName + " Pause");
                     this.Stop();
                 }
@@ -414,7 +414,7 @@ namespace AuraWallpaper
                     this.Play();
                 }
             }
-            IsOverLay = callOverLay;
+            IsOverLay = isOverlaid;
         }
 
         /// <summary>
