@@ -88,7 +88,7 @@ namespace AuraWallpaper
             else if (Config.HasMultiGradientDirection)
             {
                 initMultiGradientWp();
-                MutiGradientRainbow();
+                MultiGradientRainbow();
                 GlobalFunction.Logger.Info("[ECmode][Animation] Rainbow mode (MultiGradientDirection) on.");
             }
             else
@@ -190,7 +190,7 @@ namespace AuraWallpaper
 
         private void initMultiGradientWp()
         {
-            // One row per area and one cell per group member. MutiGradientRainbow relies on
+            // One row per area and one cell per group member. MultiGradientRainbow relies on
             // sub[i][j] matching SubImageInfo[i].Group[j].
             sub = new Rectangle[Config.SubImageInfo.Count][];
             for (int i = 0; i < Config.SubImageInfo.Count; ++i)
@@ -417,7 +417,7 @@ namespace AuraWallpaper
         }
 
 
-        private void MutiGradientRainbow()
+        private void MultiGradientRainbow()
         {
             System.Windows.NameScope.SetNameScope(this, new NameScope());
 

@@ -97,7 +97,7 @@ namespace AuraWallpaper
             else if (Config.HasMultiGradientDirection)
             {
                 initMultiGradientWp();
-                MutiGradientRainbow();
+                MultiGradientRainbow();
                 GlobalFunction.Logger.Info($"[{WallpaperWindowHandle}][ECmode][Animation] Rainbow mode (MultiGradientDirection) on.");
             }
             else
@@ -204,7 +204,7 @@ namespace AuraWallpaper
                     if (subImages[j] != null)
                     {
                         // Rectangles whose sub-image is null stay null in sub, and
-                        // MutiGradientRainbow skips them.
+                        // MultiGradientRainbow skips them.
                         sub[i][j] = new Rectangle()
                         {
                             OpacityMask = new ImageBrush(BitmapConversion.BitmapToImageSource(subImages[j])),
@@ -424,7 +424,7 @@ namespace AuraWallpaper
             this.AnimationStoryBoard.Begin((FrameworkElement)this, (bool)true);
         }
 
-        private void MutiGradientRainbow()
+        private void MultiGradientRainbow()
         {
             NameScope.SetNameScope(this, new NameScope());
             double colorChangeSpead = 0.25;

@@ -278,7 +278,7 @@ namespace AuraWallpaper
             }
             else if (Config.HasMultiGradientDirection)
             {
-                AuraSyncTimer.Tick += (sender, e) => { MutiGradientAnimation(sender, e, SubimageCounts); };
+                AuraSyncTimer.Tick += (sender, e) => { MultiGradientAnimation(sender, e, SubimageCounts); };
             }
             else
             {
@@ -298,7 +298,7 @@ namespace AuraWallpaper
         /// each panel's own top-left corner, so the configured start and end points are shifted by
         /// the panel offset.
         /// </summary>
-        private void MutiGradientAnimation(object sender, EventArgs e, int SubimageCounts)
+        private void MultiGradientAnimation(object sender, EventArgs e, int SubimageCounts)
         {
             if (GlobalVariable.SyncStatus == AuraSyncStatus.UNSYNC)
             {
