@@ -360,7 +360,7 @@ namespace AuraWallpaper
             this.AnimationStoryBoard.RepeatBehavior = RepeatBehavior.Forever;
             // Begin with isControllable true is what lets Stop(this) and a later Begin from the
             // overlay timer act on this storyboard.
-            this.AnimationStoryBoard.Begin((FrameworkElement)this, (bool)true);
+            this.AnimationStoryBoard.Begin(this, true);
         }
 
         private void RadialRainbow()
@@ -421,7 +421,7 @@ namespace AuraWallpaper
 
             Timeline.SetDesiredFrameRate(this.AnimationStoryBoard, 16);
             this.AnimationStoryBoard.RepeatBehavior = RepeatBehavior.Forever;
-            this.AnimationStoryBoard.Begin((FrameworkElement)this, (bool)true);
+            this.AnimationStoryBoard.Begin(this, true);
         }
 
         private void MultiGradientRainbow()
@@ -499,7 +499,7 @@ namespace AuraWallpaper
             }
             Timeline.SetDesiredFrameRate(this.AnimationStoryBoard, 16);
             this.AnimationStoryBoard.RepeatBehavior = RepeatBehavior.Forever;
-            this.AnimationStoryBoard.Begin((FrameworkElement)this, (bool)true);
+            this.AnimationStoryBoard.Begin(this, true);
         }
 
         private void RainbowNew()
@@ -617,7 +617,7 @@ namespace AuraWallpaper
 
             Timeline.SetDesiredFrameRate(this.AnimationStoryBoard, 16);
             this.AnimationStoryBoard.RepeatBehavior = RepeatBehavior.Forever;
-            this.AnimationStoryBoard.Begin((FrameworkElement)this, (bool)true);
+            this.AnimationStoryBoard.Begin(this, true);
         }
 
         private void MonitorWatchTimer()
