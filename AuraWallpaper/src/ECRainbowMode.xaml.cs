@@ -283,7 +283,7 @@ namespace AuraWallpaper
             }
             // Scaler 0 maps to Stretch.None, where the Viewbox does not scale, so the grid is
             // scaled about its centre here instead.
-            if ((int)Scaler == 0)
+            if (Scaler == WallpaperScaler.None)
             {
                 var scale = new ScaleTransform(customDpi, customDpi);
                 g1.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
