@@ -272,20 +272,20 @@ namespace AuraWallpaper
             // Needs the native handle, which exists from the constructor on.
             WindowOperations.RemoveWindowFromTaskbar(new WindowInteropHelper(this).Handle);
 
-            double customDpi = 1;
+            double scaleFactor = 1;
             int ScreenWidth = Screen.PrimaryScreen.Bounds.Width;
-            double ScreenDpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
+            double dpiScale = VisualTreeHelper.GetDpi(this).DpiScaleX;
             // Worked example: DpiScaleX 1.25 and a primary width of 1920 give 3 / 5 × 1920 = 1152.
-            // At that width customDpi = 4 / 5 = 0.8.
-            if (this.ActualWidth == (3 / (ScreenDpi / 0.25) * ScreenWidth))
+            // At that width scaleFactor = 4 / 5 = 0.8.
+            if (this.ActualWidth == (3 / (dpiScale / 0.25) * ScreenWidth))
             {
-                customDpi = 4 / (ScreenDpi / 0.25);
+                scaleFactor = 4 / (dpiScale / 0.25);
             }
             // Scaler 0 maps to Stretch.None, where the Viewbox does not scale, so the grid is
             // scaled about its centre here instead.
             if (Scaler == WallpaperScaler.None)
             {
-                var scale = new ScaleTransform(customDpi, customDpi);
+                var scale = new ScaleTransform(scaleFactor, scaleFactor);
                 g1.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
                 g1.RenderTransform = scale;
             }
