@@ -632,15 +632,15 @@ namespace AuraWallpaper
 
         private void OverlayWatchTimer_Tick(object sender, EventArgs e)
         {
-            var (OverlayName, over) = WindowOperations.IsWallpaperOverLayed(WallpaperWindowHandle);
+            var (windowName, isOverlaid) = WindowOperations.IsWallpaperOverLayed(WallpaperWindowHandle);
             // IsOverLay starts at -1, so the first tick always calls Stop or Play. Play restarts
             // the storyboard from its beginning.
-            if (IsOverLay != over)
+            if (IsOverLay != isOverlaid)
             {
                 // Only a result of 1 pauses. Any other value resumes the animation.
-                if (over == 1)
+                if (isOverlaid == 1)
                 {
-                    GlobalFunction.Logger.Info($"[{WallpaperWindowHandle}] OverLay Window Name: " + OverlayName);
+                    GlobalFunction.Logger.Info($"[{WallpaperWindowHandle}] OverLay Window Name: " + windowName);
                     GlobalFunction.Logger.Info(DeviceName + " Pause");
                     Stop();
                 }
@@ -650,7 +650,7 @@ namespace AuraWallpaper
                     Play();
                 }
             }
-            IsOverLay = over;
+            IsOverLay = isOverlaid;
         }
 
         /// <summary>
