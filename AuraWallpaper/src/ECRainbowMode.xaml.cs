@@ -178,8 +178,7 @@ namespace AuraWallpaper
                 
             }
 
-            // The transparent fill is a placeholder that TypicalRainbow or RadialRainbow replaces
-            // with the animated brush.
+            // The transparent fill lasts until TypicalRainbow or RadialRainbow sets the animated brush.
             sub[0] = new Rectangle[1] { new Rectangle { OpacityMask = new ImageBrush(BitmapConversion.BitmapToImageSource(OpacityMask)), Fill = new SolidColorBrush(Colors.Transparent), Width = Config.Pixel_width, Height = Config.Pixel_height } };
 
             // Renders the rectangle's edges without anti-aliasing.
