@@ -317,12 +317,12 @@ namespace AuraWallpaper
                     sub[i][j].Fill = linearGradientBrush;
                     linearGradientBrush.MappingMode = BrushMappingMode.Absolute;
                     SubImageGroupInfoModel subImageInfo = Config.SubImageInfo[i].Group[j];
-                    double width = subImageInfo.gradientStartPoint_X - subImageInfo.SubPixel_X;
-                    double height = subImageInfo.gradientStartPoint_Y - subImageInfo.SubPixel_Y;
-                    double width2 = subImageInfo.gradientEndPoint_X - subImageInfo.SubPixel_X;
-                    double height2 = subImageInfo.gradientEndPoint_Y - subImageInfo.SubPixel_Y;
-                    linearGradientBrush.StartPoint = new Point(width, height);
-                    linearGradientBrush.EndPoint = new Point(width2, height2);
+                    double startX = subImageInfo.gradientStartPoint_X - subImageInfo.SubPixel_X;
+                    double startY = subImageInfo.gradientStartPoint_Y - subImageInfo.SubPixel_Y;
+                    double endX = subImageInfo.gradientEndPoint_X - subImageInfo.SubPixel_X;
+                    double endY = subImageInfo.gradientEndPoint_Y - subImageInfo.SubPixel_Y;
+                    linearGradientBrush.StartPoint = new Point(startX, startY);
+                    linearGradientBrush.EndPoint = new Point(endX, endY);
 
                     // Alpha comes from index i while RGB comes from i % length; for every i in
                     // range these are the same entry.
