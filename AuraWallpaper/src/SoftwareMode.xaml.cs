@@ -235,13 +235,13 @@ namespace AuraWallpaper
 
             double scaled = 1;
             int ScreenWidth = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
-            var g = VisualTreeHelper.GetDpi(this).DpiScaleX;
+            var dpiScale = VisualTreeHelper.GetDpi(this).DpiScaleX;
 
             // Worked example: at DpiScaleX 1.0 this tests for a width of 0.75 × screen width and
             // gives scaled 1.0; at 1.5 it tests for 0.5 × screen width and gives about 0.667.
-            if (ActualWidth == 3 / (g / 0.25) * ScreenWidth)
+            if (ActualWidth == 3 / (dpiScale / 0.25) * ScreenWidth)
             {
-                scaled = 4 / (g / 0.25);
+                scaled = 4 / (dpiScale / 0.25);
             }
 
             GlobalFunction.Logger.Debug("scaled: " + scaled.ToString());
