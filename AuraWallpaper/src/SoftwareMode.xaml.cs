@@ -420,8 +420,7 @@ namespace AuraWallpaper
         /// </summary>
         private void RadialAnimation(object sender, EventArgs e, int SubimageCounts)
         {
-            var Status = GlobalVariable.SyncPageStatus;
-            if (Status == "0")
+            if (GlobalVariable.SyncPageStatus == "0")
             {
                 return;
             }
