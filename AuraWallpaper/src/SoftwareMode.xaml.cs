@@ -92,10 +92,10 @@ namespace AuraWallpaper
         /// </summary>
         private void initTypicalWp()
         {
-            int subwidth = Config.Pixel_width;
-            int subHeight = Config.Pixel_height;
+            int width = Config.Pixel_width;
+            int height = Config.Pixel_height;
             
-            Bitmap subImage = new Bitmap(subwidth, subHeight);
+            Bitmap maskBitmap = new Bitmap(width, height);
             sub = new Rectangle[1][];
    
 
@@ -105,7 +105,7 @@ namespace AuraWallpaper
             {
                 // Each piece is drawn at its configured offset and size inside the full-size
                 // bitmap.
-                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(subImage))
+                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(maskBitmap))
                 {
                     g.DrawImage(bitmaps[i], Config.SubImageInfo[i].SubPixel_X, Config.SubImageInfo[i].SubPixel_Y, Config.SubImageInfo[i].SubPixel_width, Config.SubImageInfo[i].SubPixel_height);
                 }
@@ -114,7 +114,7 @@ namespace AuraWallpaper
             }
 
             sub[0] = new Rectangle[] { new Rectangle(){
-                OpacityMask = new ImageBrush(BitmapConversion.BitmapToImageSource(subImage)),
+                OpacityMask = new ImageBrush(BitmapConversion.BitmapToImageSource(maskBitmap)),
                 Fill = new SolidColorBrush(Colors.Transparent),
 
                     Width = Config.Pixel_width,
@@ -129,7 +129,7 @@ namespace AuraWallpaper
 
             canvas1.Children.Add(sub[0][0]);
 
-            subImage.Dispose();
+            maskBitmap.Dispose();
         }
 
         /// <summary>
