@@ -397,13 +397,13 @@ namespace AuraWallpaper
                 sub[j][0].Fill = new LinearGradientBrush(
 
                     Color.FromArgb(
-                        (byte)255,
+                        255,
                         GlobalVariable.DevDict[this.DeviceName].ledProperties[j % SubimageCounts].AuraColor.R,
                         GlobalVariable.DevDict[this.DeviceName].ledProperties[j % SubimageCounts].AuraColor.G,
                         GlobalVariable.DevDict[this.DeviceName].ledProperties[j % SubimageCounts].AuraColor.B),
 
                     Color.FromArgb(
-                        (byte)255,
+                        255,
                         GlobalVariable.DevDict[this.DeviceName].ledProperties[(j + 1) % SubimageCounts].AuraColor.R,
                         GlobalVariable.DevDict[this.DeviceName].ledProperties[(j + 1) % SubimageCounts].AuraColor.G,
                         GlobalVariable.DevDict[this.DeviceName].ledProperties[(j + 1) % SubimageCounts].AuraColor.B),
@@ -433,7 +433,7 @@ namespace AuraWallpaper
             for (var j = 0; j < SubimageCounts; j++)
             {
                 GradientStop gradientStop = new GradientStop(
-                    Color.FromArgb((byte)255,
+                    Color.FromArgb(255,
                                    GlobalVariable.DevDict[this.DeviceName].ledProperties[j % SubimageCounts].AuraColor.R,
                                    GlobalVariable.DevDict[this.DeviceName].ledProperties[j % SubimageCounts].AuraColor.G,
                                    GlobalVariable.DevDict[this.DeviceName].ledProperties[j % SubimageCounts].AuraColor.B
@@ -441,7 +441,7 @@ namespace AuraWallpaper
                     0.1 * j);
 
                 GradientStop gradientStop1 = new GradientStop(
-                    Color.FromArgb((byte)255,
+                    Color.FromArgb(255,
                                    GlobalVariable.DevDict[this.DeviceName].ledProperties[(j + 1) % SubimageCounts].AuraColor.R,
                                    GlobalVariable.DevDict[this.DeviceName].ledProperties[(j + 1) % SubimageCounts].AuraColor.G,
                                    GlobalVariable.DevDict[this.DeviceName].ledProperties[(j + 1) % SubimageCounts].AuraColor.B
