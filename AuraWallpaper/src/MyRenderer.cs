@@ -129,7 +129,6 @@ namespace AuraWallpaper
             using (Graphics g = Graphics.FromHwnd(IntPtr.Zero))
             {
                 float scaling = g.DpiX / 120;//150%縮放DpiX = 144; 125% = 120;100% = 96;
-                RectangleF rectangleF = new RectangleF(0, 0, 32 * scaling, 32 * scaling);
                 // A 32-pixel square at 120 DPI, ending 12 scaled pixels before the item's right
                 // edge; at 144 DPI it is 38.4 wide and starts at Right - 52.8.
                 e.Graphics.DrawImage(Properties.Resources.trayArrow, new RectangleF(
@@ -144,7 +143,6 @@ namespace AuraWallpaper
             using (Graphics g = Graphics.FromHwnd(IntPtr.Zero))
             {
                 float scaling = g.DpiX / 120;//150%縮放DpiX = 144; 125% = 120;100% = 96;
-                RectangleF rectangleF = new RectangleF(0, 0, 32 * scaling, 32 * scaling);
                 // The check mark uses the same box as the submenu arrow, at the right side rather
                 // than in the image margin.
                 e.Graphics.DrawImage(Properties.Resources.briveria_sw_done2, new RectangleF(
