@@ -75,7 +75,7 @@ namespace AuraWallpaper
             // item's right edge.
             base.OnRenderSeparator(e);
 
-            int width = Convert.ToInt32(e.Item.Width);
+            int width = e.Item.Width;
             int y = 3;
             using (Pen p = new Pen(SeparatorColor))
             {

@@ -142,7 +142,7 @@ namespace AuraWallpaper
             Color c = Color.FromArgb(115, 115, 115);
             // The grey line is drawn after the base separator, so it sits on top at y = 3.
             base.OnRenderSeparator(e);
-            int width = Convert.ToInt32(e.Item.Width);
+            int width = e.Item.Width;
             int height = 3;
             using (var pen = new Pen(c))
             {
