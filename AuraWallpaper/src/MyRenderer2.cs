@@ -143,11 +143,11 @@ namespace AuraWallpaper
             // The grey line is drawn after the base separator, so it sits on top at y = 3.
             base.OnRenderSeparator(e);
             int width = e.Item.Width;
-            int height = 3;
+            int y = 3;
             using (var pen = new Pen(c))
             {
                 // The line starts at x = 12, lining up with the icon indent.
-                e.Graphics.DrawLine(pen, 12, height, width, height);
+                e.Graphics.DrawLine(pen, 12, y, width, y);
             }
             
         }
