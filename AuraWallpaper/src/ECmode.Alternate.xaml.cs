@@ -221,18 +221,18 @@ namespace AuraWallpaper
             // the window from the taskbar.
             WindowOperations.RemoveWindowFromTaskbar(new WindowInteropHelper(this).Handle);
             string filePath = System.IO.Path.Combine(WallpaperPath, Config.FileName);
-            double dobuleScreen = 1;
-            var screen = Screen.PrimaryScreen.Bounds.Width;
+            double scaleFactor = 1;
+            var screenWidth = Screen.PrimaryScreen.Bounds.Width;
             double dpiX = VisualTreeHelper.GetDpi(this).DpiScaleX;
-            // dobuleScreen stays 1 unless the actual width equals exactly 3 / (dpiX / 0.25) times
+            // scaleFactor stays 1 unless the actual width equals exactly 3 / (dpiX / 0.25) times
             // the primary screen width. For example, at dpiX 1 on a 1920 wide screen that width is
             // 1440, and the factor becomes 4 / 4 = 1.
-            if (ActualWidth == 3 / (dpiX / 0.25) * screen) dobuleScreen = 4 / (dpiX / 0.25);
+            if (ActualWidth == 3 / (dpiX / 0.25) * screenWidth) scaleFactor = 4 / (dpiX / 0.25);
 
             // The extra scale is applied only for the default scaler value, centred on the grid.
             if (Scaler == default(WallpaperScaler))
             {
-                ScaleTransform scale = new ScaleTransform(dobuleScreen, dobuleScreen);
+                ScaleTransform scale = new ScaleTransform(scaleFactor, scaleFactor);
                 g1.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
                 g1.RenderTransform = scale;
             }
