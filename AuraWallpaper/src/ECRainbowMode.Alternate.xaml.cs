@@ -263,13 +263,13 @@ namespace AuraWallpaper
             string imgpath = System.IO.Path.Combine(WallpaperPath, Config.FileName);
 
             double scale = 1;
-            double temp = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
+            double screenWidth = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
             DpiScale dpi = VisualTreeHelper.GetDpi(this);
             double scalingFactor = dpi.DpiScaleX;
             // The scale is set only when the window width matches 3/(dpi/0.25) of the primary
             // screen width. At 150 % DPI this means half the screen width, and the scale is then
             // 4/6, about 0.667.
-            if (this.ActualWidth == (double)(3.0 / (scalingFactor / 0.25) * temp))
+            if (this.ActualWidth == (double)(3.0 / (scalingFactor / 0.25) * screenWidth))
             {
                 scale = (double)(4.0 / (scalingFactor / 0.25));
             }
