@@ -269,9 +269,9 @@ namespace AuraWallpaper
             // The scale is set only when the window width matches 3/(dpi/0.25) of the primary
             // screen width. At 150 % DPI this means half the screen width, and the scale is then
             // 4/6, about 0.667.
-            if (this.ActualWidth == (double)(3.0 / (scalingFactor / 0.25) * screenWidth))
+            if (this.ActualWidth == 3.0 / (scalingFactor / 0.25) * screenWidth)
             {
-                scale = (double)(4.0 / (scalingFactor / 0.25));
+                scale = 4.0 / (scalingFactor / 0.25);
             }
 
 
