@@ -48,17 +48,17 @@ namespace AuraWallpaper
             WinAPI.SetWindowLong(hwnd, GWL_STYLE, WinAPI.GetWindowLong(hwnd, GWL_STYLE) & ~WS_SYSMENU);
             // The background is drawn at the content's rendered size, which is only known after
             // layout, hence Loaded. If Content is not a FrameworkElement, -1 is passed.
-            double WindwoWidth = -1;
+            double WindowWidth = -1;
             double WindowHeight = -1;
             if (Content is FrameworkElement element)
             {
-                WindwoWidth = element.ActualWidth;
+                WindowWidth = element.ActualWidth;
                 WindowHeight = element.ActualHeight;
             }
 
             var brush = new ImageBrush();
             var img = new Image();
-            img.Source = BitmapConversion.BitmapToImageSource(BitmapConversion.DrawBackgroundLine((int)WindwoWidth, (int)WindowHeight, 1));
+            img.Source = BitmapConversion.BitmapToImageSource(BitmapConversion.DrawBackgroundLine((int)WindowWidth, (int)WindowHeight, 1));
             brush.ImageSource = img.Source;
             Background = brush;
         }
