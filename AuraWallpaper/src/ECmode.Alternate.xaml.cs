@@ -253,10 +253,10 @@ namespace AuraWallpaper
         void BreathingAnimation(Color[] colorArray) {
             ColorAnimationUsingKeyFrames animation = new ColorAnimationUsingKeyFrames();
             SolidColorBrush solidBrush = new SolidColorBrush { Color = Color.FromArgb(255, 0, 0, 0) };
-            string nameScope = "SolidColorBrush";
+            string brushName = "SolidColorBrush";
             // All three effects register the same name. Only one effect can start per window,
             // because registering the name twice throws.
-            RegisterName(nameScope, solidBrush);
+            RegisterName(brushName, solidBrush);
             sub.Fill = solidBrush;
 
             double sec = 2;
@@ -270,7 +270,7 @@ namespace AuraWallpaper
             animation.Duration = TimeSpan.FromSeconds(8);
             animation.RepeatBehavior = RepeatBehavior.Forever;
 
-            Storyboard.SetTargetName(animation, nameScope);
+            Storyboard.SetTargetName(animation, brushName);
             Storyboard.SetTargetProperty(animation, new PropertyPath(System.Windows.Media.SolidColorBrush.ColorProperty));
 
             Timeline.SetDesiredFrameRate(AnimationStoryBoard, GlobalVariable.AnimationFPS);
@@ -286,8 +286,8 @@ namespace AuraWallpaper
             // Key frames sit at 0, 2, 4 ... seconds. The duration of 2 * (n - 1) ends on the last
             // colour, so with 4 colours the loop is 6 seconds. One colour gives a zero duration.
             SolidColorBrush solidBrush = new SolidColorBrush { Color = Color.FromArgb(255, 0, 0, 255) };
-            string nameScope = "SolidColorBrush";
-            RegisterName(nameScope, solidBrush);
+            string brushName = "SolidColorBrush";
+            RegisterName(brushName, solidBrush);
             sub.Fill = solidBrush;
 
             double sec = 0;
@@ -299,7 +299,7 @@ namespace AuraWallpaper
             animation.Duration = TimeSpan.FromSeconds(2 * (ColorCycleColors.Length - 1));
             animation.RepeatBehavior = RepeatBehavior.Forever;
 
-            Storyboard.SetTargetName(animation, nameScope);
+            Storyboard.SetTargetName(animation, brushName);
             Storyboard.SetTargetProperty(animation, new PropertyPath(System.Windows.Media.SolidColorBrush.ColorProperty));
 
             Timeline.SetDesiredFrameRate(AnimationStoryBoard, GlobalVariable.AnimationFPS);
@@ -310,8 +310,8 @@ namespace AuraWallpaper
         void StrobingAnimation(Color ColorFrom, Color ColorTo, double duration)
         {
             SolidColorBrush solidBrush = new SolidColorBrush();
-            string nameScope = "SolidColorBrush";
-            RegisterName(nameScope, solidBrush);
+            string brushName = "SolidColorBrush";
+            RegisterName(brushName, solidBrush);
             sub.Fill = solidBrush;
 
             // With AutoReverse, one full flash from black to the colour and back takes twice the
@@ -325,7 +325,7 @@ namespace AuraWallpaper
                 RepeatBehavior = RepeatBehavior.Forever
             };
 
-            Storyboard.SetTargetName(animation, nameScope);
+            Storyboard.SetTargetName(animation, brushName);
             Storyboard.SetTargetProperty(animation, new PropertyPath(System.Windows.Media.SolidColorBrush.ColorProperty));
 
             Timeline.SetDesiredFrameRate(AnimationStoryBoard, GlobalVariable.AnimationFPS);
