@@ -531,8 +531,8 @@ namespace AuraWallpaper
                     {
                         // This is the slope of the line joining the two centres.
                         var bisectorOrthogonalSlope = (next_icon_center_Y - icon_center_Y) / (next_icon_center_X - icon_center_X);
-                        var SProjointP_Point = new System.Windows.Point();
-                        var EProjointP_Point = new System.Windows.Point();
+                        var startProjected = new System.Windows.Point();
+                        var endProjected = new System.Windows.Point();
                         var targetPoint = new System.Windows.Point(icon_Config.SubPixel_X, icon_Config.SubPixel_Y);
                         var cornerPoint = new System.Windows.Point(icon_Config.SubPixel_X + icon_Config.SubPixel_width, icon_Config.SubPixel_Y);
 
@@ -541,19 +541,19 @@ namespace AuraWallpaper
                         // next area.
                         if (next_icon_center_X > icon_center_X)
                         {
-                            GlobalFunction.GetProjectivePoint(centerPoint, bisectorOrthogonalSlope, targetPoint, ref EProjointP_Point);
-                            GlobalFunction.GetProjectivePoint(centerPoint, bisectorOrthogonalSlope, cornerPoint, ref SProjointP_Point);
+                            GlobalFunction.GetProjectivePoint(centerPoint, bisectorOrthogonalSlope, targetPoint, ref endProjected);
+                            GlobalFunction.GetProjectivePoint(centerPoint, bisectorOrthogonalSlope, cornerPoint, ref startProjected);
                         }
                         else
                         {
-                            GlobalFunction.GetProjectivePoint(centerPoint, bisectorOrthogonalSlope, targetPoint, ref SProjointP_Point);
-                            GlobalFunction.GetProjectivePoint(centerPoint, bisectorOrthogonalSlope, cornerPoint, ref EProjointP_Point);
+                            GlobalFunction.GetProjectivePoint(centerPoint, bisectorOrthogonalSlope, targetPoint, ref startProjected);
+                            GlobalFunction.GetProjectivePoint(centerPoint, bisectorOrthogonalSlope, cornerPoint, ref endProjected);
                         }
 
                         // Shifted by the area's top-left because Absolute mapping uses the
                         // rectangle's own coordinates.
-                        lgb.StartPoint = new System.Windows.Point(SProjointP_Point.X - icon_Config.SubPixel_X, SProjointP_Point.Y - icon_Config.SubPixel_Y);
-                        lgb.EndPoint = new System.Windows.Point(EProjointP_Point.X - icon_Config.SubPixel_X, EProjointP_Point.Y - icon_Config.SubPixel_Y);
+                        lgb.StartPoint = new System.Windows.Point(startProjected.X - icon_Config.SubPixel_X, startProjected.Y - icon_Config.SubPixel_Y);
+                        lgb.EndPoint = new System.Windows.Point(endProjected.X - icon_Config.SubPixel_X, endProjected.Y - icon_Config.SubPixel_Y);
                     }
                     else
                     {
