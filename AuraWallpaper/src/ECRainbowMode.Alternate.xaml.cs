@@ -299,7 +299,7 @@ namespace AuraWallpaper
             gradientBrush.StartPoint = new Point(1, 0.5);
             gradientBrush.EndPoint = new Point(0, 0.5);
 
-            double ringGap = 0.25;
+            double colorChangeSeconds = 0.25;
             for (int i = 0; i < Config.SubImageInfo.Count; ++i)
             {
                 // Offsets step by 1/16. With 16 areas, stop pairs run from 0 to 1.0 across the
@@ -326,8 +326,8 @@ namespace AuraWallpaper
                     {
                         From = GlobalVariable.RainbowColorsList[(j + i) % GlobalVariable.RainbowColorsList.Count],
                         To = GlobalVariable.RainbowColorsList[(j + i + 1) % GlobalVariable.RainbowColorsList.Count],
-                        BeginTime = TimeSpan.FromSeconds(j * ringGap),
-                        Duration = TimeSpan.FromSeconds(ringGap)
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds)
                     };
 
                     // The second stop always runs one colour ahead of the first, so each band
@@ -336,8 +336,8 @@ namespace AuraWallpaper
                     {
                         From = GlobalVariable.RainbowColorsList[(j + i + 1) % GlobalVariable.RainbowColorsList.Count],
                         To = GlobalVariable.RainbowColorsList[(j + i + 2) % GlobalVariable.RainbowColorsList.Count],
-                        BeginTime = TimeSpan.FromSeconds(j * ringGap),
-                        Duration = TimeSpan.FromSeconds(ringGap)
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds)
                     };
 
                     Storyboard.SetTargetName(colorAnimation1, stopname1);
@@ -368,7 +368,7 @@ namespace AuraWallpaper
             gradientBrush.RadiusX = 1.2;
             gradientBrush.RadiusY = 1.2;
 
-            double ringGap = 0.25;
+            double colorChangeSeconds = 0.25;
             for (int i = 0; i < Config.SubImageInfo.Count; ++i)
             {
                 // Radial offsets fall by 0.1 per area from the rim inward. For example, i = 3
@@ -389,16 +389,16 @@ namespace AuraWallpaper
                     {
                         From = GlobalVariable.RainbowColorsList[(j + i) % GlobalVariable.RainbowColorsList.Count],
                         To = GlobalVariable.RainbowColorsList[(j + i + 1) % GlobalVariable.RainbowColorsList.Count],
-                        BeginTime = TimeSpan.FromSeconds(j * ringGap),
-                        Duration = TimeSpan.FromSeconds(ringGap)
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds)
                     };
 
                     ColorAnimation colorAnimation2 = new ColorAnimation
                     {
                         From = GlobalVariable.RainbowColorsList[(j + i + 1) % GlobalVariable.RainbowColorsList.Count],
                         To = GlobalVariable.RainbowColorsList[(j + i + 2) % GlobalVariable.RainbowColorsList.Count],
-                        BeginTime = TimeSpan.FromSeconds(j * ringGap),
-                        Duration = TimeSpan.FromSeconds(ringGap)
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds)
                     };
 
                     Storyboard.SetTargetName(colorAnimation1, stopname1);
@@ -421,7 +421,7 @@ namespace AuraWallpaper
         {
             System.Windows.NameScope.SetNameScope(this, new NameScope());
 
-            double ringGap = 0.25;
+            double colorChangeSeconds = 0.25;
             for (int i = 0; i < Config.SubImageInfo.Count; ++i)
             {
                 for (int j = 0; j < Config.SubImageInfo[i].Group.Count; ++j)
@@ -460,16 +460,16 @@ namespace AuraWallpaper
                         {
                             From = GlobalVariable.RainbowColorsList[(i - k + 2 * GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count],
                             To = GlobalVariable.RainbowColorsList[(i - (k + 1) + 2 * GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count],
-                            BeginTime = TimeSpan.FromSeconds(k * ringGap),
-                            Duration = TimeSpan.FromSeconds(ringGap)
+                            BeginTime = TimeSpan.FromSeconds(k * colorChangeSeconds),
+                            Duration = TimeSpan.FromSeconds(colorChangeSeconds)
                         };
 
                         ColorAnimation colorAnimation2 = new ColorAnimation
                         {
                             From = GlobalVariable.RainbowColorsList[(i - (k + 1) + 2 * GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count],
                             To = GlobalVariable.RainbowColorsList[(i - (k + 2) + 2 * GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count],
-                            BeginTime = TimeSpan.FromSeconds(k * ringGap),
-                            Duration = TimeSpan.FromSeconds(ringGap)
+                            BeginTime = TimeSpan.FromSeconds(k * colorChangeSeconds),
+                            Duration = TimeSpan.FromSeconds(colorChangeSeconds)
                         };
 
                         Storyboard.SetTargetName(colorAnimation1, stopname1);
@@ -493,7 +493,7 @@ namespace AuraWallpaper
         {
             System.Windows.NameScope.SetNameScope(this, new NameScope());
 
-            double ringGap = 0.25;
+            double colorChangeSeconds = 0.25;
             int colorCount = GlobalVariable.RainbowColorsList.Count;
             for (int i = 0; i < Config.SubImageInfo.Count; ++i)
             {
@@ -575,8 +575,8 @@ namespace AuraWallpaper
                     {
                         From = GlobalVariable.RainbowColorsList[k1],
                         To = GlobalVariable.RainbowColorsList[k2],
-                        BeginTime = TimeSpan.FromSeconds(j * ringGap),
-                        Duration = TimeSpan.FromSeconds(ringGap)
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds)
                     };
 
                     // At i = 0 and j = Count − 1, k4 is −1, because C# % keeps the sign. The check
@@ -587,8 +587,8 @@ namespace AuraWallpaper
                     {
                         From = GlobalVariable.RainbowColorsList[k3],
                         To = GlobalVariable.RainbowColorsList[k4 < 0 ? k4 + colorCount : k4],
-                        BeginTime = TimeSpan.FromSeconds(j * ringGap),
-                        Duration = TimeSpan.FromSeconds(ringGap)
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds)
                     };
 
                     Storyboard.SetTargetName(colorAnimation1, stopname1);
