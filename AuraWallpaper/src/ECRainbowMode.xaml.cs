@@ -302,7 +302,7 @@ namespace AuraWallpaper
             colorTransGradientBrush.StartPoint = new System.Windows.Point(1, 0.5);
             colorTransGradientBrush.EndPoint = new System.Windows.Point(0, 0.5);
 
-            double colorChangeSpead = 0.25;
+            double colorChangeSeconds = 0.25;
 
             for (var i = 0; i < Config.SubImageInfo.Count; i++)
             {
@@ -332,15 +332,15 @@ namespace AuraWallpaper
                     {
                         From = GlobalVariable.RainbowColorsList[(j + i) % GlobalVariable.RainbowColorsList.Count],
                         To = GlobalVariable.RainbowColorsList[(j + i + 1) % GlobalVariable.RainbowColorsList.Count],
-                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSpead),
-                        Duration = TimeSpan.FromSeconds(colorChangeSpead),
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds),
                     };
                     ColorAnimation ftail = new ColorAnimation()
                     {
                         From = GlobalVariable.RainbowColorsList[(j + i + 1) % GlobalVariable.RainbowColorsList.Count],
                         To = GlobalVariable.RainbowColorsList[(j + i + 2) % GlobalVariable.RainbowColorsList.Count],
-                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSpead),
-                        Duration = TimeSpan.FromSeconds(colorChangeSpead),
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds),
                     };
                     Storyboard.SetTargetName(shead, gs_L_Name);
                     Storyboard.SetTargetProperty(shead, new PropertyPath(GradientStop.ColorProperty));
@@ -372,7 +372,7 @@ namespace AuraWallpaper
             colorTransRadialGradientBrush.RadiusX = 1.2;
             colorTransRadialGradientBrush.RadiusY = 1.2;
 
-            double colorChangeSpead = 0.25;
+            double colorChangeSeconds = 0.25;
 
             for (var i = 0; i < Config.SubImageInfo.Count; i++)
             {
@@ -396,16 +396,16 @@ namespace AuraWallpaper
                     {
                         From = GlobalVariable.RainbowColorsList[(j + i) % GlobalVariable.RainbowColorsList.Count],
                         To = GlobalVariable.RainbowColorsList[(j + i + 1) % GlobalVariable.RainbowColorsList.Count],
-                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSpead),
-                        Duration = TimeSpan.FromSeconds(colorChangeSpead),
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds),
                     };
 
                     ColorAnimation ftail = new ColorAnimation()
                     {
                         From = GlobalVariable.RainbowColorsList[(j + i + 1) % GlobalVariable.RainbowColorsList.Count],
                         To = GlobalVariable.RainbowColorsList[(j + i + 2) % GlobalVariable.RainbowColorsList.Count],
-                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSpead),
-                        Duration = TimeSpan.FromSeconds(colorChangeSpead),
+                        BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                        Duration = TimeSpan.FromSeconds(colorChangeSeconds),
                     };
                     Storyboard.SetTargetName(shead, gs_L_Name);
                     Storyboard.SetTargetProperty(shead, new PropertyPath(GradientStop.ColorProperty));
@@ -426,7 +426,7 @@ namespace AuraWallpaper
         private void MultiGradientRainbow()
         {
             NameScope.SetNameScope(this, new NameScope());
-            double colorChangeSpead = 0.25;
+            double colorChangeSeconds = 0.25;
             for (var i = 0; i < Config.SubImageInfo.Count; i++)
             {
                 for (var j = 0; j < Config.SubImageInfo[i].Group.Count; j++)
@@ -473,16 +473,16 @@ namespace AuraWallpaper
                             {
                                 From = GlobalVariable.RainbowColorsList[(i - k + 2 * GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count],
                                 To = GlobalVariable.RainbowColorsList[(i - (k + 1) + 2 * GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count],
-                                BeginTime = TimeSpan.FromSeconds(k * colorChangeSpead),
-                                Duration = TimeSpan.FromSeconds(colorChangeSpead),
+                                BeginTime = TimeSpan.FromSeconds(k * colorChangeSeconds),
+                                Duration = TimeSpan.FromSeconds(colorChangeSeconds),
                             };
 
                             ColorAnimation ftail = new ColorAnimation()
                             {
                                 From = GlobalVariable.RainbowColorsList[(i - (k + 1) + 2 * GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count],
                                 To = GlobalVariable.RainbowColorsList[(i - (k + 2) + 2 * GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count],
-                                BeginTime = TimeSpan.FromSeconds(k * colorChangeSpead),
-                                Duration = TimeSpan.FromSeconds(colorChangeSpead),
+                                BeginTime = TimeSpan.FromSeconds(k * colorChangeSeconds),
+                                Duration = TimeSpan.FromSeconds(colorChangeSeconds),
                             };
                             Storyboard.SetTargetName(shead, gs_L_Name);
                             Storyboard.SetTargetProperty(shead, new PropertyPath(GradientStop.ColorProperty));
@@ -504,7 +504,7 @@ namespace AuraWallpaper
         private void RainbowNew()
         {
             NameScope.SetNameScope(this, new NameScope());
-            double colorChangeSpead = 0.25;
+            double colorChangeSeconds = 0.25;
             var colorsCount = GlobalVariable.RainbowColorsList.Count;
             for (var l = 0; l < Config.SubImageInfo.Count; l++)
             {
@@ -592,15 +592,15 @@ namespace AuraWallpaper
                         {
                             From = GlobalVariable.RainbowColorsList[shead_from],
                             To = GlobalVariable.RainbowColorsList[shead_to],
-                            BeginTime = TimeSpan.FromSeconds(j * colorChangeSpead),
-                            Duration = TimeSpan.FromSeconds(colorChangeSpead),
+                            BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                            Duration = TimeSpan.FromSeconds(colorChangeSeconds),
                         };
                         ColorAnimation ftail = new ColorAnimation()
                         {
                             From = GlobalVariable.RainbowColorsList[ftail_from],
                             To = GlobalVariable.RainbowColorsList[ftail_to < 0 ? ftail_to + colorsCount : ftail_to],
-                            BeginTime = TimeSpan.FromSeconds(j * colorChangeSpead),
-                            Duration = TimeSpan.FromSeconds(colorChangeSpead),
+                            BeginTime = TimeSpan.FromSeconds(j * colorChangeSeconds),
+                            Duration = TimeSpan.FromSeconds(colorChangeSeconds),
                         };
                         Storyboard.SetTargetName(shead, gs_L_Name);
                         Storyboard.SetTargetProperty(shead, new PropertyPath(GradientStop.ColorProperty));
