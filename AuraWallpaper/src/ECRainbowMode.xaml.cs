@@ -161,7 +161,7 @@ namespace AuraWallpaper
         {
             var width = Config.Pixel_width;
             var height = Config.Pixel_height;
-            Bitmap OpacityMask = new Bitmap(width, height);
+            Bitmap maskBitmap = new Bitmap(width, height);
             sub = new Rectangle[1][];
 
             var subImages = GlobalFunction.ConfigSubImages(WallpaperPath, Config);
@@ -169,7 +169,7 @@ namespace AuraWallpaper
             {
                 if (subImages[i] != null)
                 {
-                    using (Graphics graphics = Graphics.FromImage(OpacityMask))
+                    using (Graphics graphics = Graphics.FromImage(maskBitmap))
                     {
                         graphics.DrawImage(subImages[i], Config.SubImageInfo[i].SubPixel_X, Config.SubImageInfo[i].SubPixel_Y, Config.SubImageInfo[i].SubPixel_width, Config.SubImageInfo[i].SubPixel_height);
                     }
@@ -179,7 +179,7 @@ namespace AuraWallpaper
             }
 
             // The transparent fill lasts until TypicalRainbow or RadialRainbow sets the animated brush.
-            sub[0] = new Rectangle[1] { new Rectangle { OpacityMask = new ImageBrush(BitmapConversion.BitmapToImageSource(OpacityMask)), Fill = new SolidColorBrush(Colors.Transparent), Width = Config.Pixel_width, Height = Config.Pixel_height } };
+            sub[0] = new Rectangle[1] { new Rectangle { OpacityMask = new ImageBrush(BitmapConversion.BitmapToImageSource(maskBitmap)), Fill = new SolidColorBrush(Colors.Transparent), Width = Config.Pixel_width, Height = Config.Pixel_height } };
 
             // Renders the rectangle's edges without anti-aliasing.
             sub[0][0].SetValue(RenderOptions.EdgeModeProperty, EdgeMode.Aliased);
@@ -188,7 +188,7 @@ namespace AuraWallpaper
             bg.Width = Config.Pixel_width;
             bg.Height = Config.Pixel_height;
             canvas1.Children.Add(sub[0][0]);
-            OpacityMask.Dispose();
+            maskBitmap.Dispose();
         }
 
         private void initMultiGradientWp()
