@@ -310,7 +310,7 @@ namespace AuraWallpaper
                 // at 0.9375 and 1.0. The two stops start one palette colour apart and keep that
                 // gap while animating.
                 var gs_Loop = new GradientStop(GlobalVariable.RainbowColorsList[i % GlobalVariable.RainbowColorsList.Count], (0.0625 * i));
-                var gs_NectLoop = new GradientStop(GlobalVariable.RainbowColorsList[(i + 1) % GlobalVariable.RainbowColorsList.Count], (0.0625 * (i + 1)));
+                var gs_NextLoop = new GradientStop(GlobalVariable.RainbowColorsList[(i + 1) % GlobalVariable.RainbowColorsList.Count], (0.0625 * (i + 1)));
 
                 // The trailing "1" and "2" keep the two name sets apart. Area 0 registers
                 // GradientStop01 and GradientStop12, and area 1 registers GradientStop11 and
@@ -319,9 +319,9 @@ namespace AuraWallpaper
                 string gs_N_Name = "GradientStop" + (i + 1).ToString() + "2";
 
                 this.RegisterName(gs_L_Name, gs_Loop);
-                this.RegisterName(gs_N_Name, gs_NectLoop);
+                this.RegisterName(gs_N_Name, gs_NextLoop);
                 colorTransGradientBrush.GradientStops.Add(gs_Loop);
-                colorTransGradientBrush.GradientStops.Add(gs_NectLoop);
+                colorTransGradientBrush.GradientStops.Add(gs_NextLoop);
                 // Each stop gets one 0.25 s animation per palette colour, started back to back.
                 // One pass takes colours × 0.25 s (8 s for 32) and ends on the colour it began
                 // with, so the forever repeat loops without a jump.
@@ -380,15 +380,15 @@ namespace AuraWallpaper
                 // Offsets fall by 0.1 per area from the outer edge inward: area 0 has stops at 1.0
                 // and 0.9.
                 var gs_Loop = new GradientStop(GlobalVariable.RainbowColorsList[i % GlobalVariable.RainbowColorsList.Count], 1 - 0.1 * i);
-                var gs_NectLoop = new GradientStop(GlobalVariable.RainbowColorsList[(i + 1) % GlobalVariable.RainbowColorsList.Count], 1 - 0.1 * (i + 1));
+                var gs_NextLoop = new GradientStop(GlobalVariable.RainbowColorsList[(i + 1) % GlobalVariable.RainbowColorsList.Count], 1 - 0.1 * (i + 1));
 
                 string gs_L_Name = "GradientStop" + i.ToString() + "1";
                 string gs_N_Name = "GradientStop" + (i + 1).ToString() + "2";
 
                 this.RegisterName(gs_L_Name, gs_Loop);
-                this.RegisterName(gs_N_Name, gs_NectLoop);
+                this.RegisterName(gs_N_Name, gs_NextLoop);
                 colorTransRadialGradientBrush.GradientStops.Add(gs_Loop);
-                colorTransRadialGradientBrush.GradientStops.Add(gs_NectLoop);
+                colorTransRadialGradientBrush.GradientStops.Add(gs_NextLoop);
                 for (var j = 0; j < GlobalVariable.RainbowColorsList.Count; j++)
                 {
 
@@ -453,15 +453,15 @@ namespace AuraWallpaper
                         // below step both stops backwards through the palette, one colour per 0.25
                         // s.
                         var gs_Loop = new GradientStop(GlobalVariable.RainbowColorsList[(i + GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count], 1);
-                        var gs_NectLoop = new GradientStop(GlobalVariable.RainbowColorsList[(i - 1 + GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count], 0);
+                        var gs_NextLoop = new GradientStop(GlobalVariable.RainbowColorsList[(i - 1 + GlobalVariable.RainbowColorsList.Count) % GlobalVariable.RainbowColorsList.Count], 0);
 
                         string gs_L_Name = "GradientStop" + i.ToString() + "_" + j.ToString() + "1";
                         string gs_N_Name = "GradientStop" + i.ToString() + "_" + (j + 1).ToString() + "2";
 
                         this.RegisterName(gs_L_Name, gs_Loop);
-                        this.RegisterName(gs_N_Name, gs_NectLoop);
+                        this.RegisterName(gs_N_Name, gs_NextLoop);
                         lgb.GradientStops.Add(gs_Loop);
-                        lgb.GradientStops.Add(gs_NectLoop);
+                        lgb.GradientStops.Add(gs_NextLoop);
 
                         for (var k = 0; k < GlobalVariable.RainbowColorsList.Count; k++)
                         {
@@ -573,14 +573,14 @@ namespace AuraWallpaper
                     // Offset 0 takes colour l and offset 1 takes colour l - 1. Adding colorsCount
                     // keeps l - 1 non-negative for area 0.
                     var gs_Loop = new GradientStop(GlobalVariable.RainbowColorsList[(l + colorsCount) % colorsCount], 0);
-                    var gs_NectLoop = new GradientStop(GlobalVariable.RainbowColorsList[(l - 1 + colorsCount) % colorsCount], 1);
+                    var gs_NextLoop = new GradientStop(GlobalVariable.RainbowColorsList[(l - 1 + colorsCount) % colorsCount], 1);
                     string gs_L_Name = "GradientStop" + l.ToString() + "1";
                     string gs_N_Name = "GradientStop" + (l + 1).ToString() + "2";
 
                     this.RegisterName(gs_L_Name, gs_Loop);
-                    this.RegisterName(gs_N_Name, gs_NectLoop);
+                    this.RegisterName(gs_N_Name, gs_NextLoop);
                     lgb.GradientStops.Add(gs_Loop);
-                    lgb.GradientStops.Add(gs_NectLoop);
+                    lgb.GradientStops.Add(gs_NextLoop);
 
                     for (var j = 0; j < colorsCount; j++)
                     {
