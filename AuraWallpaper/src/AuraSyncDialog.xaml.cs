@@ -84,9 +84,9 @@ namespace AuraWallpaper
         private void MoveBottomRightEdgeOfWindowToMousePosition()
         {
             var dpiScale = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice;
-            var mp = dpiScale.Transform(GetMousePosition());
-            Left = mp.X - ActualWidth;
-            Top = mp.Y - ActualHeight;
+            var mousePosition = dpiScale.Transform(GetMousePosition());
+            Left = mousePosition.X - ActualWidth;
+            Top = mousePosition.Y - ActualHeight;
         }
 
         public System.Windows.Point GetMousePosition()
