@@ -471,14 +471,14 @@ namespace AuraWallpaper
 
             // The check result is compared with the previous one, so Stop and Play run only when
             // the covered state changes.
-            var (title, isOverLay) = WindowOperations.IsWallpaperOverLayed(WallpaperWindowHandle);
+            var (windowName, isOverlaid) = WindowOperations.IsWallpaperOverLayed(WallpaperWindowHandle);
             // IsOverLay starts at -1, so the first tick always differs and sets the timer to the
             // right state.
-            if (IsOverLay != isOverLay)
+            if (IsOverLay != isOverlaid)
             {
-                if (isOverLay == 1)
+                if (isOverlaid == 1)
                 {
-                    GlobalFunction.Logger.Info("OverLay Window Name: " + title);
+                    GlobalFunction.Logger.Info("OverLay Window Name: " + windowName);
                     GlobalFunction.Logger.Info(DeviceName + " Pause");
                     Stop();
                 }
@@ -489,7 +489,7 @@ namespace AuraWallpaper
                 }
             }
 
-            IsOverLay = isOverLay;
+            IsOverLay = isOverlaid;
         }
         public void Stop()
         {
