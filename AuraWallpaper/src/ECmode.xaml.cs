@@ -341,11 +341,11 @@ namespace AuraWallpaper
             OverlayWatchTimer.IsEnabled = true;
         }
         private void OverlayWatchTimer_Tick(object? sender, EventArgs e) {
-            (string windowName, int IsOverlaid) = WindowOperations.IsWallpaperOverLayed(WallpaperWindowHandle);
+            (string windowName, int isOverlaid) = WindowOperations.IsWallpaperOverLayed(WallpaperWindowHandle);
             // Act only when the overlay state changes. IsOverLay starts at -1, so the first tick
             // always pauses or resumes, and any result other than 1 counts as not overlaid.
-            if(IsOverLay != IsOverlaid) {
-                if(IsOverlaid == 1) {
+            if(IsOverLay != isOverlaid) {
+                if(isOverlaid == 1) {
                     //Pause Animation
                     GlobalFunction.Logger.Info($"[{WallpaperWindowHandle}]OverLay Window Name: " + windowName);
                     GlobalFunction.Logger.Info(DeviceName+" Pause");
@@ -356,7 +356,7 @@ namespace AuraWallpaper
                     Play();
                 }
             }
-            IsOverLay = IsOverlaid;
+            IsOverLay = isOverlaid;
         }
         public void Stop() {
             AnimationStoryBoard.Pause(this);
