@@ -284,7 +284,7 @@ namespace AuraWallpaper
             }
 
 
-            bg.Source = BitmapConversion.SetBimapFromFile(imgpath);
+            bg.Source = BitmapConversion.SetBitmapFromFile(imgpath);
         }
 
         private void TypicalRainbow()

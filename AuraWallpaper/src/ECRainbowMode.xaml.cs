@@ -74,7 +74,7 @@ namespace AuraWallpaper
             // treats 0 (Stretch.None) specially.
             vb.Stretch = (Stretch)scaler;
             var file = System.IO.Path.Combine(this.WallpaperPath, this.Config.FileName);
-            var image = BitmapConversion.SetBimapFromFile(file);
+            var image = BitmapConversion.SetBitmapFromFile(file);
             this.bg.Source = image;
 
             

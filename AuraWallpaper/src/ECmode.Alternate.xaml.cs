@@ -238,7 +238,7 @@ namespace AuraWallpaper
             }
             // The background image loads only after Loaded, while the mask is built in the
             // constructor.
-            bg.Source = BitmapConversion.SetBimapFromFile(filePath);
+            bg.Source = BitmapConversion.SetBitmapFromFile(filePath);
         }
 
         System.Windows.Shapes.Rectangle sub = new System.Windows.Shapes.Rectangle();

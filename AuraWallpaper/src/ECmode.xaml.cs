@@ -207,7 +207,7 @@ namespace AuraWallpaper
             }
 
             //Window Set!
-            bg.Source = BitmapConversion.SetBimapFromFile(filePath); 
+            bg.Source = BitmapConversion.SetBitmapFromFile(filePath); 
         }
 
         private void BreathingAnimation(Color[] colorArray) {

@@ -256,7 +256,7 @@ namespace AuraWallpaper
             }
 
 
-            bg.Source = BitmapConversion.SetBimapFromFile(wallpaperBG);
+            bg.Source = BitmapConversion.SetBitmapFromFile(wallpaperBG);
         }
 
 
