@@ -21,7 +21,7 @@ namespace AuraWallpaperService
         private static EditorSocketListener self;
         public Socket listener;
         public static string EditorPath;
-        public static Socket h;
+        public static Socket EditorSocket;
         public static EditorSocketListener GetInstance()
         {
             if (self == null)
@@ -270,9 +270,9 @@ namespace AuraWallpaperService
                 // Get the socket that handles the client request.  
                 Socket listener = (Socket)ar.AsyncState;
                 Socket handler = listener.EndAccept(ar);
-                // h always refers to the most recently accepted socket, and every outgoing message
-                // goes to it.
-                h = handler;
+                // EditorSocket always refers to the most recently accepted socket, and every outgoing
+                // message goes to it.
+                EditorSocket = handler;
 
                 // Create the state object.  
                 StateObject state = new StateObject();
@@ -506,9 +506,9 @@ namespace AuraWallpaperService
         /// </summary>
         public void WVSendMessage(string msg)
         {
-            if (h != null)
+            if (EditorSocket != null)
             {
-                Send(h, msg);
+                Send(EditorSocket, msg);
                 CommonFunctions.Logger.Info("[Editor Socket] Send msg to Editor:" + msg);
             }
             else
@@ -549,7 +549,7 @@ namespace AuraWallpaperService
         {
             // This is a synchronous send on the latest socket. Exceptions propagate to the catch
             // in SendToClient.
-            int byteCount = h.Send(buffer);
+            int byteCount = EditorSocket.Send(buffer);
         }
 
         private byte[] ConvertStructToBuffer<T>(ref T obj)

@@ -89,7 +89,7 @@ namespace AuraWallpaperService
         {
             CommonFunctions.Logger.Info("[WallpaperService] OnStop");
             EditorSocketListener.GetInstance().listener?.Close();
-            EditorSocketListener.h?.Close();
+            EditorSocketListener.EditorSocket?.Close();
         }
 
         protected override void OnCustomCommand(int command)

@@ -62,7 +62,7 @@ namespace AuraWallpaperService.Tests
             // is closed once its editor has gone).
             Assert.True(SpinWait.SpinUntil(() =>
             {
-                try { return socket.LocalEndPoint.Equals(EditorSocketListener.h?.RemoteEndPoint); }
+                try { return socket.LocalEndPoint.Equals(EditorSocketListener.EditorSocket?.RemoteEndPoint); }
                 catch (ObjectDisposedException) { return false; }
             }, 5000));
             return socket;
