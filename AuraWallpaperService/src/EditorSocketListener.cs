@@ -53,7 +53,7 @@ namespace AuraWallpaperService
             commandProcessTable.Add(ACMSG_TYPE.WALLPAPERPATH, Process_GET_WALLPAPERPATH);
             commandProcessTable.Add(ACMSG_TYPE.WALLPAPER_PREVIEW_UPDATE, Process_WALLPAPER_PREVIEW_UPDATE);
         }
-        public void StartListening(object o, DoWorkEventArgs oo)
+        public void StartListening(object sender, DoWorkEventArgs args)
         {
             // Establish the local endpoint for the socket.  
             try
