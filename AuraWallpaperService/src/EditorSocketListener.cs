@@ -110,15 +110,15 @@ namespace AuraWallpaperService
             if (briveriaID == "null" || briveriaID.Length < 5)
             {
                 //Modified from option 2 and 3 on https://stackoverflow.com/questions/31116881/logged-on-user-sid-when-running-as-administrator
-                RegistryKey HKEY_USERS = null;
+                RegistryKey acStoreKey = null;
                 CommonFunctions.Logger.Info("[Process_AWS_Version] GetLoggedOnUserSID: " + CommonFunctions.GetLoggedOnUserSID());
                 try
                 {
-                    HKEY_USERS = Registry.Users.OpenSubKey(CommonFunctions.GetLoggedOnUserSID() + @"\Software\BRIVERIA\ARMOURY CRATE Service\ACStore");
+                    acStoreKey = Registry.Users.OpenSubKey(CommonFunctions.GetLoggedOnUserSID() + @"\Software\BRIVERIA\ARMOURY CRATE Service\ACStore");
                     // If the subkey is absent, OpenSubKey returns null and this line throws. The
                     // catch logs it and briveriaID keeps the ini value, as it does when the value
                     // is absent.
-                    briveriaID = (string)HKEY_USERS.GetValue("LogonUserUuid", briveriaID);
+                    briveriaID = (string)acStoreKey.GetValue("LogonUserUuid", briveriaID);
                     CommonFunctions.Logger.Info("[Process_AWS_Version] LogonUserUuid: " + briveriaID);
                 }
                 catch (Exception e)
@@ -127,7 +127,7 @@ namespace AuraWallpaperService
                 }
                 // The key is closed outside the try so it is released whether or not the read
                 // succeeded. ?. covers the case where the subkey was never opened.
-                HKEY_USERS?.Close();
+                acStoreKey?.Close();
             }
 
             SendToClient(ACMSG_TYPE.BRIVERIA_USERID, briveriaID); // response ID
