@@ -134,11 +134,11 @@ namespace AuraWallpaperService
 
             SendCurrentMode();
 
-            bool IsRainSettingsOn = WallpaperService.IniManager.ReadIniFile("Last Selected Wallpaper", "Status", "off") == "on";
+            bool IsLastSelectedOn = WallpaperService.IniManager.ReadIniFile("Last Selected Wallpaper", "Status", "off") == "on";
             bool IsAWPSEnable = WallpaperService.IniManager.ReadIniFile("Settings", "AWPSStatus", "off") == "on";
             // Each flag counts as on only for the exact text "on". bool.ToString sends "True" or
             // "False".
-            bool IsRegulated = IsRainSettingsOn || IsAWPSEnable;
+            bool IsRegulated = IsLastSelectedOn || IsAWPSEnable;
             SendToClient(ACMSG_TYPE.AWS_STATUS, IsRegulated.ToString());
         }
 
