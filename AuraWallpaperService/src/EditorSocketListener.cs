@@ -138,8 +138,8 @@ namespace AuraWallpaperService
             bool IsAWPSEnable = WallpaperService.IniManager.ReadIniFile("Settings", "AWPSStatus", "off") == "on";
             // Each flag counts as on only for the exact text "on". bool.ToString sends "True" or
             // "False".
-            bool IsRegulated = IsLastSelectedOn || IsAWPSEnable;
-            SendToClient(ACMSG_TYPE.AWS_STATUS, IsRegulated.ToString());
+            bool IsAWPSOn = IsLastSelectedOn || IsAWPSEnable;
+            SendToClient(ACMSG_TYPE.AWS_STATUS, IsAWPSOn.ToString());
         }
 
         /// <summary>
