@@ -521,7 +521,7 @@ namespace AuraWallpaperService
             try
             {
                 byte[] body = Encoding.Unicode.GetBytes(request);
-                SendBodyToServer(type, body);
+                SendBodyToClient(type, body);
 
                 CommonFunctions.Logger.Info("[Editor Socket][SendToClient] Send msg to Editor, TYPE: {0}, MSG: {1}.", type.ToString(), request);
             }
@@ -531,7 +531,7 @@ namespace AuraWallpaperService
             }
         }
 
-        private void SendBodyToServer(ACMSG_TYPE type, byte[] body)
+        private void SendBodyToClient(ACMSG_TYPE type, byte[] body)
         {
             // Until the first connection is accepted, messages are dropped without logging a
             // failure.
