@@ -542,10 +542,10 @@ namespace AuraWallpaperService
 
             var headerBuf = ConvertStructToBuffer(ref header);
             byte[] buffer = headerBuf.Concat(body).ToArray();
-            SendMsgToServer(buffer);
+            SendMsgToClient(buffer);
         }
 
-        private void SendMsgToServer(byte[] buffer)
+        private void SendMsgToClient(byte[] buffer)
         {
             // This is a synchronous send on the latest socket. Exceptions propagate to the catch
             // in SendToClient.
