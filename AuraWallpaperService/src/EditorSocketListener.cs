@@ -516,14 +516,14 @@ namespace AuraWallpaperService
                 CommonFunctions.Logger.Info("[Editor Socket] Fail to Send msg to Editor !!!");
             }
         }
-        public void SendToClient(ACMSG_TYPE type, string request)
+        public void SendToClient(ACMSG_TYPE type, string text)
         {
             try
             {
-                byte[] body = Encoding.Unicode.GetBytes(request);
+                byte[] body = Encoding.Unicode.GetBytes(text);
                 SendBodyToClient(type, body);
 
-                CommonFunctions.Logger.Info("[Editor Socket][SendToClient] Send msg to Editor, TYPE: {0}, MSG: {1}.", type.ToString(), request);
+                CommonFunctions.Logger.Info("[Editor Socket][SendToClient] Send msg to Editor, TYPE: {0}, MSG: {1}.", type.ToString(), text);
             }
             catch
             {
