@@ -549,7 +549,7 @@ namespace AuraWallpaperService
         {
             // This is a synchronous send on the latest socket. Exceptions propagate to the catch
             // in SendToClient.
-            int byteCount = EditorSocket.Send(buffer);
+            EditorSocket.Send(buffer);
         }
 
         private byte[] ConvertStructToBuffer<T>(ref T obj)
