@@ -479,15 +479,15 @@ namespace AuraWallpaperService
             }
 
             // read from client
-            public Header(byte[] b_arr)
+            public Header(byte[] bytes)
             {
-                this.Signature = b_arr[(int)HEADER_STRUCT.Signature];
-                this.Version = b_arr[(int)HEADER_STRUCT.Version];
-                this.Sender = b_arr[(int)HEADER_STRUCT.Sender];
-                this.ContentType = b_arr[(int)HEADER_STRUCT.ContentType];
+                this.Signature = bytes[(int)HEADER_STRUCT.Signature];
+                this.Version = bytes[(int)HEADER_STRUCT.Version];
+                this.Sender = bytes[(int)HEADER_STRUCT.Sender];
+                this.ContentType = bytes[(int)HEADER_STRUCT.ContentType];
                 // Bytes 4 to 7 hold the body length as a 32-bit int in machine byte order. The
                 // four single bytes plus this int make up the 8-byte HeaderSize.
-                this.ContentSize = BitConverter.ToInt32(b_arr, (int)HEADER_STRUCT.ContentSize);
+                this.ContentSize = BitConverter.ToInt32(bytes, (int)HEADER_STRUCT.ContentSize);
             }
 
             enum HEADER_STRUCT
