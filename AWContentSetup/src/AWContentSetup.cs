@@ -83,7 +83,7 @@ namespace AWContentSetup
         /// This is the system drive root with its trailing separator, e.g. "C:\", so the paths
         /// below can be joined by plain concatenation.
         /// </summary>
-        private static string SystemRoot = Path.GetPathRoot(Environment.SystemDirectory).ToString();
+        private static string SystemRoot = Path.GetPathRoot(Environment.SystemDirectory);
         /// <summary>
         /// The first file that failed to copy or delete. The other files are still handled, and
         /// CopyContent or DeleteContent then throws it to Main's catch before the registry update.
