@@ -98,7 +98,6 @@ namespace AWContentSetup
             {
                 string WallpaperPath    = SystemRoot + "Program Files\\BRIVERIA\\Aura Wallpaper Service\\Wallpaper";
                 string PreviewPath      = SystemRoot + "Program Files\\BRIVERIA\\Aura Wallpaper Service\\Preview";
-                bool IsAWServiceExist   = Directory.Exists(SystemRoot + "Program Files\\BRIVERIA\\Aura Wallpaper Service\\Wallpaper");
 
                 // With no argument the tool installs. Any argument other than /i or /x does
                 // nothing between the Begin and End lines.
