@@ -22,11 +22,11 @@ namespace AWPSIntaller
         /// <summary>
         /// The ProgramData path is built from the system drive root.
         /// </summary>
-        static string WPinfoini = Path.GetPathRoot(Environment.SystemDirectory).ToString() + "ProgramData\\BRIVERIA\\ARMOURY CRATE Diagnosis\\Aura Wallpaper Service\\WPinfo.ini";
+        static string WPinfoini = Path.GetPathRoot(Environment.SystemDirectory) + "ProgramData\\BRIVERIA\\ARMOURY CRATE Diagnosis\\Aura Wallpaper Service\\WPinfo.ini";
 
         static string path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
 
-        static string SystemRoot = Path.GetPathRoot(Environment.SystemDirectory).ToString();
+        static string SystemRoot = Path.GetPathRoot(Environment.SystemDirectory);
 
         static void Main(string[] args)
         {
