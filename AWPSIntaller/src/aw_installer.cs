@@ -294,7 +294,7 @@ namespace AWPSIntaller
             bkgThread.RunWorkerAsync();
         }
 
-        private void ACSConnnectionLoop(object o, DoWorkEventArgs oo)
+        private void ACSConnnectionLoop(object sender, DoWorkEventArgs e)
         {
             while (!_isExit)
             {
