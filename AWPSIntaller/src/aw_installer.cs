@@ -220,7 +220,7 @@ namespace AWPSIntaller
         const int ConnectRetryDelay = 5000;
 
         static SocketClient self;
-        private string s_body;
+        private string acsVersion;
         public string WP_syncStatus;
         private string WP_isIngroupSuccess;
 
@@ -526,7 +526,7 @@ namespace AWPSIntaller
         private void Process_ACS_Version(Message msg)
         {
 
-            s_body = Encoding.ASCII.GetString(msg.Body);
+            acsVersion = Encoding.ASCII.GetString(msg.Body);
         }
 
         // Receive returns what has arrived so far, so this reads until the buffer is full. A
