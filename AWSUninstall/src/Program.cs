@@ -10,7 +10,7 @@ namespace AWSUninstall
     class Program
     {
         static string path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-        static string WPinfoini = Path.GetPathRoot(Environment.SystemDirectory).ToString() + @"ProgramData\BRIVERIA\ARMOURY CRATE Diagnosis\Aura Wallpaper Service\WPinfo.ini";
+        static string WPinfoini = Path.GetPathRoot(Environment.SystemDirectory) + @"ProgramData\BRIVERIA\ARMOURY CRATE Diagnosis\Aura Wallpaper Service\WPinfo.ini";
         static string conetntversion = "0";
         static void Main(string[] args)
         {
