@@ -121,7 +121,7 @@ namespace AWSUninstall
 
             myProcess.Start();
             myProcess.WaitForExit();
-            WriteLog("[AWSUninstall] Shutdown " + Name.ToString());
+            WriteLog("[AWSUninstall] Shutdown " + Name);
         }
         /// <summary>
         /// Stop AWS
