@@ -11,7 +11,7 @@ namespace AWSUninstall
     {
         static string path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
         static string WPinfoini = Path.GetPathRoot(Environment.SystemDirectory) + @"ProgramData\BRIVERIA\ARMOURY CRATE Diagnosis\Aura Wallpaper Service\WPinfo.ini";
-        static string conetntversion = "0";
+        static string contentversion = "0";
         static void Main(string[] args)
         {
             try
@@ -44,10 +44,10 @@ namespace AWSUninstall
                 }
 
                 //Backup content
-                conetntversion = Getregversion();
+                contentversion = Getregversion();
                 // Getregversion returns "0" when the key or value is absent. Later, "0" means
                 // there is no version to restore.
-                WriteLog("[AWSUninstall] Backup content verison : " + conetntversion);
+                WriteLog("[AWSUninstall] Backup content verison : " + contentversion);
                 WriteLog("[AWSUninstall] Uninstall AWS");
                 // A quiet removal by product code without a reboot. WaitForExit blocks, so the
                 // settings file is copied back only after the installer has finished.
@@ -86,12 +86,12 @@ namespace AWSUninstall
                 WriteLog("[AWSUninstall] Exception : " + e.ToString());
             }
             //recover content
-            if (!conetntversion.Equals("0"))
+            if (!contentversion.Equals("0"))
             {
                 // This runs outside the try, so a version read before a failure is still written
                 // back.
                 WriteLog("[AWSUninstall] Restore content verison");
-                writeregversion(conetntversion);
+                writeregversion(contentversion);
             }
             WriteLog("[AWSUninstall]");
         }
