@@ -14,13 +14,13 @@ namespace ConsoleApp1
     class Program
     {
         static string path = Directory.GetCurrentDirectory() + "\\";
-        static string SystemRoot = Path.GetPathRoot(Environment.SystemDirectory).ToString();
+        static string SystemRoot = Path.GetPathRoot(Environment.SystemDirectory);
         /// <summary>
         /// These three flags are read once, when the type is first used and before Main runs.
         /// Install and uninstall steps later in the run do not update them, so every branch acts on
         /// the state seen at startup.
         /// </summary>
-        static bool isInstallAuraWallpaper = File.Exists(Path.GetPathRoot(Environment.SystemDirectory).ToString() + @"Program Files\BRIVERIA\Aura Wallpaper Service\Aura Wallpaper Service.exe");
+        static bool isInstallAuraWallpaper = File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"Program Files\BRIVERIA\Aura Wallpaper Service\Aura Wallpaper Service.exe");
         static bool isInstallWeb = Directory.Exists(SystemRoot + @"Program Files (x86)\BRIVERIA\ArmouryDevice\view\AC_Wallpaper\");
         /// <summary>
         /// A process only counts if its name matches and its executable lies under the service
