@@ -695,8 +695,7 @@ namespace ConsoleApp1
                 MsgCallback callback;
                 try
                 {
-                    var rssm = await readMessageFromACS();
-                    msg = rssm;
+                    msg = await readMessageFromACS();
                 }
                 catch (Exception)
                 {
