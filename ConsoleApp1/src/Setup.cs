@@ -707,7 +707,7 @@ namespace ConsoleApp1
                 if (msg is null)
                     continue;
 
-                if (commandProcessTable.TryGetValue((ACMSG_TYPE)msg.What, out callback))
+                if (commandProcessTable.TryGetValue(msg.What, out callback))
                 {
                     // A throwing handler is ignored so one bad message does not drop the
                     // connection.
