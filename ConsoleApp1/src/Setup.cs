@@ -653,7 +653,7 @@ namespace ConsoleApp1
             bw.RunWorkerAsync();
         }
 
-        private void ACSConnnectionLoop(object o, DoWorkEventArgs oo)
+        private void ACSConnnectionLoop(object sender, DoWorkEventArgs e)
         {
             // The loop reconnects every 5000 ms until _isExit is set. Each round uses a fresh
             // socket, disposed in the finally block.
