@@ -621,7 +621,7 @@ namespace ConsoleApp1
         private volatile bool _isExit = false;
         private const int ConnectRetryDelay = 5000;
         private static SocketClient self = null;
-        private string s_body;
+        private string acsVersion;
         public string WP_syncStatus = null;
         private string WP_isIngroupSuccess = null;
         private delegate void MsgCallback(Message msg);
@@ -644,7 +644,7 @@ namespace ConsoleApp1
         }
         void Process_ACS_Version(Message msg)
         {
-            s_body = System.Text.Encoding.ASCII.GetString(msg.Body);
+            acsVersion = System.Text.Encoding.ASCII.GetString(msg.Body);
         }
         public void Start()
         {
