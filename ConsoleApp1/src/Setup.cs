@@ -800,7 +800,7 @@ namespace ConsoleApp1
 
         void SendMsgToServer(byte[] buffer)
         {
-            int recv = clientSocket.Send(buffer);
+            clientSocket.Send(buffer);
         }
         static byte[] ConvertStructToBuffer<T>(ref T obj)
         {
