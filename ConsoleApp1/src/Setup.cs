@@ -282,7 +282,6 @@ namespace ConsoleApp1
         {
             try
             {
-                string ReturnValue;
                 RegistryKey rkl = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry64);
                 RegistryKey rkl2 = rkl.OpenSubKey("CLSID" + @"\" + "{9C9E903E-BBC7-4A0E-8326-ED6AC85B9FCC}" + @"\" + "Instance" + @"\" + "{E9BBD754-6CF4-492E-BA89-782177A2771B}" + @"\" + "Instance" + @"\");
                 // The subkey is opened writable, so a lack of write access also leads to the
@@ -295,8 +294,7 @@ namespace ConsoleApp1
                 }
                 // A missing UninstallString makes ToString throw, which the catch turns into
                 // "NULL".
-                ReturnValue = rkl2.GetValue("UninstallString").ToString();
-                return ReturnValue;
+                return rkl2.GetValue("UninstallString").ToString();
             }
             catch (Exception)
             {
