@@ -305,12 +305,12 @@ namespace ConsoleApp1
         {
             // Uses whichever subdirectory of package the enumeration yields first. If package has
             // no subdirectory, ElementAt throws and ends the setup.
-            string WinRar_string = Directory.EnumerateDirectories(path + "package").Select(dir => dir).ElementAt(0);
+            string webFolder = Directory.EnumerateDirectories(path + "package").Select(dir => dir).ElementAt(0);
             Process exe = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
-                    FileName = WinRar_string+ "\\uninstall_x64.bat",
+                    FileName = webFolder+ "\\uninstall_x64.bat",
                     Arguments = "",
                     UseShellExecute = false,
                     CreateNoWindow = true,
@@ -335,12 +335,12 @@ namespace ConsoleApp1
         {
             // Picks the first enumerated subdirectory of package, the same as
             // uninstall_WallpaperWeb. An empty package folder throws here.
-            string WinRar_string = Directory.EnumerateDirectories(path + "package").Select(dir => dir).ElementAt(0);
+            string webFolder = Directory.EnumerateDirectories(path + "package").Select(dir => dir).ElementAt(0);
             Process exe = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
-                    FileName = WinRar_string + "\\install_x64.bat",
+                    FileName = webFolder + "\\install_x64.bat",
                     Arguments = "",
                     UseShellExecute = false,
                     CreateNoWindow = true,
