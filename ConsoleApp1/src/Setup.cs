@@ -791,8 +791,8 @@ namespace ConsoleApp1
             // ContentSize is the body length in bytes, not characters. For UTF-16 strings that is
             // twice the character count.
             Header header = new Header(type, body.Length);
-            byte[] headertype = ConvertStructToBuffer(ref header);
-            byte[] buffer = headertype.Concat(body).ToArray();
+            byte[] headerBytes = ConvertStructToBuffer(ref header);
+            byte[] buffer = headerBytes.Concat(body).ToArray();
             SendMsgToServer(buffer);
         }
 
