@@ -138,12 +138,12 @@ namespace AuraWallpaper.Helpers
         {
         }
 
-        public static void SetIdleTime(string arg1)
+        public static void SetIdleTime(string minutes)
         {
-            idle_behavior(arg1);
+            idle_behavior(minutes);
         }
 
-        public static void idle_behavior(string arg)
+        public static void idle_behavior(string minutes)
         {
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(delegate
             {
@@ -152,13 +152,13 @@ namespace AuraWallpaper.Helpers
                     // Detection is stopped before parsing, so a parse failure leaves it stopped
                     // with the old time. The empty catch swallows that failure.
                     GlobalVariable.IdleDetector.IdleDectionStop();
-                    if (arg.Equals("-1"))
+                    if (minutes.Equals("-1"))
                     {
                         GlobalVariable.DefaultIdletime = -1;
                     }
                     else
                     {
-                        GlobalVariable.DefaultIdletime = Convert.ToDouble(arg) * 60 * 1000;
+                        GlobalVariable.DefaultIdletime = Convert.ToDouble(minutes) * 60 * 1000;
                     }
                 }
                 catch (Exception)
